@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Http;
 using Golem;
 using Talvivio.Mcp.Server;
 
-public static class Functions {
+public static partial class Functions {
 
     // de cada modo, su codigo de salida
     public static int Start(string[] args) {
