@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Text.Json.Nodes;
 using Talvivio.Mcp;
 using Talvivio.Mcp.Server;
+using HttpTransport = Talvivio.Mcp.HttpTransport;
 
 namespace Golem
 {
