@@ -62,7 +62,7 @@ public class StdioTransport
                 _ = tarea.ContinueWith(t => enCurso.TryRemove(t, out _), TaskScheduler.Default);
             }
 
-            await Task.WhenAll(enCurso.Keys);
+            await Task.WhenAll(enCurso.Keys).WaitAsync(ct);
         }
         finally
         {

@@ -9,7 +9,7 @@ namespace Talvivio.Mcp;
 /// </summary>
 public class RpcResponse
 {
-    public JsonNode Result { get; private set; }
+    internal JsonNode Result { get; private set; }
 
     public bool IsError { get; private set; }
 
