@@ -26,6 +26,7 @@ public static class Servidor
         constructor.Logging.ClearProviders();
         WebApplication app = constructor.Build();
         Asistencia.Mapear(app);
+        Guardianes.Mapear(app);
         return app;
     }
 }
