@@ -12,11 +12,9 @@ namespace Golem {
         public const int TOPE_DE_HORAS = 4;
         public const int MAX_SALIDA_KB = 64;
 
-        // las palabras de los modos que viven junto a su clase, mientras esas clases no compilan
-        // TODO: pasan a EscuchaDelTecnico.ORDEN, AyudanteDeEscritorio.ORDEN y RegistroMcp.ORDEN
+        // la palabra de --guardian-listen, mientras EscuchaDelTecnico no compila
+        // TODO: pasa a EscuchaDelTecnico.ORDEN
         private const string ORDEN_DE_LA_ESCUCHA = "--guardian-listen";
-        private const string ORDEN_DEL_AYUDANTE = "--desktop-helper";
-        private const string ORDEN_DEL_REGISTRO = "--mcp-registry";
 
         public Modo Modo { get; private set; }
         public EleccionDeIdioma Lengua { get; private set; }
@@ -79,8 +77,8 @@ namespace Golem {
             case "--guardian-cred": a.Modo = Modo.CredencialDelTecnico; break;
             case "--guardian-renew": a.Modo = Modo.RenovarDelTecnico; break;
             case ORDEN_DE_LA_ESCUCHA: a.Modo = Modo.EscuchaDelTecnico; break;
-            case ORDEN_DEL_AYUDANTE: a.Modo = Modo.Ayudante; break;
-            case ORDEN_DEL_REGISTRO: a.Modo = Modo.RegistroMcp; break;
+            case AyudanteDeEscritorio.ORDEN: a.Modo = Modo.Ayudante; break;
+            case RegistroMcp.ORDEN: a.Modo = Modo.RegistroMcp; break;
             default: a.Error = a.Textos().T("ajustes.modo_desconocido", args[0]); break;
             }
             return a;
