@@ -124,6 +124,16 @@ namespace Golem
             "the proxy stopped: {0}");
 
         // -------------------------------------------------------------------
+        // El registro COM por stdio (RegistroMcp)
+        // -------------------------------------------------------------------
+        Par(es, en, "registro.por_stdio",
+            "registro COM {0} por stdio. Auditoria: {1}",
+            "COM registry {0} over stdio. Audit log: {1}");
+        Par(es, en, "registro.detenido",
+            "el registro COM se detuvo: {0}",
+            "the COM registry stopped: {0}");
+
+        // -------------------------------------------------------------------
         // Los motivos del apagado
         // -------------------------------------------------------------------
         Par(es, en, "apagado.ctrl_c",
@@ -178,6 +188,9 @@ namespace Golem
         Par(es, en, "apagado.fin_del_proxy",
             "fin del proxy",
             "end of the proxy");
+        Par(es, en, "apagado.fin_del_registro",
+            "fin del registro COM",
+            "end of the COM registry");
         Par(es, en, "apagado.orden_de_la_pantalla",
             "lo pidio la pantalla",
             "the screen asked for it");
