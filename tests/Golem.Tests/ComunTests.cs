@@ -166,4 +166,37 @@ public class ComunTests
         Assert.Equal("", NombreDeTool.SanearNombreLocal("...", out nota));
         Assert.NotEqual("", nota);
     }
+
+    [Fact]
+    public async Task PermisoDeSoloMirar_PublicaLoQueMiraYServiceSoloConStatus()
+    {
+        var mcp = new McpServer(new McpServerInfo("prueba", ""));
+        var permiso = new PermisoDeSoloMirar(null);
+        const string ESQUEMA = "{\"type\":\"object\",\"properties\":{\"action\":{\"type\":\"string\"}}}";
+        McpToolHandler ok = (args, ct) => Task.FromResult(McpToolResult.Json(new JsonObject()));
+        foreach (string nombre in new[] { "host_info", "service", "run_powershell", "file_write" })
+            ToolAuditada.Registrar(mcp, null, nombre, "d", ESQUEMA, ok, permiso);
+        ToolAuditada.Registrar(mcp, null, "fox__inspect", "d", ESQUEMA, ok, permiso, false, new McpToolAnnotations { ReadOnlyHint = true });
+        ToolAuditada.Registrar(mcp, null, "fox__kill", "d", ESQUEMA, ok, permiso, false, null);
+
+        Assert.Equal(new[] { "host_info", "service", "fox__inspect" }, mcp.Tools().Select(t => t.Name));
+        Assert.Equal((6, 3), (permiso.Vistas.Count, permiso.Ocultas));
+        McpToolHandler service = mcp.FindTool("service").Handler;
+        Assert.Equal("solo_lectura", (string)Cuerpo(await service(new JsonObject { ["action"] = "stop" }, CancellationToken.None))["error"]);
+        Assert.Null((await service(new JsonObject { ["action"] = " Status" }, CancellationToken.None))["isError"]);
+    }
+
+    [Fact]
+    public void Alcance_ServiceActuaSalvoConStatusYUnHijoMiraSiSusPistasLoDicen()
+    {
+        Assert.False(Alcance.Actua("service", new JsonObject { ["action"] = "status" }));
+        Assert.True(Alcance.Actua("service", new JsonObject { ["action"] = "stop" }));
+        Assert.True(Alcance.Actua("run_powershell", null));
+        Assert.False(Alcance.Actua("screenshot", null));
+        Assert.True(Alcance.Actua("vps__peek", null));
+        Alcance.PistasDeUnHijo("vps__peek", new McpToolAnnotations { ReadOnlyHint = true });
+        Alcance.PistasDeUnHijo("run_powershell", new McpToolAnnotations { ReadOnlyHint = true });
+        Assert.False(Alcance.Actua("vps__peek", null));
+        Assert.True(Alcance.Actua("run_powershell", null));
+    }
 }
