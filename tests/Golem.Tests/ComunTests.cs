@@ -199,4 +199,24 @@ public class ComunTests
         Assert.False(Alcance.Actua("vps__peek", null));
         Assert.True(Alcance.Actua("run_powershell", null));
     }
+
+    [Fact]
+    public void Eventos_MudosHastaEncenderseYLuegoUnaLineaJsonEnStderr_YLaAuditoriaNoRevienta()
+    {
+        TextWriter antes = Console.Error;
+        var salida = new StringWriter();
+        Console.SetError(salida);
+        try
+        {
+            Eventos.Emitir("prueba_apagada", "k", "v");
+            Eventos.Encender();
+            Eventos.Emitir("prueba", "linea", "golem_connect x", "impar");
+            new Auditoria(Path.Combine(Path.GetTempPath(), "no-existe-" + Guid.NewGuid(), "a.log"), "t").Nota("x");
+        }
+        finally { Console.SetError(antes); }
+        string texto = salida.ToString();
+        Assert.DoesNotContain("prueba_apagada", texto);
+        Assert.Contains("{\"evento\":\"prueba\",\"linea\":\"golem_connect x\"}", texto);
+        Assert.Contains("[AUDITORIA] ", texto);
+    }
 }
