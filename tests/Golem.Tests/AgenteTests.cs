@@ -140,9 +140,15 @@ public class AgenteTests : IClassFixture<Agente>
     public AgenteTests(Agente agente) { _agente = agente; }
 
     [Fact]
-    public async Task HostInfo_TellsTheMachineTheChildrenAndTheLifeLeft()
+    public async Task HostInfo_TellsTheMachineTheChildrenTheSessionsAndTheLifeLeft()
     {
+        using HttpClient http = _agente.Http(_agente.Secreto.Token);
+        JsonObject saludo = new() { ["jsonrpc"] = "2.0", ["id"] = 0, ["method"] = "initialize", ["params"] = new JsonObject {
+            ["protocolVersion"] = "2025-06-18", ["capabilities"] = new JsonObject(), ["clientInfo"] = new JsonObject { ["name"] = "t", ["version"] = "1" } } };
+        HttpResponseMessage abierta = await http.PostAsync("/mcp", new StringContent(saludo.ToJsonString(), Encoding.UTF8, "application/json"));
+        Assert.True(abierta.Headers.Contains("Mcp-Session-Id"));
         var (error, host) = await _agente.Llamar("host_info", new JsonObject());
+        Assert.True(host["sessions"].GetValue<int>() >= 1);
         Assert.False(error);
         Assert.Equal(Environment.MachineName, host["machine"].GetValue<string>());
         Assert.Single(host["mcp_servers"].AsArray());
