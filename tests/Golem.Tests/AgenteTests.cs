@@ -43,6 +43,8 @@ public sealed class Agente : IDisposable
 
     public Agente()
     {
+        // as the README's export: pwsh is the PowerShell .NET tool
+        Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(Pwsh) + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         Directory.CreateDirectory(Path.Combine(Carpeta, "scripts"));
         File.WriteAllText(Path.Combine(Carpeta, "scripts", "saludo.ps1"),
             "<#\n.SYNOPSIS\nSays hello.\n#>\nparam([Parameter(Mandatory)][string]$Nombre)\n\"hola $Nombre\"\n");
