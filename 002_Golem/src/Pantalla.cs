@@ -104,10 +104,10 @@ public static class Pantalla {
         } catch (Exception) { }
         if (m.DpiX != m.DpiY)
             Console.Error.WriteLine("[PANTALLA] " + Textos.Activa().T("diag.dpi", m.Nombre, m.DpiX + "x" + m.DpiY));
-        // El primer monitor colgado de ese adaptador: si no lo hay, o no esta activo, no hay nadie mirando
-        // (una sesion RDP desconectada) y lo que se capture sale negro.
+        // El primer monitor colgado de ese adaptador: si esta pero no activo, no hay nadie mirando (una
+        // sesion RDP desconectada) y lo que se capture sale negro. Si no se sabe, se intenta.
         DISPLAY_DEVICE dd = new() { cb = Marshal.SizeOf<DISPLAY_DEVICE>() };
-        m.Desconectado = !EnumDisplayDevicesW(m.Nombre, 0, ref dd, 0) || (dd.StateFlags & DISPLAY_DEVICE_ACTIVE) == 0;
+        m.Desconectado = EnumDisplayDevicesW(m.Nombre, 0, ref dd, 0) && (dd.StateFlags & DISPLAY_DEVICE_ACTIVE) == 0;
         return m;
     }
 
