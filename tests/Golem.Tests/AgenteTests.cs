@@ -43,6 +43,8 @@ public sealed class Agente : IDisposable
 
     public Agente()
     {
+        // as the README's export: pwsh is the PowerShell .NET tool
+        Environment.SetEnvironmentVariable("PATH", Path.GetDirectoryName(Pwsh) + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
         Directory.CreateDirectory(Path.Combine(Carpeta, "scripts"));
         File.WriteAllText(Path.Combine(Carpeta, "scripts", "saludo.ps1"),
             "<#\n.SYNOPSIS\nSays hello.\n#>\nparam([Parameter(Mandatory)][string]$Nombre)\n\"hola $Nombre\"\n");
@@ -140,9 +142,15 @@ public class AgenteTests : IClassFixture<Agente>
     public AgenteTests(Agente agente) { _agente = agente; }
 
     [Fact]
-    public async Task HostInfo_TellsTheMachineTheChildrenAndTheLifeLeft()
+    public async Task HostInfo_TellsTheMachineTheChildrenTheSessionsAndTheLifeLeft()
     {
+        using HttpClient http = _agente.Http(_agente.Secreto.Token);
+        JsonObject saludo = new() { ["jsonrpc"] = "2.0", ["id"] = 0, ["method"] = "initialize", ["params"] = new JsonObject {
+            ["protocolVersion"] = "2025-06-18", ["capabilities"] = new JsonObject(), ["clientInfo"] = new JsonObject { ["name"] = "t", ["version"] = "1" } } };
+        HttpResponseMessage abierta = await http.PostAsync("/mcp", new StringContent(saludo.ToJsonString(), Encoding.UTF8, "application/json"));
+        Assert.True(abierta.Headers.Contains("Mcp-Session-Id"));
         var (error, host) = await _agente.Llamar("host_info", new JsonObject());
+        Assert.True(host["sessions"].GetValue<int>() >= 1);
         Assert.False(error);
         Assert.Equal(Environment.MachineName, host["machine"].GetValue<string>());
         Assert.Single(host["mcp_servers"].AsArray());
