@@ -12,10 +12,6 @@ namespace Golem {
         public const int TOPE_DE_HORAS = 4;
         public const int MAX_SALIDA_KB = 64;
 
-        // la palabra de --guardian-listen, mientras EscuchaDelTecnico no compila
-        // TODO: pasa a EscuchaDelTecnico.ORDEN
-        private const string ORDEN_DE_LA_ESCUCHA = "--guardian-listen";
-
         public Modo Modo { get; private set; }
         public EleccionDeIdioma Lengua { get; private set; }
         public string Error { get; private set; }
@@ -76,7 +72,7 @@ namespace Golem {
             case "--guardian-key": a.Modo = Modo.ClaveDelTecnico; break;
             case "--guardian-cred": a.Modo = Modo.CredencialDelTecnico; break;
             case "--guardian-renew": a.Modo = Modo.RenovarDelTecnico; break;
-            case ORDEN_DE_LA_ESCUCHA: a.Modo = Modo.EscuchaDelTecnico; break;
+            case EscuchaDelTecnico.ORDEN: a.Modo = Modo.EscuchaDelTecnico; break;
             case AyudanteDeEscritorio.ORDEN: a.Modo = Modo.Ayudante; break;
             case RegistroMcp.ORDEN: a.Modo = Modo.RegistroMcp; break;
             default: a.Error = a.Textos().T("ajustes.modo_desconocido", args[0]); break;

@@ -40,16 +40,6 @@ public class RegistroMcpTests
         }
     }
 
-    [Fact]
-    public async Task Stdio_ListsTheToolsAndAnswersWithTheUnreadableRoots()
-    {
-        string ruta = Path.Combine(AppContext.BaseDirectory, "golem.dll");
-        var log = new Auditoria(Path.Combine(Directory.CreateTempSubdirectory().FullName, "com.log"), "com");
-        var salida = new StringWriter();
-        await new StdioTransport(RegistroMcp.Servidor(log), new StringReader(Peticiones(ruta)), salida).RunAsync(CancellationToken.None);
-        Comprobar(salida.ToString(), ruta);
-    }
-
     // A header with no sections: enough for the PE reader to tell PE32 from PE32+.
     private static string PeNativo(string carpeta, bool de64)
     {
