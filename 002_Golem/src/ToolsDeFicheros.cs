@@ -69,11 +69,10 @@ public class ToolsDeFicheros
         if (string.IsNullOrWhiteSpace(local)) { return Fallo.Falta("local"); }
 
         RitmoDeTrozos ritmo = await RitmoAsync(conexion, ct);
-        Respuesta arbol = await PedirAsync(conexion, ritmo, HttpMethod.Get, "path=" + Esc(remota) + "&list=1&hash=1", null, ct);
+        Respuesta arbol = await PedirAsync(conexion, ritmo, HttpMethod.Get, "path=" + Esc(remota) + "&list=1", null, ct);
         if (arbol.Red != null) { return FalloDeRed(conexion, arbol.Red); }
 
         List<FicheroAMover> todos;
-        Dictionary<string, string> shas;
         string raizRemota;
         string raizLocal;
         Movido hecho = new Movido();
@@ -81,7 +80,6 @@ public class ToolsDeFicheros
         {
             int fueraPorIncluir;
             todos = Transferencia.DeJson(arbol.Cuerpo, Excluidos(args), Patrones(args, "include"), out fueraPorIncluir);
-            shas = Shas(arbol.Cuerpo);
             raizRemota = Campo(arbol.Cuerpo, "root") ?? remota;
             raizLocal = local;
             hecho.Saltados = fueraPorIncluir;
@@ -91,7 +89,6 @@ public class ToolsDeFicheros
             // No es una carpeta: un fichero suelto, y si no existe lo dira su propia peticion.
             string nombre = Nombre(remota);
             todos = new List<FicheroAMover> { new FicheroAMover(nombre, -1) };
-            shas = new Dictionary<string, string>();
             raizRemota = remota.Substring(0, remota.Length - nombre.Length);
             raizLocal = Directory.Exists(local) ? local : Path.GetDirectoryName(Path.GetFullPath(local));
             if (!Directory.Exists(local)) { todos[0].Origen = Path.GetFullPath(local); }
@@ -104,21 +101,24 @@ public class ToolsDeFicheros
         await MoverAsync(hecho, todos, McpArgs.Str(args, "resume", null), ct, async (f, desde, tope) =>
         {
             string destino = f.Origen.Length > 0 ? f.Origen : Path.Combine(raizLocal, f.Relativa);
-            string sha;
-            shas.TryGetValue(f.Relativa, out sha);
-            return await BajarAsync(conexion, ritmo, Transferencia.Unir(raizRemota.TrimEnd('\\', '/'), f.Relativa), destino, f.Bytes, sha, desde, tope, ct);
+            return await BajarAsync(conexion, ritmo, Transferencia.Unir(raizRemota.TrimEnd('\\', '/'), f.Relativa), destino, f.Bytes, desde, tope, ct);
         });
         return McpToolResult.Json(Transferencia.AJson(hecho, conexion.Alias + ":" + remota, local));
     }
 
     // Un fichero que llega: a su .golem-partial, trozo a trozo, y al final se comprueba y ocupa su sitio.
     private async Task<TramoMovido> BajarAsync(Conexion conexion, RitmoDeTrozos ritmo, string remota, string local,
-        long bytes, string sha, long desde, Stopwatch tope, CancellationToken ct)
+        long bytes, long desde, Stopwatch tope, CancellationToken ct)
     {
         TramoMovido tramo = new TramoMovido();
         tramo.Total = bytes;
-        if (desde == 0 && sha != null && File.Exists(local) && new FileInfo(local).Length == bytes
-            && string.Equals(Transferencia.Sha256De(local), sha, StringComparison.OrdinalIgnoreCase))
+        string sha = null;
+        // Solo con el mismo tamano se pregunta el hash de alli: lo que ya esta aqui igual no viaja.
+        if (desde == 0 && File.Exists(local) && new FileInfo(local).Length == bytes)
+        {
+            sha = await ShaDeAlliAsync(conexion, ritmo, remota, ct);
+        }
+        if (sha != null && string.Equals(Transferencia.Sha256De(local), sha, StringComparison.OrdinalIgnoreCase))
         {
             tramo.Terminado = true;
             tramo.Resultado = JsonValue.Create("identico");
@@ -187,7 +187,7 @@ public class ToolsDeFicheros
         List<FicheroAMover> todos;
         string raizLocal = local;
         string raizRemota = remota;
-        Dictionary<string, string> shas = new Dictionary<string, string>();
+        Dictionary<string, long> tamanos = null;
         RitmoDeTrozos ritmo = await RitmoAsync(conexion, ct);
         if (File.Exists(local))
         {
@@ -201,9 +201,13 @@ public class ToolsDeFicheros
             todos = Transferencia.Listar(local, Excluidos(args), Patrones(args, "include"), out fueraPorIncluir, out fueraPorExcluir);
             hecho.Saltados = fueraPorIncluir + fueraPorExcluir;
             // Lo que ya esta alli con el mismo contenido no viaja otra vez.
-            Respuesta arbol = await PedirAsync(conexion, ritmo, HttpMethod.Get, "path=" + Esc(remota) + "&list=1&hash=1", null, ct);
+            Respuesta arbol = await PedirAsync(conexion, ritmo, HttpMethod.Get, "path=" + Esc(remota) + "&list=1", null, ct);
             if (arbol.Red != null) { return FalloDeRed(conexion, arbol.Red); }
-            if (arbol.Estado == 200) { shas = Shas(arbol.Cuerpo); }
+            tamanos = new Dictionary<string, long>(StringComparer.Ordinal);
+            if (arbol.Estado == 200)
+            {
+                foreach (FicheroAMover alli in Transferencia.DeJson(arbol.Cuerpo, null)) { tamanos[alli.Relativa] = alli.Bytes; }
+            }
         }
         else
         {
@@ -216,21 +220,22 @@ public class ToolsDeFicheros
         {
             string origen = f.Origen.Length > 0 ? f.Origen : Path.Combine(raizLocal, f.Relativa);
             string destino = f.Origen.Length > 0 ? raizRemota : Transferencia.Unir(raizRemota.TrimEnd('\\', '/'), f.Relativa);
-            string sha;
-            shas.TryGetValue(f.Relativa, out sha);
-            return await SubirAsync(conexion, ritmo, origen, destino, sha, copia, desde, tope, ct);
+            long tamano;
+            // Sin listado (un fichero suelto) no se sabe el tamano de alli, y se pregunta su hash igual.
+            bool preguntar = tamanos == null || (tamanos.TryGetValue(f.Relativa, out tamano) && tamano == f.Bytes);
+            return await SubirAsync(conexion, ritmo, origen, destino, preguntar, copia, desde, tope, ct);
         });
         return McpToolResult.Json(Transferencia.AJson(hecho, local, conexion.Alias + ":" + remota));
     }
 
     // Un fichero que sale: entero si cabe en un trozo, si no a trozos con offset; el ultimo lleva final y el hash.
     private async Task<TramoMovido> SubirAsync(Conexion conexion, RitmoDeTrozos ritmo, string local, string remota,
-        string shaDeAlli, bool copia, long desde, Stopwatch tope, CancellationToken ct)
+        bool preguntar, bool copia, long desde, Stopwatch tope, CancellationToken ct)
     {
         TramoMovido tramo = new TramoMovido();
         string sha = Transferencia.Sha256De(local);
         // Tambien a media subida: si el ultimo trozo llego pero no su respuesta, alli ya esta entero.
-        if (string.Equals(sha, shaDeAlli, StringComparison.OrdinalIgnoreCase))
+        if (preguntar && string.Equals(sha, await ShaDeAlliAsync(conexion, ritmo, remota, ct), StringComparison.OrdinalIgnoreCase))
         {
             tramo.Terminado = true;
             tramo.Resultado = JsonValue.Create("identico");
@@ -430,6 +435,14 @@ public class ToolsDeFicheros
         return r;
     }
 
+    // El hash de un fichero de alli sin traer ni un byte (un tramo vacio con hash); null si no esta o no se sabe.
+    private async Task<string> ShaDeAlliAsync(Conexion conexion, RitmoDeTrozos ritmo, string remota, CancellationToken ct)
+    {
+        if (!ritmo.Trozos) { return null; }
+        Respuesta r = await PedirAsync(conexion, ritmo, HttpMethod.Get, "path=" + Esc(remota) + "&offset=0&length=0&hash=1", null, ct, Stream.Null);
+        return r.Estado == 200 ? r.Sha : null;
+    }
+
     private static string Cabecera(HttpResponseMessage respuesta, string nombre)
     {
         IEnumerable<string> valores;
@@ -488,18 +501,6 @@ public class ToolsDeFicheros
     {
         string texto = Puente.Texto(nodo, clave);
         return string.IsNullOrEmpty(texto) ? null : texto;
-    }
-
-    private static Dictionary<string, string> Shas(JsonNode arbol)
-    {
-        Dictionary<string, string> shas = new Dictionary<string, string>(StringComparer.Ordinal);
-        foreach (JsonNode f in (arbol?["files"] as JsonArray) ?? new JsonArray())
-        {
-            string ruta = Campo(f, "path");
-            string sha = Campo(f, "sha256");
-            if (ruta != null && sha != null) { shas[ruta] = sha; }
-        }
-        return shas;
     }
 
     private static List<string> Excluidos(JsonNode args)
