@@ -8,7 +8,7 @@ namespace Golem {
     // QUE TOOLS ACTUAN Y CUALES SOLO MIRAN. Es el unico sitio que lo sabe: lo usan --read-only en
     // el agente y la licencia de evaluacion en el proxy. Actuar es ejecutar, escribir, arrancar,
     // parar o pulsar; lo que no se sabe que mira, actua
-    public static partial class Alcance {
+    public static class Alcance {
         // las del agente que solo miran
         private static readonly HashSet<string> MIRAN = new HashSet<string>(StringComparer.Ordinal) {
             "host_info", "wait", "jobs", "file_info", "file_read", "processes", "screenshot", "ui_tree"
@@ -34,6 +34,17 @@ namespace Golem {
                 return McpArgs.Str(args, "action", "").Trim().ToLowerInvariant() != accion;
             }
             return !DeUnHijoQueMira(tool);
+        }
+
+        // lo que se contesta en vez de actuar con una licencia que solo deja mirar
+        public static JsonNode PegaDeEvaluacion(Licencia licencia, string tool, JsonNode args) {
+            string modo = licencia != null ? licencia.NombreDelModo() : "evaluacion";
+            return Fallo.De("tope_de_evaluacion",
+                "NOTHING WAS DONE. Mode " + modo + " only lets through the tools that LOOK (host_info, files, screenshots,"
+                + " the windows and controls on the desktop, processes, services status, FoxAgent inspection), and this call of '"
+                + tool + "' acts: it runs, writes, starts, stops or clicks.",
+                "Use a tool that looks, or buy a seat at https://licencias.example"
+                + " (the id of this machine comes out of 'golem-client --machine-id', and golem_status says it too).");
         }
 
         // las pistas de una tool de otro servidor, tal cual; de paso se apunta si declara que solo

@@ -198,6 +198,8 @@ public class ComunTests
         Alcance.PistasDeUnHijo("run_powershell", new McpToolAnnotations { ReadOnlyHint = true });
         Assert.False(Alcance.Actua("vps__peek", null));
         Assert.True(Alcance.Actua("run_powershell", null));
+        JsonNode pega = Alcance.PegaDeEvaluacion(new Licencia(), "service", new JsonObject { ["action"] = "stop" });
+        Assert.Equal("tope_de_evaluacion", (string)Cuerpo(pega)["error"]);
     }
 
     [Fact]
