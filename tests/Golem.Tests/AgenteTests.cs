@@ -35,7 +35,7 @@ public sealed class Agente : IDisposable
 
     public readonly string Carpeta = Directory.CreateTempSubdirectory("golem-agente-").FullName;
     public readonly Secreto Secreto = Secreto.Nuevo();
-    public readonly int Puerto = PuertoLibre();
+    public readonly int Puerto = McpLibraryTests.PuertoLibre();
     public readonly McpServer Mcp;
     readonly CancellationTokenSource _cts = new();
     readonly HijosMcp _hijos;
@@ -118,14 +118,6 @@ public sealed class Agente : IDisposable
         catch (SocketException) { return false; }
     }
 
-    static int PuertoLibre()
-    {
-        TcpListener l = new(IPAddress.Loopback, 0);
-        l.Start();
-        int puerto = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return puerto;
-    }
 
     public void Dispose()
     {

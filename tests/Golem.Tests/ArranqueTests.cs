@@ -19,14 +19,6 @@ public class ArranqueTests
         return Process.Start(si);
     }
 
-    private static int PuertoLibre()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int puerto = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return puerto;
-    }
 
     // the agent's banner goes to stderr; the line to paste starts with golem_connect
     private static string LineaDelBanner(Process agente, List<string> leidas)
@@ -59,7 +51,7 @@ public class ArranqueTests
 
     private static Process Agente(out string linea)
     {
-        Process agente = Golem("serve", "--pwsh", "--host", "127.0.0.1", "--port", PuertoLibre().ToString());
+        Process agente = Golem("serve", "--pwsh", "--host", "127.0.0.1", "--port", McpLibraryTests.PuertoLibre().ToString());
         var leidas = new List<string>();
         Task<string> buscar = Task.Run(() => LineaDelBanner(agente, leidas));
         Assert.True(buscar.Wait(90000), string.Join("\n", leidas));

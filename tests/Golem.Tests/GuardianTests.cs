@@ -35,14 +35,6 @@ public class GuardianTests : IDisposable
         public string Borrar() { Pedido.Add("borrar"); return null; }
     }
 
-    private static int PuertoLibre()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int puerto = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return puerto;
-    }
 
     private static string Base64Url(byte[] b) => Convert.ToBase64String(b).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
@@ -76,7 +68,7 @@ public class GuardianTests : IDisposable
         var cerradura = new Cerradura
         {
             Isv = "ISV-7", InstaladaPor = "Ana", Instalada = "2026-12-14T08:00:00Z", Portal = portal,
-            Modo = Cerradura.MODO_TUNEL, MinutosDeInactividad = 30, MinutosDeCesion = 5, Puerto = PuertoLibre(),
+            Modo = Cerradura.MODO_TUNEL, MinutosDeInactividad = 30, MinutosDeCesion = 5, Puerto = McpLibraryTests.PuertoLibre(),
             SegundosDeSondeo = 10, HostPublico = "",
         };
         Assert.Null(cerradura.Validar(_textos, out _));
@@ -123,7 +115,7 @@ public class GuardianTests : IDisposable
     [Fact]
     public async Task GuardianRenew_IsRefusedByThePortal()
     {
-        int puerto = PuertoLibre();
+        int puerto = McpLibraryTests.PuertoLibre();
         await using WebApplication portal = await Portal(puerto);
         // Behind the check: the credential as --guardian-cred would have saved it.
         string guardada = Path.Combine(_carpeta, TecnicoDelGuardian.FICHERO_CREDENCIAL);
@@ -162,7 +154,7 @@ public class GuardianTests : IDisposable
         var errores = new StringWriter();
         var guardian = new Guardian(_carpeta, "golem", servicio, true, null, _textos, TextWriter.Null, errores) { ConPortal = true };
         OpcionesDelGuardian opciones = OpcionesDelGuardian.Leer(new[] { "guardian", "install", "--credential", CredencialEscrita("0123456789ABCDEF"),
-            "--portal", "http://127.0.0.1:" + PuertoLibre() }, _textos);
+            "--portal", "http://127.0.0.1:" + McpLibraryTests.PuertoLibre() }, _textos);
 
         Assert.Equal(Guardian.SALIDA_CREDENCIAL, guardian.Instalar(opciones));
         Assert.StartsWith("[GOLEM] " + _textos.T("guardian.credencial_rechazada", Credencial.Leer(opciones.RutaDeLaCredencial, _textos).Motivo), errores.ToString());
@@ -229,7 +221,7 @@ public class GuardianTests : IDisposable
     [Fact]
     public async Task Guardian_PollsThePortalForAKnock_AndAnswersItSigned()
     {
-        int puertoDelPortal = PuertoLibre();
+        int puertoDelPortal = McpLibraryTests.PuertoLibre();
         await using WebApplication portal = await Portal(puertoDelPortal);
         var log = new Auditoria(Path.Combine(_carpeta, "golem-audit.log"), "guardian");
         Cerradura cerradura = CerraduraDePrueba("http://127.0.0.1:" + puertoDelPortal);

@@ -146,7 +146,8 @@ public class McpLibraryTests
         await servidor;
     }
 
-    private static int PuertoLibre()
+    // a free port on 127.0.0.1, for the servers the tests start
+    internal static int PuertoLibre()
     {
         var escucha = new TcpListener(IPAddress.Loopback, 0);
         escucha.Start();

@@ -30,7 +30,7 @@ public class ProxyTests : IClassFixture<ProxyTests.Agente>
                 await Task.Delay((int)(double.Parse(McpArgs.Str(args, "seconds", "0")) * 1000), ct);
                 return McpToolResult.Json(new JsonObject { ["waited"] = true });
             }));
-            int puerto = PuertoLibre();
+            int puerto = Golem.Tests.McpLibraryTests.PuertoLibre();
             HttpTransport http = new HttpTransport(mcp, new HttpTransportOptions("127.0.0.1", puerto) { AuthToken = TOKEN });
             new RutasDeFicheros(null).Registrar(http);
             _ = http.RunAsync(_parar.Token);
@@ -110,7 +110,7 @@ public class ProxyTests : IClassFixture<ProxyTests.Agente>
     }
 
     [Fact]
-    public async Task Pull_BringsTwoFiles_AndPushIsRefusedInEvaluation()
+    public async Task PullAndPush_OfTwoFiles_AndPushIsRefusedInEvaluation()
     {
         await Llamar("golem_connect", new JsonObject { ["url"] = _agente.Linea });
         string aqui = Directory.CreateTempSubdirectory("golem-aqui").FullName;
@@ -126,6 +126,13 @@ public class ProxyTests : IClassFixture<ProxyTests.Agente>
         Assert.False(Directory.Exists(alli));
         JsonNode actua = await Llamar("golem_call", new JsonObject { ["tool"] = "run_powershell", ["args"] = new JsonObject { ["command"] = "Get-Date" } });
         Assert.Equal("tope_de_evaluacion", (string)actua["error"]);
+
+        // behind the licence check (a bridge that carries no licence blocks nothing): the push itself
+        _puente.Licencia = null;
+        llevado = await Llamar("golem_push", new JsonObject { ["local"] = aqui, ["remote"] = alli });
+        Assert.True((bool)llevado["done"], llevado.ToJsonString());
+        Assert.Equal("uno", File.ReadAllText(Path.Combine(alli, "a.txt")));
+        Assert.Equal("dos", File.ReadAllText(Path.Combine(alli, "b.txt")));
     }
 
     [Fact]
@@ -139,7 +146,7 @@ public class ProxyTests : IClassFixture<ProxyTests.Agente>
     [Fact]
     public async Task TwelveDigitNumber_IsClaimedFromThePortal_AndAWrongOneIsRefused()
     {
-        int puerto = PuertoLibre();
+        int puerto = Golem.Tests.McpLibraryTests.PuertoLibre();
         await using WebApplication portal = PortalDePrueba.Servidor.Construir(puerto);
         await portal.StartAsync();
         Environment.SetEnvironmentVariable("GOLEM_PORTAL", "http://127.0.0.1:" + puerto);
@@ -164,12 +171,4 @@ public class ProxyTests : IClassFixture<ProxyTests.Agente>
         catch (SocketException) { return false; }
     }
 
-    private static int PuertoLibre()
-    {
-        TcpListener escucha = new TcpListener(IPAddress.Loopback, 0);
-        escucha.Start();
-        int puerto = ((IPEndPoint)escucha.LocalEndpoint).Port;
-        escucha.Stop();
-        return puerto;
-    }
 }

@@ -9,10 +9,7 @@ public class RegistroTests
     public async Task ComMcp_AsAChildServer_ListsItsToolsAndAnswers()
     {
         string golem = Path.Combine(AppContext.BaseDirectory, "golem.dll");
-        var si = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        si.ArgumentList.Add(golem);
-        si.ArgumentList.Add(RegistroMcp.ORDEN);
-        using Process p = Process.Start(si);
+        using Process p = ArranqueTests.Golem(RegistroMcp.ORDEN);
         Task<string> errores = p.StandardError.ReadToEndAsync();
         p.StandardInput.Write(RegistroMcpTests.Peticiones(golem));
         p.StandardInput.Close();
