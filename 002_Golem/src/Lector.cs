@@ -100,6 +100,7 @@ public static class Lector
         salida.BytesLeidos = rango.BytesLeidos;
         salida.Desplazamiento = inicio;
         salida.Texto = rango.Texto;
+        salida.SiguienteDesplazamiento = rango.SiguienteDesplazamiento;
         string[] partes = rango.Texto.Replace("\r\n", "\n").Split('\n');
         foreach (string parte in partes)
         {

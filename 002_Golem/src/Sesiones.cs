@@ -17,6 +17,8 @@ public class Sesiones
     public const string RUTA_MCP = "/mcp";
     public const string RUTA = "/sessions";
     private const string CABECERA_SESION = "Mcp-Session-Id";
+    /// <summary>El modo que declara un cliente en evaluacion (<see cref="Licencia.NombreDelModo"/>).</summary>
+    private const string MODO_EVALUACION = "evaluacion";
 
     private class Abierta
     {
@@ -121,7 +123,8 @@ public class Sesiones
         lock (_candado) _abiertas[id] = new Abierta { Cliente = cliente, Desde = DateTimeOffset.Now };
         Textos textos = Textos.Activa();
         string hora = DateTime.Now.ToString("HH:mm:ss");
-        string linea = string.IsNullOrEmpty(cliente.Id)
+        // El proxy sin licencia tambien manda un id ("(ninguna)"), con el modo de evaluacion.
+        string linea = string.IsNullOrEmpty(cliente.Id) || cliente.ModoDeclarado == MODO_EVALUACION
             ? textos.T("sesion.abierta_evaluacion", hora)
             : textos.T("sesion.abierta", hora, Quien(cliente, textos), cliente.Id, cliente.ModoDeclarado);
         Contar(linea);

@@ -396,6 +396,8 @@ public class ToolsDelAgente
             return Fallo.De("ruta_no_existe", $"'{ruta}' does not exist.", "Check the path with file_info.");
         try
         {
+            // Un trozo del medio no trae el BOM: la codificacion la decide la cabecera, como en file_info y en la cola.
+            if (codificacion.Trim().ToLowerInvariant() == Codificaciones.AUTO) codificacion = Codificaciones.Detectar(Lector.Cabecera(ruta, CABECERA));
             Lectura l = cola > 0
                 ? Lector.Cola(ruta, cola, codificacion, Ps.MaxBytes)
                 : Lector.Rango(ruta, desde, largo, codificacion, Ps.MaxBytes);

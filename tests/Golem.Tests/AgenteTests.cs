@@ -37,6 +37,7 @@ public sealed class Agente : IDisposable
     public readonly Secreto Secreto = Secreto.Nuevo();
     public readonly int Puerto = McpLibraryTests.PuertoLibre();
     public readonly McpServer Mcp;
+    public readonly List<string> Consola = new();
     readonly CancellationTokenSource _cts = new();
     readonly HijosMcp _hijos;
     readonly ToolsDelAgente _tools;
@@ -73,7 +74,7 @@ public sealed class Agente : IDisposable
         Assert.Null(permiso.ErrorDeArranque());
 
         HttpTransportOptions options = new HttpTransportOptions(ajustes.Host, ajustes.Puerto);
-        Sesiones sesiones = new Sesiones(log);
+        Sesiones sesiones = new Sesiones(log) { Consola = l => { lock (Consola) Consola.Add(l); } };
         Portero portero = new Portero(Secreto, reloj, log) { Sesiones = sesiones };
         options.Authorize = ctx => portero.Revisar(ctx);
         HttpTransport transport = new HttpTransport(Mcp, options);
@@ -137,10 +138,14 @@ public class AgenteTests : IClassFixture<Agente>
     public async Task HostInfo_TellsTheMachineTheChildrenTheSessionsAndTheLifeLeft()
     {
         using HttpClient http = _agente.Http(_agente.Secreto.Token);
+        // as the proxy without golem.lic declares itself
+        http.DefaultRequestHeaders.Add(Licencia.CABECERA_ID, new Licencia().IdDeLicencia);
+        http.DefaultRequestHeaders.Add(Licencia.CABECERA_MODO, new Licencia().NombreDelModo());
         JsonObject saludo = new() { ["jsonrpc"] = "2.0", ["id"] = 0, ["method"] = "initialize", ["params"] = new JsonObject {
             ["protocolVersion"] = "2025-06-18", ["capabilities"] = new JsonObject(), ["clientInfo"] = new JsonObject { ["name"] = "t", ["version"] = "1" } } };
         HttpResponseMessage abierta = await http.PostAsync("/mcp", new StringContent(saludo.ToJsonString(), Encoding.UTF8, "application/json"));
         Assert.True(abierta.Headers.Contains("Mcp-Session-Id"));
+        lock (_agente.Consola) Assert.Contains(_agente.Consola, l => l.EndsWith(Textos.Activa().T("sesion.abierta_evaluacion", "").Trim()));
         var (error, host) = await _agente.Llamar("host_info", new JsonObject());
         Assert.True(host["sessions"].GetValue<int>() >= 1);
         Assert.False(error);
@@ -195,6 +200,12 @@ public class AgenteTests : IClassFixture<Agente>
         var (_, leido) = await _agente.Llamar("file_read", new JsonObject { ["path"] = ruta, ["offset"] = 2 });
         Assert.Equal("ñal", leido["text"].GetValue<string>());
         Assert.Equal(5, leido["next_offset"].GetValue<int>());
+        // a piece of a UTF-16 file carries no BOM; the tail says where to go on
+        File.WriteAllText(ruta, "señal", Encoding.Unicode);
+        (_, leido) = await _agente.Llamar("file_read", new JsonObject { ["path"] = ruta, ["offset"] = 6 });
+        Assert.Equal("ñal", leido["text"].GetValue<string>());
+        (_, leido) = await _agente.Llamar("file_read", new JsonObject { ["path"] = ruta, ["tail_lines"] = 1 });
+        Assert.Equal(12, leido["next_offset"].GetValue<int>());
     }
 
     [Fact]
@@ -273,12 +284,12 @@ public class PermisoDelAgenteTests
     }
 
     [Fact]
-    public void Allow_WithAPatternThatMatchesNothing_IsAStartError()
+    public void Allow_WithAPatternThatMatchesNothing_StopsServeWithExit7()
     {
-        var (mcp, permiso) = Publicar("--allow", "host_info,nada_casa*");
-        Assert.NotNull(mcp.FindTool("host_info"));
-        Assert.Null(mcp.FindTool("run_powershell"));
-        Assert.Contains("nada_casa*", permiso.ErrorDeArranque());
+        using System.Diagnostics.Process agente = ArranqueTests.Golem("serve", "--host", "127.0.0.1", "--allow", "host_info,nada_casa*");
+        Assert.Contains("nada_casa*", agente.StandardError.ReadToEnd());
+        Assert.True(agente.WaitForExit(30000));
+        Assert.Equal(7, agente.ExitCode);
     }
 }
 
