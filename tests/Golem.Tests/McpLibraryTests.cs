@@ -146,6 +146,22 @@ public class McpLibraryTests
         await servidor;
     }
 
+    [Fact]
+    public void Http_AnAgentThatNeverAnswersTimesOutWithinTheDeadline()
+    {
+        var mudo = new TcpListener(IPAddress.Loopback, 0); // takes the connection, never answers
+        mudo.Start();
+        var transporte = new HttpTransport("http://127.0.0.1:" + ((IPEndPoint)mudo.LocalEndpoint).Port + "/mcp", null, 250);
+        Assert.True(transporte.Open());
+        var sesion = new McpSession(transporte);
+        sesion.StartReader();
+        RpcResponse respuesta = sesion.Initialize("pruebas", "1.0", 1000);
+        Assert.Equal((-32001, false), (respuesta.ErrorCode, respuesta.Answered));
+        sesion.StopReader();
+        transporte.Close();
+        mudo.Stop();
+    }
+
     // a free port on 127.0.0.1, for the servers the tests start
     internal static int PuertoLibre()
     {

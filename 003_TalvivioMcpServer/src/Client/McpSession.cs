@@ -98,7 +98,14 @@ public class McpSession
         _esperas[id] = espera;
         try
         {
-            if (!_transporte.Send(JsonRpc.Request(id, metodo, parametros)))
+            // Over HTTP the answer comes back inside the send itself: the deadline covers it too.
+            Task<bool> envio = Task.Run(() => _transporte.Send(JsonRpc.Request(id, metodo, parametros)));
+            if (!envio.Wait(timeoutMs))
+            {
+                return RpcResponse.Sin(JsonRpc.TIMEOUT, "no answer to '" + metodo + "' within " + timeoutMs + " ms");
+            }
+
+            if (!envio.Result)
             {
                 return RpcResponse.Sin(JsonRpc.CONNECTION_LOST, "send failed: " + _transporte.LastError);
             }
