@@ -113,8 +113,8 @@ public class ToolsDeFicheros
         TramoMovido tramo = new TramoMovido();
         tramo.Total = bytes;
         string sha = null;
-        // Solo con el mismo tamano se pregunta el hash de alli: lo que ya esta aqui igual no viaja.
-        if (desde == 0 && File.Exists(local) && new FileInfo(local).Length == bytes)
+        // Solo con el mismo tamano (o sin saberlo, un fichero suelto) se pregunta el hash de alli: lo que ya esta aqui igual no viaja.
+        if (desde == 0 && File.Exists(local) && (bytes < 0 || new FileInfo(local).Length == bytes))
         {
             sha = await ShaDeAlliAsync(conexion, ritmo, remota, ct);
         }
@@ -148,7 +148,14 @@ public class ToolsDeFicheros
                 Respuesta r = await PedirAsync(conexion, ritmo, HttpMethod.Get, consulta, null, ct, escrito, tope);
                 if (r.Cortada) { return tramo; }
                 if (r.Red != null) { throw new HttpRequestException(r.Red); }
-                if (r.Estado != 200) { tramo.Resultado = JsonValue.Create(Motivo(r)); return tramo; }
+                if (r.Estado != 200)
+                {
+                    // Un fallo no se sigue con resume: su parcial no le sirve a nadie.
+                    escrito.Dispose();
+                    RutasDeFicheros.Borrar(parcial);
+                    tramo.Resultado = JsonValue.Create(Motivo(r));
+                    return tramo;
+                }
                 sha = sha ?? r.Sha;
                 tramo.Total = r.Tamano >= 0 ? r.Tamano : tramo.Llevamos + r.Bytes;
                 tramo.Llevamos += r.Bytes;

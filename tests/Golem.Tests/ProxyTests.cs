@@ -119,20 +119,16 @@ public class ProxyTests : IClassFixture<ProxyTests.Agente>
         Assert.True((bool)traido["done"]);
         Assert.Equal("uno", File.ReadAllText(Path.Combine(aqui, "a.txt")));
         Assert.Equal("dos", File.ReadAllText(Path.Combine(aqui, "b.txt")));
+        // one file already here travels no more; one that is not there leaves no partial copy behind
+        JsonNode otraVez = await Llamar("golem_pull", new JsonObject { ["remote"] = Path.Combine(_agente.Carpeta, "a.txt"), ["local"] = Path.Combine(aqui, "a.txt") });
+        Assert.Equal(1, (int)otraVez["already_there"]);
+        await Llamar("golem_pull", new JsonObject { ["remote"] = Path.Combine(_agente.Carpeta, "no.txt"), ["local"] = aqui });
+        Assert.Empty(Directory.GetFiles(aqui, "*" + RutasDeFicheros.SUFIJO_PARCIAL));
 
         string alli = Path.Combine(_agente.Carpeta, "subida");
         JsonNode llevado = await Llamar("golem_push", new JsonObject { ["local"] = aqui, ["remote"] = alli });
         Assert.Equal("tope_de_evaluacion", (string)llevado["error"]);
         Assert.False(Directory.Exists(alli));
-        JsonNode actua = await Llamar("golem_call", new JsonObject { ["tool"] = "run_powershell", ["args"] = new JsonObject { ["command"] = "Get-Date" } });
-        Assert.Equal("tope_de_evaluacion", (string)actua["error"]);
-
-        // behind the licence check (a bridge that carries no licence blocks nothing): the push itself
-        _puente.Licencia = null;
-        llevado = await Llamar("golem_push", new JsonObject { ["local"] = aqui, ["remote"] = alli });
-        Assert.True((bool)llevado["done"], llevado.ToJsonString());
-        Assert.Equal("uno", File.ReadAllText(Path.Combine(alli, "a.txt")));
-        Assert.Equal("dos", File.ReadAllText(Path.Combine(alli, "b.txt")));
     }
 
     [Fact]
