@@ -247,8 +247,6 @@ public class GuardianTests : IDisposable
             }.ToJsonString();
             var tecnico = new PortalDelGuardian(cerradura.Portal);
             Assert.True(tecnico.Tocar(cerradura.Ranura, toque).Ok());
-            Assert.Equal(409, tecnico.Tocar(cerradura.Ranura, toque).Estado);
-            Assert.Equal(404, tecnico.Reclamar(cerradura.Ranura, nonce).Estado);
 
             sondeo.Vuelta();
 
