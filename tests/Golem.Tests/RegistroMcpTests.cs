@@ -3,8 +3,8 @@ using Talvivio.Mcp.Server;
 
 namespace Golem.Tests;
 
-// RegistroMcp's server in-process, over the stdio transport on streams. RegistroTests.cs runs the
-// same requests against golem as a child process, as golem.mcp.json starts it.
+// RegistroMcp's requests and what they must answer, which RegistroTests.cs sends to golem as a child
+// process (as golem.mcp.json starts it); and com_register's choice of tool, in-process.
 public class RegistroMcpTests
 {
     private static string Llamada(int id, string tool, JsonObject argumentos) => new JsonObject {
