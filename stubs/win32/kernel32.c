@@ -5,7 +5,8 @@
  * It does their work: a job remembers the processes assigned to it, and closing its handle with
  * KILL_ON_JOB_CLOSE set kills them and their descendants.
  * .NET hands over a process handle that carries no pid on Linux, so the process assigned is the
- * newest child of this process that no job holds yet (Trabajos assigns right after Start).
+ * newest child that no job holds yet, among those the calling thread started (Trabajos assigns right
+ * after Start, on the same thread: two jobs started at once on two threads each get their own).
  * Built by 002_Golem/golem.csproj with gcc on non-Windows, as kernel32.dll.so next to golem.dll.
  */
 #include <dirent.h>
@@ -15,6 +16,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <pthread.h>
+#include <sys/syscall.h>
 #include <unistd.h>
 
 #define MARCA 0x4a4f4221u              /* "JOB!": tells a job handle from anything else */
@@ -87,9 +89,23 @@ int SetInformationJobObject(void *mango, int clase, void *info, uint32_t tamano)
     return 1;
 }
 
+/* " pid pid … " of the children this thread started (/proc/self/task/<tid>/children); empty where the kernel lists none */
+static void hijos_del_hilo(char *lista, size_t tope) {
+    char ruta[64];
+    snprintf(ruta, sizeof ruta, "/proc/self/task/%ld/children", (long)syscall(SYS_gettid));
+    FILE *f = fopen(ruta, "r");
+    size_t n = f ? fread(lista + 1, 1, tope - 3, f) : 0;
+    if (f) fclose(f);
+    lista[0] = ' ';
+    lista[n + 1] = ' ';
+    lista[n + 2] = 0;
+}
+
 int AssignProcessToJobObject(void *mango, void *proceso) {
     Job *j = mango;
     if (!j || j->marca != MARCA || j->n >= MAX_PROCESOS) return 0;
+    char hilo[4096], clave[16];
+    hijos_del_hilo(hilo, sizeof hilo);
     pthread_mutex_lock(&candado);
     int elegido = 0, ppid;
     unsigned long long mas_nuevo = 0, inicio;
@@ -97,6 +113,8 @@ int AssignProcessToJobObject(void *mango, void *proceso) {
     struct dirent *e;
     while (d && (e = readdir(d))) {
         int pid = atoi(e->d_name);
+        snprintf(clave, sizeof clave, " %d ", pid);
+        if (strlen(hilo) > 2 && !strstr(hilo, clave)) continue;
         if (pid > 0 && leer_stat(pid, &ppid, &inicio) && ppid == getpid() && inicio >= mas_nuevo && !en_algun_job(pid)) {
             elegido = pid;
             mas_nuevo = inicio;
