@@ -37,6 +37,9 @@ namespace Golem {
 
         public int Ocultas { get { lock (_candado) { return _ocultas.Count; } } }
 
+        /// <summary>Si el permiso oculto esa tool: la que ya no esta (un hijo que se fue al recargar) no lo esta.</summary>
+        public bool Oculta(string nombreDeTool) { lock (_candado) { return _ocultas.Contains(nombreDeTool); } }
+
         // lo que se le hace a cada resultado antes de devolverlo (el guardian le pega la espera)
         public Func<JsonNode, JsonNode> Posdata { get; set; }
 

@@ -22,7 +22,6 @@ public class ToolsDelAgente
 
     private Ajustes _ajustes;
     private Reloj _reloj;
-    private McpServer _servidor;
 
     /// <param name="reloj">El reloj del agente; null en el guardian, que da el de la sesion por <see cref="RelojDeSesion"/>.</param>
     public ToolsDelAgente(Ajustes ajustes, Reloj reloj)
@@ -56,7 +55,6 @@ public class ToolsDelAgente
     /// <summary>Publica las tools. Devuelve cuantas quedaron publicadas.</summary>
     public int Registrar(McpServer servidor, Auditoria log)
     {
-        _servidor = servidor;
         Trabajos.Log = log;
         int antes = servidor.Tools().Count;
 
@@ -181,10 +179,10 @@ public class ToolsDelAgente
         r["sessions"] = Sesiones != null ? Sesiones.Cuantas() : 0;
         r["read_only"] = Permiso != null && Permiso.SoloLectura;
         JsonArray ocultas = new JsonArray();
-        if (Permiso != null && _servidor != null)
+        if (Permiso != null)
         {
             foreach (string nombre in Permiso.Vistas)
-                if (_servidor.FindTool(nombre) == null) ocultas.Add(nombre);
+                if (Permiso.Oculta(nombre)) ocultas.Add(nombre);
         }
         r["hidden_tools"] = ocultas;
         if (Cortafuegos != null) r["firewall"] = Cortafuegos.Nota;

@@ -245,6 +245,9 @@ public class AgenteTests : IClassFixture<Agente>
         Assert.False(error);
         Assert.NotNull(_agente.Mcp.FindTool("otro__eco"));
         Assert.Null(_agente.Mcp.FindTool("eco__eco"));
+        // the tools of the server that went are gone, not hidden
+        var (_, host) = await _agente.Llamar("host_info", new JsonObject());
+        Assert.Empty(host["hidden_tools"].AsArray());
     }
 
     [Fact]
