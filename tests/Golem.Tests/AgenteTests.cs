@@ -81,9 +81,8 @@ public sealed class Agente : IDisposable
         new RutasDeFicheros(log).Registrar(transport);
         sesiones.Registrar(transport);
         _tools.Sesiones = sesiones;
-        transport.RunAsync(_cts.Token);
-        // as Functions.EsperarAEscuchar: until something answers on the port
-        for (int i = 0; i < 100 && !Escucha(); i++) Thread.Sleep(50);
+        // until something answers on the port, as Servir waits
+        Assert.True(Functions.EsperarAEscuchar(Puerto, transport.RunAsync(_cts.Token)));
     }
 
     public void EscribirMcpJson(string alias) => File.WriteAllText(Path.Combine(Carpeta, ConfiguracionMcp.FICHERO),
@@ -111,12 +110,6 @@ public sealed class Agente : IDisposable
         string texto = resultado["content"][0]["text"].GetValue<string>();
         bool error = resultado["isError"]?.GetValue<bool>() ?? false;
         return (error, texto.StartsWith('{') ? JsonNode.Parse(texto) : JsonValue.Create(texto));
-    }
-
-    bool Escucha()
-    {
-        try { using TcpClient tcp = new("127.0.0.1", Puerto); return true; }
-        catch (SocketException) { return false; }
     }
 
 

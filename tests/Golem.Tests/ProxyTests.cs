@@ -33,9 +33,8 @@ public class ProxyTests : IClassFixture<ProxyTests.Agente>
             int puerto = Golem.Tests.McpLibraryTests.PuertoLibre();
             HttpTransport http = new HttpTransport(mcp, new HttpTransportOptions("127.0.0.1", puerto) { AuthToken = TOKEN });
             new RutasDeFicheros(null).Registrar(http);
-            _ = http.RunAsync(_parar.Token);
             // Hasta que escuche, para que el primer golem_connect no llegue antes.
-            for (int i = 0; i < 100 && !Escucha(puerto); i++) { Thread.Sleep(100); }
+            Assert.True(Functions.EsperarAEscuchar(puerto, http.RunAsync(_parar.Token)));
             Url = "http://127.0.0.1:" + puerto;
             Linea = Banner.LineaDeConexion(Url, TOKEN, "");
             File.WriteAllText(Path.Combine(Carpeta, "a.txt"), "uno");
@@ -159,12 +158,6 @@ public class ProxyTests : IClassFixture<ProxyTests.Agente>
         await Llamar("golem_disconnect", new JsonObject());
         JsonNode gastado = await Llamar("golem_connect", new JsonObject { ["url"] = Cita.Numero(ranura, clave) });
         Assert.Equal("numero_caducado", (string)gastado["error"]);
-    }
-
-    private static bool Escucha(int puerto)
-    {
-        try { using (new TcpClient("127.0.0.1", puerto)) { return true; } }
-        catch (SocketException) { return false; }
     }
 
 }
