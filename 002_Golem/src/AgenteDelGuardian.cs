@@ -164,7 +164,7 @@ namespace Golem {
       // If the port never starts listening, everything set up so far is torn down through Parar
       // before the reason is returned. When the listen task faulted, its base exception message is
       // appended to that reason.
-      if (!Functions.EsperarAEscuchar(_puerto, _enMarcha)) {
+      if (!Functions.EsperarAEscuchar(_puerto, _enMarcha, _host)) {
         string razon = "no pudo escuchar en el puerto " + _puerto;
         if (_enMarcha.IsFaulted && _enMarcha.Exception != null)
           razon = razon + ": " + _enMarcha.Exception.GetBaseException().Message;

@@ -375,7 +375,7 @@ public static partial class Functions {
 
         // No se anuncia nada hasta que algo contesta de verdad en el puerto: Kestrel sujeta el
         // socket un poco despues.
-        if (!EsperarAEscuchar(ajustes.Puerto, mcpEnMarcha)) {
+        if (!EsperarAEscuchar(ajustes.Puerto, mcpEnMarcha, ajustes.Host)) {
             System.Console.Error.WriteLine("[GOLEM] " + Textos.Activa().T("arranque.no_llego_a_escuchar", ajustes.Puerto));
             if (mcpEnMarcha.IsFaulted && mcpEnMarcha.Exception != null) {
                 System.Console.Error.WriteLine("[GOLEM] " + mcpEnMarcha.Exception.GetBaseException().Message);
@@ -448,16 +448,18 @@ public static partial class Functions {
     }
 
     // Espera a que algo conteste en el puerto, o a que el transporte haya caido.
-    public static bool EsperarAEscuchar(int puerto, Task enMarcha) {
-        // Each attempt opens a TCP connection to loopback and closes it at once; only the
-        // connection matters, not any reply.
+    public static bool EsperarAEscuchar(int puerto, Task enMarcha, string host = null) {
+        // Each attempt opens a TCP connection to the host asked for (loopback for none or an
+        // any-address form) and closes it at once; only the connection matters, not any reply.
+        HttpTransportOptions escucha = new HttpTransportOptions(host, puerto);
+        string destino = escucha.EscuchaEnTodo() ? "127.0.0.1" : escucha.Host.Trim();
         for (int i = 0; i < 100; i++) {
             if (enMarcha.IsFaulted || enMarcha.IsCanceled) {
                 return false;
             }
             try {
                 System.Net.Sockets.TcpClient tcp = new System.Net.Sockets.TcpClient();
-                tcp.Connect("127.0.0.1", puerto);
+                tcp.Connect(destino, puerto);
                 tcp.Close();
                 return true;
             }

@@ -49,9 +49,9 @@ public class ArranqueTests
         return JsonNode.Parse((string)r["result"]["content"][0]["text"]);
     }
 
-    private static Process Agente(out string linea)
+    private static Process Agente(out string linea, string host = "127.0.0.1")
     {
-        Process agente = Golem("serve", "--pwsh", "--host", "127.0.0.1", "--port", McpLibraryTests.PuertoLibre().ToString());
+        Process agente = Golem("serve", "--pwsh", "--host", host, "--port", McpLibraryTests.PuertoLibre().ToString());
         var leidas = new List<string>();
         Task<string> buscar = Task.Run(() => LineaDelBanner(agente, leidas));
         Assert.True(buscar.Wait(90000), string.Join("\n", leidas));
@@ -98,6 +98,15 @@ public class ArranqueTests
         agente.StandardInput.Flush();
         Assert.True(agente.WaitForExit(30000));
         Assert.Equal(0, agente.ExitCode);
+    }
+
+    // with one address asked for, the probe goes there and not to 127.0.0.1
+    [Fact]
+    public void Serve_OnOneAddress_GetsToListen()
+    {
+        using Process agente = Agente(out string linea, "127.0.0.2");
+        Assert.Contains("://127.0.0.2:", linea);
+        agente.Kill(true);
     }
 
     [Fact]
