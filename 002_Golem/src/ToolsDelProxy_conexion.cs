@@ -17,8 +17,8 @@ namespace Golem
     {
         /// <summary>
         /// Shared state for every tool of this instance; the MCP handlers can run concurrently, so
-        /// only _enCurso is guarded by a lock and the other fields are read and written without
-        /// one.
+        /// only _enCurso is guarded by a lock, the opening of a new connection by _abriendo, and the
+        /// other fields are read and written without one.
         /// </summary>
         private Puente _puente;
         private McpServer _mcp;
@@ -47,6 +47,11 @@ namespace Golem
         /// with the same digits awaits the same task instead of sending another knock.
         /// </summary>
         private Dictionary<string, ToqueEnCurso> _enCurso = new Dictionary<string, ToqueEnCurso>();
+        /// <summary>
+        /// Held from the licence cap's check to the end of the open of a new connection, so two
+        /// golem_connect calls sent together cannot both pass the cap.
+        /// </summary>
+        private System.Threading.SemaphoreSlim _abriendo = new System.Threading.SemaphoreSlim(1, 1);
 
         /// <summary>
         /// The schema text is what the MCP client shows to Claude: the limits it states (one knock
@@ -763,9 +768,11 @@ namespace Golem
 
             // El tope de la licencia se mira despues de lo del alias: reusar o
             // soltar una conexion no cuenta; solo abrir una nueva.
+            await _abriendo.WaitAsync(ct);
             JsonNode topado = PegaPorElTope();
             if (topado != null)
             {
+                _abriendo.Release();
                 return topado;
             }
 
@@ -775,7 +782,15 @@ namespace Golem
             {
                 guardian["renewal"] = JsonValue.Create(_renovacion);
             }
-            JsonNode respuesta = await AbrirAsync(linea, alias, ct);
+            JsonNode respuesta;
+            try
+            {
+                respuesta = await AbrirAsync(linea, alias, ct);
+            }
+            finally
+            {
+                _abriendo.Release();
+            }
             // Guardian data and the door are attached only if the open really registered the
             // alias; a failed open leaves the saved wait as it was.
             if (guardian != null)

@@ -130,12 +130,15 @@ public class ProxyTests : IClassFixture<ProxyTests.Agente>
         Assert.False(Directory.Exists(alli));
     }
 
+    // sent together, as a client may send tool calls in parallel: one connects, the other meets the cap
     [Fact]
-    public async Task EvaluationRefusesASecondConnection()
+    public async Task EvaluationRefusesASecondConnection_EvenSentTogether()
     {
-        await Llamar("golem_connect", new JsonObject { ["url"] = _agente.Linea, ["alias"] = "uno" });
-        JsonNode otra = await Llamar("golem_connect", new JsonObject { ["url"] = _agente.Linea, ["alias"] = "dos" });
-        Assert.Equal("tope_de_evaluacion", (string)otra["error"]);
+        JsonNode[] dos = await Task.WhenAll(
+            Llamar("golem_connect", new JsonObject { ["url"] = _agente.Linea, ["alias"] = "uno" }),
+            Llamar("golem_connect", new JsonObject { ["url"] = _agente.Linea, ["alias"] = "dos" }));
+        Assert.Single(dos, r => (string)r["error"] == "tope_de_evaluacion");
+        Assert.Equal(1, _puente.Cuantas());
     }
 
     [Fact]
