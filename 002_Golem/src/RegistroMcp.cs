@@ -83,7 +83,8 @@ namespace Golem
                 + " Each comes with its state: the resolved file, whether it exists, its version, date and PE bits, 'kind' (dotnet, native, unknown) and 'problems' (orphan, bits_mismatch, only_64, duplicate_progid, user_scope)."
                 + " 'unreadable' lists the registry roots that could not be read; entries from them are missing.",
                 ESQUEMA_ENTRADAS,
-                new McpToolHandler((JsonNode args, CancellationToken ct) => Task.FromResult(Entradas(args))));
+                new McpToolHandler((JsonNode args, CancellationToken ct) => Task.FromResult(Entradas(args))),
+                null, true, new McpToolAnnotations { ReadOnlyHint = true });
             ToolAuditada.Registrar(mcp, log, "com_register",
                 "Registers a COM server file, or unregisters it with 'unregister': true, using the tool its PE header calls for: regsvr32 of its bits for a native DLL, RegAsm /codebase of its bits for a .NET assembly."
                 + " Then it reads the registry again and confirms: after registering some registration must point at the file, after unregistering none. 'progids' are the ProgIDs that point at it now.",

@@ -27,6 +27,8 @@ public class RegistroMcpTests
         var lineas = salida.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(l => JsonNode.Parse(l)).ToList();
         JsonNode Resultado(int id) => lineas.Single(l => (int?)l["id"] == id)["result"];
         Assert.Equal(new[] { "com_entries", "com_register" }, Resultado(2)["tools"].AsArray().Select(t => (string)t["name"]));
+        // com_entries only reads: a parent (Alcance) judges a child's tool by this hint; com_register acts
+        Assert.Equal(new bool?[] { true, null }, Resultado(2)["tools"].AsArray().Select(t => (bool?)t["annotations"]?["readOnlyHint"]));
         Assert.NotEqual(true, (bool?)Resultado(3)["isError"]);
         JsonNode entradas = Texto(Resultado(3));
         Assert.Equal(ruta, (string)entradas["path"]);
