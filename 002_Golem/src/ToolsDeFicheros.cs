@@ -87,9 +87,10 @@ public class ToolsDeFicheros
         else if (arbol.Estado == 404)
         {
             // No es una carpeta: un fichero suelto, y si no existe lo dira su propia peticion.
-            string nombre = Nombre(remota);
+            string limpia = remota.Trim().TrimEnd('\\', '/');
+            string nombre = Nombre(limpia);
             todos = new List<FicheroAMover> { new FicheroAMover(nombre, -1) };
-            raizRemota = remota.Substring(0, remota.Length - nombre.Length);
+            raizRemota = limpia.Substring(0, limpia.Length - nombre.Length);
             raizLocal = Directory.Exists(local) ? local : Path.GetDirectoryName(Path.GetFullPath(local));
             if (!Directory.Exists(local)) { todos[0].Origen = Path.GetFullPath(local); }
         }

@@ -118,10 +118,12 @@ public class ProxyTests : IClassFixture<ProxyTests.Agente>
         Assert.True((bool)traido["done"]);
         Assert.Equal("uno", File.ReadAllText(Path.Combine(aqui, "a.txt")));
         Assert.Equal("dos", File.ReadAllText(Path.Combine(aqui, "b.txt")));
-        // one file already here travels no more; one that is not there leaves no partial copy behind
+        // one file already here travels no more; one that is not there (written with a final /) is named
+        // as it was given and leaves no partial copy behind
         JsonNode otraVez = await Llamar("golem_pull", new JsonObject { ["remote"] = Path.Combine(_agente.Carpeta, "a.txt"), ["local"] = Path.Combine(aqui, "a.txt") });
         Assert.Equal(1, (int)otraVez["already_there"]);
-        await Llamar("golem_pull", new JsonObject { ["remote"] = Path.Combine(_agente.Carpeta, "no.txt"), ["local"] = aqui });
+        JsonNode nada = await Llamar("golem_pull", new JsonObject { ["remote"] = Path.Combine(_agente.Carpeta, "no.txt") + "/", ["local"] = aqui });
+        Assert.Contains("'" + Path.Combine(_agente.Carpeta, "no.txt") + "'", (string)nada["failed"][0]["reason"]);
         Assert.Empty(Directory.GetFiles(aqui, "*" + RutasDeFicheros.SUFIJO_PARCIAL));
 
         string alli = Path.Combine(_agente.Carpeta, "subida");
