@@ -117,6 +117,12 @@ public class ArranqueTests
         version.WaitForExit();
         Assert.Equal(0, version.ExitCode);
 
+        // golem-client, which the help and the guardian's messages name, is the same program beside golem
+        using Process cliente = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "golem-client"), "--version") { RedirectStandardOutput = true });
+        Assert.StartsWith("golem ", cliente.StandardOutput.ReadToEnd());
+        cliente.WaitForExit();
+        Assert.Equal(0, cliente.ExitCode);
+
         using Process id = Golem("--machine-id");
         Assert.NotEmpty(id.StandardOutput.ReadToEnd().Trim());
         id.WaitForExit();
