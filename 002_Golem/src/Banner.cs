@@ -193,7 +193,7 @@ public static class Banner
         Linea("  " + Raya());
         Linea(textos.T("banner.maquina", Environment.MachineName, Environment.UserName));
         Linea(textos.T("banner.escuchando",
-            esquema + "://" + ajustes.Host + ":" + ajustes.Puerto.ToString()));
+            esquema + "://" + new HttpTransportOptions(ajustes.Host, ajustes.Puerto).HostEnUrl() + ":" + ajustes.Puerto.ToString()));
 
         // El idioma pedido que no se pudo usar.
         if (ajustes.Lengua.HuboIgnorado())
@@ -458,11 +458,11 @@ public static class Banner
     // dirección de la máquina o, sin ninguna, su nombre; si no, el host tal cual.
     public static string Destino(List<string> direcciones, string host, int puerto)
     {
-        // When not listening on all interfaces, the host goes into the line exactly as configured,
-        // whatever it is.
+        // When not listening on all interfaces, the host goes into the line as configured,
+        // whatever it is; an IPv6 address between brackets, as a URL needs it.
         if (!new HttpTransportOptions(host, puerto).EscuchaEnTodo())
         {
-            return host;
+            return new HttpTransportOptions(host, puerto).HostEnUrl();
         }
         if (direcciones != null && direcciones.Count > 0)
         {

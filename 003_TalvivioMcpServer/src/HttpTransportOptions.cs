@@ -62,7 +62,16 @@ public class HttpTransportOptions
     public string Url()
     {
 
-        return this.Esquema() + "://" + this.Host + ":" + this.Port;
+        return this.Esquema() + "://" + this.HostEnUrl() + ":" + this.Port;
+    }
+
+    /// <summary>
+    /// The host as a URL writes it: an IPv6 address such as ::1 goes between brackets.
+    /// </summary>
+    public string HostEnUrl()
+    {
+        string h = this.Host ?? "";
+        return h.Contains(':') && !h.StartsWith('[') ? "[" + h + "]" : h;
     }
 
     private string Esquema()

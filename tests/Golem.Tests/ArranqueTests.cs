@@ -100,12 +100,14 @@ public class ArranqueTests
         Assert.Equal(0, agente.ExitCode);
     }
 
-    // with one address asked for, the probe goes there and not to 127.0.0.1
-    [Fact]
-    public void Serve_OnOneAddress_GetsToListen()
+    // with one address asked for, the probe goes there and not to 127.0.0.1; an IPv6 one is bracketed in the line
+    [Theory]
+    [InlineData("127.0.0.2", "127.0.0.2")]
+    [InlineData("::1", "[::1]")]
+    public void Serve_OnOneAddress_GetsToListen(string host, string enLaUrl)
     {
-        using Process agente = Agente(out string linea, "127.0.0.2");
-        Assert.Contains("://127.0.0.2:", linea);
+        using Process agente = Agente(out string linea, host);
+        Assert.Contains("://" + enLaUrl + ":", linea);
         agente.Kill(true);
     }
 
