@@ -101,8 +101,7 @@ public static class Argumentos
                 return nombres;
             }
             // A present but non-boolean additionalProperties, such as a sub-schema object, throws
-            // inside GetValue and falls through to properties, so it is treated as if it were
-            // false.
+            // inside GetValue: it admits more arguments too, so it is treated as if it were true.
             JsonNode extra = raiz["additionalProperties"];
             if (extra != null)
             {
@@ -117,7 +116,8 @@ public static class Argumentos
                 }
                 catch (Exception)
                 {
-                    // no es un booleano: se sigue con properties
+                    // no es un booleano sino un esquema de los que sobran: también admite más
+                    return nombres;
                 }
             }
             // Only the root properties count; nested objects are never checked, so an unknown key

@@ -171,10 +171,10 @@ namespace Golem {
                 si.RedirectStandardError = true;
 
                 using (Process p = Process.Start (si)) {
-                    // Both streams are read to the end before the wait, so the child is never left
-                    // blocked on a full pipe. The 10 s limit only starts once the streams close.
-                    string s = Codificaciones.DecodificarFlujo (p.StandardOutput.BaseStream);
-                    string e = Codificaciones.DecodificarFlujo (p.StandardError.BaseStream);
+                    // Both streams are read to the end beside the wait, so the child is never left
+                    // blocked on a full pipe, and one that never closes them is still killed at 10 s.
+                    Task<string> s = Task.Run (() => Codificaciones.DecodificarFlujo (p.StandardOutput.BaseStream));
+                    Task<string> e = Task.Run (() => Codificaciones.DecodificarFlujo (p.StandardError.BaseStream));
 
                     if (!p.WaitForExit (SEGUNDOS * 1000)) {
                         // Kill(true) also ends child processes. An error from a process that has
@@ -184,7 +184,7 @@ namespace Golem {
                         return -1;
                     }
                     // On success stdout comes first, then stderr, with no separator between them.
-                    salida = (s ?? "") + (e ?? "");
+                    salida = (s.Result ?? "") + (e.Result ?? "");
                     return p.ExitCode;
                 }
             } catch (Exception ex) {

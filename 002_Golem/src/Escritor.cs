@@ -12,7 +12,10 @@ public static class Escritor
     public static string Copiar(string ruta)
     {
         if (string.IsNullOrEmpty(ruta) || !File.Exists(ruta)) return null;
-        string copia = Instantanea.NombreDeCopia(ruta, Instantanea.Sello());
+        // Dos escrituras en el mismo segundo: la segunda copia toma el numero libre siguiente y la primera queda.
+        string sello = Instantanea.Sello();
+        string copia = Instantanea.NombreDeCopia(ruta, sello);
+        for (int n = 2; File.Exists(copia); n++) copia = Instantanea.NombreDeCopia(ruta, sello + "-" + n);
         File.Copy(ruta, copia, overwrite: true);
         return copia;
     }

@@ -458,7 +458,7 @@ public static partial class Functions {
                 return false;
             }
             try {
-                System.Net.Sockets.TcpClient tcp = new System.Net.Sockets.TcpClient();
+                using System.Net.Sockets.TcpClient tcp = new System.Net.Sockets.TcpClient();
                 tcp.Connect(destino, puerto);
                 tcp.Close();
                 return true;

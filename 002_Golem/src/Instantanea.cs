@@ -79,9 +79,11 @@ public static class Instantanea {
             r.Nota = $"there was nothing to back up: '{carpeta}' does not exist yet";
             return r;
         }
-        // The stamp has one-second resolution, so two backups of the same folder within the same
-        // second get the same name. That is why the old copy is deleted before the rename.
-        string torre = NombreDeCopia(carpeta, Sello());
+        // The stamp has one-second resolution, so a second backup of the same folder within the
+        // same second takes the next free number after it and the first copy is kept.
+        string sello = Sello();
+        string torre = NombreDeCopia(carpeta, sello);
+        for (int n = 2; System.IO.Directory.Exists(torre); n++) torre = NombreDeCopia(carpeta, sello + "-" + n);
         string a_medias = torre + EN_CURSO;
         try {
             // Si ya hay una copia a medias de la misma carpeta, de un intento que se

@@ -94,13 +94,14 @@ public static class Lector
         }
         long inicio = BuscarHaciaAtras(ruta, info.Length, lineas, general == Codificaciones.UTF16LE);
         // The range is capped at tope bytes from inicio, so with long lines the tail may end
-        // before the end of the file.
+        // before the end of the file: then it says so, and where the next read starts.
         Lectura rango = Rango(ruta, inicio, tope, general, tope);
         salida.Codificacion = general;
         salida.BytesLeidos = rango.BytesLeidos;
         salida.Desplazamiento = inicio;
         salida.Texto = rango.Texto;
         salida.SiguienteDesplazamiento = rango.SiguienteDesplazamiento;
+        salida.Truncado = rango.Truncado;
         string[] partes = rango.Texto.Replace("\r\n", "\n").Split('\n');
         foreach (string parte in partes)
         {

@@ -725,9 +725,10 @@ namespace Golem
             // un nombre suelto se busca en el directorio de sistema de su vista
             if (ruta.IndexOf("\\") < 0 && ruta.IndexOf("/") < 0)
             {
-                // A bare file name is accepted only if it exists in the system folder of its view.
-                // Otherwise it resolves to nothing.
-                string delSistema = Path.Combine(_windows, entrada.Vista == 32 ? "SysWOW64" : "System32", ruta);
+                // A bare file name is accepted only if it exists in the system folder of its view
+                // (on a 32-bit system there is no SysWOW64: System32 is the 32 view's). Otherwise
+                // it resolves to nothing.
+                string delSistema = Path.Combine(_windows, entrada.Vista == 32 && Environment.Is64BitOperatingSystem ? "SysWOW64" : "System32", ruta);
                 if (Fichero(delSistema).Existe)
                 {
                     return delSistema;
@@ -747,10 +748,10 @@ namespace Golem
             {
                 return null;
             }
-            if (entrada.Vista == 32)
+            if (entrada.Vista == 32 && Environment.Is64BitOperatingSystem)
             {
                 // Redirection runs after GetFullPath, so the prefix comparison sees a canonical
-                // path.
+                // path. A 32-bit system has no SysWOW64 and redirects nothing.
                 ruta = Redirigir32(ruta);
             }
             // Short names are expanded only for files that exist. The check also fills the cache

@@ -272,8 +272,13 @@ namespace Golem
                     HayColaAhora(), hayPendientes, _topeHoras * 3600))
                 {
                     case CEDER:
-                        // Si no se pudo ceder se sigue esperando como si no hubiera cola.
+                        // Si no se pudo ceder se sigue como si no hubiera cola: pasado el plazo se
+                        // apaga, se aplaza o se llega al tope como siempre.
                         if (AlCeder != null && AlCeder()) return;
+                        string sinCola = Decidir(SegundosQuieto(), SegundosDePlazo, hayPendientes, _topeHoras * 3600);
+                        if (sinCola == APLAZAR) goto case APLAZAR;
+                        if (sinCola == TOPE) goto case TOPE;
+                        if (sinCola == APAGAR) goto default;
                         break;
                     case APLAZAR:
                         // El plazo se cumplio y hay algo pendiente: se espera un plazo mas y se avisa.

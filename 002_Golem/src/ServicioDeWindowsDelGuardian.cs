@@ -67,7 +67,7 @@ namespace Golem
                 psi.CreateNoWindow = true;
                 psi.RedirectStandardOutput = true;
                 psi.RedirectStandardError = true;
-                Process p = Process.Start(psi);
+                using Process p = Process.Start(psi);
                 // Stdout is read to the end before stderr; a large stderr output could fill its
                 // pipe while stdout is still being read.
                 string salida = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();

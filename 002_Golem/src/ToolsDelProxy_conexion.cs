@@ -928,8 +928,9 @@ namespace Golem
             {
                 string[] partido = entrado.Linea.Split(
                     new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                // A three-part line is taken as url, token and fingerprint; what is awaited is the
-                // second field, for up to SegundosDeDns, checking every 3000 ms.
+                // A three-part line is a tunnel's: golem_connect, url and token, with no
+                // fingerprint; what is awaited is the host of the url in the second field, for up
+                // to SegundosDeDns, checking every 3000 ms.
                 if (partido.Length == 3)
                 {
                     string dominioDelTunel = partido[1];

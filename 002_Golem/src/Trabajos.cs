@@ -230,7 +230,9 @@ namespace Golem
             job.Encierro = new TrabajoDeWindows();
             job.Proceso = new Process();
             job.Proceso.StartInfo = psi;
-            job.Proceso.Start();
+            // A start that fails (a working folder that is not there) leaves no job object or script behind.
+            try { job.Proceso.Start(); }
+            catch (Exception) { job.Encierro.Dispose(); Powershell.BorrarScript(guion); throw; }
             job.Encierro.Asignar(job.Proceso);
             // Closing stdin means a script that reads input gets end of file instead of waiting
             // forever.
@@ -291,15 +293,19 @@ namespace Golem
                 }
                 if (_log != null) _log.Nota("job " + job.Id + " " + job.Estado + ", exit " + job.ExitCode + ", " + job.SegundosVivo() + " s");
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 lock (_candado)
                 {
                     // Any failure while reading or writing ends the job as killed. It must never
-                    // stay running with no reader behind it.
+                    // stay running with no reader behind it, so its process goes too.
                     if (job.Estado == EstadoDeTrabajo.CORRIENDO) job.Estado = EstadoDeTrabajo.MATADO;
                     job.Fin = DateTimeOffset.Now;
                 }
+                try { job.Encierro.Dispose(); } catch (Exception) { }
+                try { if (!job.Proceso.HasExited) job.Proceso.Kill(true); } catch (Exception) { }
+                Powershell.BorrarScript(job.Guion);
+                if (_log != null) _log.Nota("job " + job.Id + " sin lector, matado: " + ex.Message);
             }
             finally
             {
@@ -446,6 +452,8 @@ namespace Golem
             if (job == null || job.Acabado()) return false;
             lock (_candado)
             {
+                // It may have ended by itself since the look above: then it keeps its own end.
+                if (job.Acabado()) return false;
                 job.Estado = EstadoDeTrabajo.MATADO;
                 job.Fin = DateTimeOffset.Now;
             }

@@ -199,6 +199,18 @@ public class AgenteTests : IClassFixture<Agente>
         Assert.Equal("ñal", leido["text"].GetValue<string>());
         (_, leido) = await _agente.Llamar("file_read", new JsonObject { ["path"] = ruta, ["tail_lines"] = 1 });
         Assert.Equal(12, leido["next_offset"].GetValue<int>());
+        // a tail longer than the output cap is cut, and says so
+        File.WriteAllText(ruta, "a\n" + new string('x', 70000) + "\n");
+        (_, leido) = await _agente.Llamar("file_read", new JsonObject { ["path"] = ruta, ["tail_lines"] = 1 });
+        Assert.True(leido["truncated"].GetValue<bool>());
+        // two writes in one second keep both backups: the first still holds the state before either
+        string datos = Directory.CreateDirectory(Path.Combine(_agente.Carpeta, "datos")).FullName;
+        ruta = Path.Combine(datos, "a.txt");
+        File.WriteAllText(ruta, "0");
+        var (_, uno) = await _agente.Llamar("file_write", new JsonObject { ["path"] = ruta, ["text"] = "1", ["backup_folder"] = true });
+        await _agente.Llamar("file_write", new JsonObject { ["path"] = ruta, ["text"] = "2", ["backup_folder"] = true });
+        Assert.Equal("0", File.ReadAllText(Path.Combine((string)uno["folder_backup"]["backup"], "a.txt")));
+        Assert.Equal("0", File.ReadAllText((string)uno["backup"]));
     }
 
     [Fact]

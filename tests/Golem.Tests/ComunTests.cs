@@ -131,6 +131,8 @@ public class ComunTests
         JsonNode mal = await mcp.FindTool("host_info").Handler(new JsonObject { ["pth"] = "C:\\" }, CancellationToken.None);
         Assert.Equal("argumento_desconocido", (string)Cuerpo(mal)["error"]);
         Assert.Equal(0, corridas);
+        // additionalProperties as a sub-schema admits more arguments: nothing to check
+        Assert.Empty(Argumentos.Desconocidos("{\"properties\":{\"path\":{}},\"additionalProperties\":{\"type\":\"string\"}}", new JsonObject { ["pth"] = "C:\\" }));
         JsonNode bien = await mcp.FindTool("host_info").Handler(new JsonObject { ["path"] = "C:\\" }, CancellationToken.None);
         Assert.Equal(1, corridas);
         Assert.True((bool)bien["posdata"]);

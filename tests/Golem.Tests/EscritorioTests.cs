@@ -34,6 +34,14 @@ public class EscritorioTests
         Assert.Equal(new[] { "screenshot" }, Publicadas(new Permiso(new List<string> { "screenshot*" })));
     }
 
+    // query or tscon that never closes its output is killed at Terminal.SEGUNDOS, not waited on
+    [Fact]
+    public void Terminal_AnExeThatHangs_IsKilledAtItsLimit()
+    {
+        Assert.Equal(-1, Terminal.Correr("sleep", new List<string> { "15" }, out string salida));
+        Assert.Contains("no termino", salida);
+    }
+
     [Fact]
     public async Task Via_CallsGoThroughTheHelper_AndAFreshOneStartsAfterSoltar()
     {
