@@ -460,9 +460,10 @@ public static class Banner
     {
         // When not listening on all interfaces, the host goes into the line as configured,
         // whatever it is; an IPv6 address between brackets, as a URL needs it.
-        if (!new HttpTransportOptions(host, puerto).EscuchaEnTodo())
+        HttpTransportOptions opciones = new HttpTransportOptions(host, puerto);
+        if (!opciones.EscuchaEnTodo())
         {
-            return new HttpTransportOptions(host, puerto).HostEnUrl();
+            return opciones.HostEnUrl();
         }
         if (direcciones != null && direcciones.Count > 0)
         {
