@@ -7,7 +7,7 @@
  * .NET hands over a process handle that carries no pid on Linux, so the process assigned is the
  * newest child that no job holds yet, among those the calling thread started (Trabajos assigns right
  * after Start, on the same thread: two jobs started at once on two threads each get their own).
- * Built by 002_Golem/golem.csproj with gcc on non-Windows, as kernel32.dll.so next to golem.dll.
+ * Built by src/Golem/golem.csproj with gcc on non-Windows, as kernel32.dll.so next to golem.dll.
  */
 #include <dirent.h>
 #include <signal.h>
