@@ -1,5 +1,5 @@
 // Stand-in for the Golem portal: the guardian's slots and the credential renewal, as
-// PortalDelGuardian.cs, SondeoDelGuardian.cs and GolemToque.Golem.cs call them.
+// PortalDelGuardian.cs, SondeoDelGuardian.cs and TecnicoDelGuardian.Toque.cs call them.
 // A guardian registers a slot (8 digits and a secret); a technician leaves a knock on it; the guardian,
 // polling with the secret, takes the knock and publishes its answer; the technician claims the answer by
 // the knock's nonce. The portal only carries the messages: the guardian judges every knock itself.

@@ -1,4 +1,4 @@
-// Guardián — piezas del Técnico del Guardián.
+// Guardián — la identidad del técnico: su clave y su credencial; y el toque directo al guardián.
 
 using System;
 using System.IO;
