@@ -39,7 +39,7 @@ public class HttpTransportOptions
         this.AuthToken = null;
         this.Authorize = null;
         this.Certificate = null;
-        this.FrameworkLogLevel = Microsoft.Extensions.Logging.LogLevel.Warning;
+        this.FrameworkLogLevel = LogLevel.Warning;
         this.LoggerProvider = null;
     }
 
@@ -61,7 +61,6 @@ public class HttpTransportOptions
 
     public string Url()
     {
-
         return this.Esquema() + "://" + this.HostEnUrl() + ":" + this.Port;
     }
 
@@ -96,12 +95,11 @@ public class HttpTransportOptions
         {
             return true;
         }
-        return string.Equals(h, "localhost", System.StringComparison.OrdinalIgnoreCase);
+        return string.Equals(h, "localhost", StringComparison.OrdinalIgnoreCase);
     }
 
     public string UrlDeEnlace()
     {
-
         return this.EscuchaEnTodo() ? (this.Esquema() + "://*:" + this.Port) : this.Url();
     }
 }
