@@ -1,8 +1,5 @@
 namespace Talvivio.Mcp.Server;
 
-
-using Microsoft.AspNetCore.Http;
-
 internal class EntradaDeRuta
 {
     internal string Verbo { get; private set; }
