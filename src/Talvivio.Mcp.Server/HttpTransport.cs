@@ -16,8 +16,8 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace Talvivio.Mcp.Server;
 
 /// <summary>
-/// Delegado para la autorizacion de una requisicao. Recibe el contexto HTTP y
-/// devuelve quien llama (McpIdentity) o null para rechazar: la requisicao
+/// Delegado para la autorizacion de una peticion. Recibe el contexto HTTP y
+/// devuelve quien llama (McpIdentity) o null para rechazar: la peticion
 /// muere en 401, el handler no corre. Lanzar tambien rechaza.
 /// </summary>
 public delegate McpIdentity? McpAuthorizer(HttpContext ctx);
