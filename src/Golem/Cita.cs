@@ -42,7 +42,7 @@ public static class Cita
         // generator, so a fresh code carries about 26.6 bits and leading zeros are kept, as in
         // "00417302".
         StringBuilder sb = new StringBuilder();
-        for (int i = 0; i <= CLAVE - 1; i++)
+        for (int i = 0; i < CLAVE; i++)
         {
             sb.Append(RandomNumberGenerator.GetInt32(0, 10));
         }
@@ -59,7 +59,7 @@ public static class Cita
         // 9012"; a space goes before every index that is a multiple of four except zero.
         string a = ranura + clave;
         StringBuilder sb = new StringBuilder();
-        for (int i = 0; i <= a.Length - 1; i++)
+        for (int i = 0; i < a.Length; i++)
         {
             if (i > 0 && i % 4 == 0)
             {
@@ -85,16 +85,14 @@ public static class Cita
         // Both outputs are set to empty before any check, so on a false return the caller never
         // sees a half-filled pair.
         string a = SoloDigitos(numero);
-        // NONCE_BYTES happens to equal twelve, the digit count of slot plus code; if the nonce
-        // size changes, this check and the one in EsNumero change with it.
-        if (a.Length != NONCE_BYTES)
+        if (a.Length != RANURA + CLAVE)
         {
             return false;
         }
         // The first four digits are the slot and the remaining eight the code, so "1234-5678-9012"
         // splits into "1234" and "56789012".
-        ranura = a.Substring(0, 4);
-        clave = a.Substring(4);
+        ranura = a.Substring(0, RANURA);
+        clave = a.Substring(RANURA);
         return true;
     }
 
@@ -134,7 +132,7 @@ public static class Cita
         }
         // A portal address may contain digits, dots and hyphens, so the scheme separator is tested
         // first to keep an address from being read as a code.
-        if (t.IndexOf("://", System.StringComparison.Ordinal) >= 0)
+        if (t.IndexOf("://", StringComparison.Ordinal) >= 0)
         {
             return false;
         }
@@ -147,7 +145,7 @@ public static class Cita
                 return false;
             }
         }
-        return SoloDigitos(t).Length == NONCE_BYTES;
+        return SoloDigitos(t).Length == RANURA + CLAVE;
     }
 
     /// <summary>Una arena nueva para cada escrito: dieciséis bytes al azar,
@@ -258,7 +256,7 @@ public static class Cita
             aes.Dispose();
             return Encoding.UTF8.GetString(plano);
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             return "";
         }
