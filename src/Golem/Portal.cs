@@ -96,7 +96,7 @@ public class Portal
                 return v.Trim().TrimEnd('/');
             }
         }
-        catch (System.Exception)
+        catch (Exception)
         {
         }
         return BASE;
@@ -113,13 +113,13 @@ public class Portal
         cuerpo["salt"] = sal;
         cuerpo["verif"] = verificador;
         // The same body goes to the current route and, on a 404 only, to the older alias.
-        RespuestaDelPortal respu = LlamarConAlias(RUTA_PUBLICAR, RUTA_PUBLICAR_VIEJA, cuerpo);
+        RespuestaDelPortal respuesta = LlamarConAlias(RUTA_PUBLICAR, RUTA_PUBLICAR_VIEJA, cuerpo);
         // Si el portal no devolvió la ranura se pone la que se mandó.
-        if (respu.Ok && string.IsNullOrWhiteSpace(respu.Ranura))
+        if (respuesta.Ok && string.IsNullOrWhiteSpace(respuesta.Ranura))
         {
-            respu.Ranura = ranura;
+            respuesta.Ranura = ranura;
         }
-        return respu;
+        return respuesta;
     }
 
     /// <summary>
@@ -130,17 +130,17 @@ public class Portal
         JsonObject cuerpo = new JsonObject();
         cuerpo["slot"] = ranura;
         cuerpo["verif"] = verificador;
-        RespuestaDelPortal respu = LlamarConAlias(RUTA_RECLAMAR, RUTA_RECLAMAR_VIEJA, cuerpo);
-        if (!respu.Ok)
+        RespuestaDelPortal respuesta = LlamarConAlias(RUTA_RECLAMAR, RUTA_RECLAMAR_VIEJA, cuerpo);
+        if (!respuesta.Ok)
         {
-            return respu;
+            return respuesta;
         }
         // Ok sin blob es una respuesta rara y no se acepta.
-        if (string.IsNullOrWhiteSpace(respu.Blob))
+        if (string.IsNullOrWhiteSpace(respuesta.Blob))
         {
             return RespuestaDelPortal.Mal("respuesta_rara");
         }
-        return respu;
+        return respuesta;
     }
 
     /// <summary>
@@ -148,14 +148,14 @@ public class Portal
     /// </summary>
     private static RespuestaDelPortal LlamarConAlias(string ruta, string vieja, JsonObject cuerpo)
     {
-        RespuestaDelPortal respu = Llamar(ruta, cuerpo);
+        RespuestaDelPortal respuesta = Llamar(ruta, cuerpo);
         // El 404 es el único que nos lleva al alias; otro fallo se queda tal
         // cual y sin nuevos intentos.
-        if (!respu.Ok && respu.Error == "http_404")
+        if (!respuesta.Ok && respuesta.Error == "http_404")
         {
             return Llamar(vieja, cuerpo);
         }
-        return respu;
+        return respuesta;
     }
 
     /// <summary>
@@ -171,15 +171,15 @@ public class Portal
     {
         try
         {
-            System.Net.Http.HttpClient http = new System.Net.Http.HttpClient();
+            HttpClient http = new HttpClient();
             // Each call creates its own client with the current timeout, so a change to Segundos
             // applies from the next call on.
             http.Timeout = TimeSpan.FromSeconds(Segundos);
-            System.Net.Http.StringContent contenido = new System.Net.Http.StringContent(
+            StringContent contenido = new StringContent(
                 cuerpo.ToJsonString(), System.Text.Encoding.UTF8, "application/json");
             // The async calls are blocked on synchronously; a timeout shows up as
             // TaskCanceledException, caught below as "sin_respuesta".
-            System.Net.Http.HttpResponseMessage resp = http.PostAsync(Donde() + ruta, contenido).GetAwaiter().GetResult();
+            HttpResponseMessage resp = http.PostAsync(Donde() + ruta, contenido).GetAwaiter().GetResult();
             string texto = resp.Content.ReadAsStringAsync().GetAwaiter().GetResult();
             http.Dispose();
 
@@ -194,7 +194,7 @@ public class Portal
                     respJson = obj;
                 }
             }
-            catch (System.Exception)
+            catch (Exception)
             {
                 respJson = null;
             }
@@ -219,12 +219,12 @@ public class Portal
             r.Sal = Texto(datos, "salt", "");
             return r;
         }
-        catch (System.Threading.Tasks.TaskCanceledException)
+        catch (TaskCanceledException)
         {
             // El plazo agotado.
             return RespuestaDelPortal.Mal("sin_respuesta");
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             return RespuestaDelPortal.Mal("sin_portal");
         }
@@ -248,7 +248,7 @@ public class Portal
             // comes back as "42".
             return nodo.ToString();
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             return siNo;
         }
