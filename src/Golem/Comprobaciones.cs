@@ -243,25 +243,25 @@ namespace Golem {
 
             // El nombre y el usuario pueden faltar: "Id" es la primera palabra
             // que sea un numero.
-            int id = -1;
-            // sitio is the parsed Id and id is its word index. For ">console  Admin  1  Active" id
+            int sitio = -1;
+            // id is the parsed Id and sitio is its word index. For ">console  Admin  1  Active" sitio
             // is 2, so Nombre "console", Usuario "Admin", Id 1, Estado "Active".
-            int sitio = 0;
+            int id = 0;
             for (int i = 0; i < campos.Length; i++) {
-                if (int.TryParse (campos[i], out sitio)) { id = i; break; }
+                if (int.TryParse (campos[i], out id)) { sitio = i; break; }
             }
-            // The header row has no number, so id stays -1. A row that starts with a number (index
+            // The header row has no number, so sitio stays -1. A row that starts with a number (index
             // 0) has no name. Both are dropped.
-            if (id <= 0) { return null; }
+            if (sitio <= 0) { return null; }
 
             SesionDeWindows s = new SesionDeWindows ();
             s.Nombre = campos[0];
             // With the number at index 1, as in "services 0 Disc", there is no user: Usuario ""
             // and Estado "Disc".
-            s.Usuario = id >= 2 ? campos[1] : "";
-            s.Id = sitio;
+            s.Usuario = sitio >= 2 ? campos[1] : "";
+            s.Id = id;
             // A row that ends at the Id gets an empty Estado.
-            s.Estado = id + 1 < campos.Length ? campos[id + 1] : "";
+            s.Estado = sitio + 1 < campos.Length ? campos[sitio + 1] : "";
             s.Propia = propia;
             return s;
         }
