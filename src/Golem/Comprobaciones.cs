@@ -24,7 +24,7 @@ namespace Golem {
         /// AsyncLocal keeps the test override per async flow, so a test that sets it does not leak
         /// into tests running in parallel.
         /// </summary>
-        static System.Threading.AsyncLocal<bool> _bloqueoDePrueba = new System.Threading.AsyncLocal<bool>();
+        static AsyncLocal<bool> _bloqueoDePrueba = new AsyncLocal<bool>();
 
         public static bool BloqueoDePrueba {
             get => _bloqueoDePrueba.Value;
@@ -43,7 +43,7 @@ namespace Golem {
         /// override, or a level-1 answer whose state and flags both hold 0, counts as locked.
         /// </summary>
         public static bool Bloqueado () {
-            if (BloqueoDePrueba || System.Environment.GetEnvironmentVariable (VARIABLE_BLOQUEADA) == "1") {
+            if (BloqueoDePrueba || Environment.GetEnvironmentVariable (VARIABLE_BLOQUEADA) == "1") {
                 return true;
             }
             try {
@@ -132,11 +132,11 @@ namespace Golem {
         /// </summary>
         public static bool Hay (string exe) {
             try {
-                string ruta = System.Environment.GetEnvironmentVariable ("PATH") ?? "";
+                string ruta = Environment.GetEnvironmentVariable ("PATH") ?? "";
                 foreach (string carpeta in ruta.Split (';')) {
                     if (string.IsNullOrWhiteSpace (carpeta)) { continue; }
                     try {
-                        if (System.IO.File.Exists (System.IO.Path.Combine (carpeta.Trim (), exe))) {
+                        if (File.Exists (Path.Combine (carpeta.Trim (), exe))) {
                             return true;
                         }
                     } catch (Exception) { }
@@ -441,13 +441,13 @@ namespace Golem {
         // Un tropezon de lectura no puede tumbar el diagnostico.
         public static int Scripts () {
             try {
-                string carpeta = System.IO.Path.Combine (Arranque.CarpetaDelExe (), "scripts");
-                if (!System.IO.Directory.Exists (carpeta)) { return 0; }
-                return System.IO.Directory.GetFiles (carpeta, "*.ps1", System.IO.SearchOption.TopDirectoryOnly).Length;
+                string carpeta = Path.Combine (Arranque.CarpetaDelExe (), "scripts");
+                if (!Directory.Exists (carpeta)) { return 0; }
+                return Directory.GetFiles (carpeta, "*.ps1", SearchOption.TopDirectoryOnly).Length;
             } catch (Exception) { return 0; }
         }
 
-        public static async Task<string> VersionDePowershellAsync (Powershell ps, System.Threading.CancellationToken ct) {
+        public static async Task<string> VersionDePowershellAsync (Powershell ps, CancellationToken ct) {
             // The first answer is cached for the life of the process, including "desconocida"
             // after a failure or an empty reply.
             if (!string.IsNullOrEmpty (_versionPs)) { return _versionPs; }
