@@ -573,8 +573,8 @@ namespace Golem
             {
                 resultado.Add(DerivarUna(entrada));
             }
-            HashSet<string> inprocPorVista = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            HashSet<string> soloDe64 = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            HashSet<string> inprocDe32 = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            HashSet<string> inprocDe64 = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // los ficheros de cada nombre, por vista
             Dictionary<string, HashSet<string>> servidoresPorProgId = new Dictionary<string, HashSet<string>>(StringComparer.OrdinalIgnoreCase);
             foreach (EstadoDeEntrada entrada in resultado)
@@ -589,11 +589,11 @@ namespace Golem
                 {
                     if (entrada.Entrada.Vista == 32)
                     {
-                        inprocPorVista.Add(nombre);
+                        inprocDe32.Add(nombre);
                     }
                     else
                     {
-                        soloDe64.Add(nombre);
+                        inprocDe64.Add(nombre);
                     }
                 }
                 if (entrada.Ruta != null)
@@ -626,9 +626,9 @@ namespace Golem
                 {
                     entrada.Problemas.Add("bits_mismatch");
                 }
-                // soloDe64 collects 64-bit inproc names and inprocPorVista collects 32-bit ones. A
+                // inprocDe64 collects 64-bit inproc names and inprocDe32 collects 32-bit ones. A
                 // 64-bit inproc entry is flagged only when no 32-bit inproc entry shares its name.
-                if (fuente.TipoServidor == "inproc" && fuente.Vista == 64 && nombre.Length > 0 && soloDe64.Contains(nombre) && !inprocPorVista.Contains(nombre))
+                if (fuente.TipoServidor == "inproc" && fuente.Vista == 64 && nombre.Length > 0 && inprocDe64.Contains(nombre) && !inprocDe32.Contains(nombre))
                 {
                     entrada.Problemas.Add("only_64");
                 }
