@@ -183,10 +183,10 @@ public class Portapapeles : IPortapapeles
                 try
                 {
                     // Se copia como char[], con el cero final incluido.
-                    char[] con = new char[texto.Length + 1];
-                    texto.CopyTo(0, con, 0, texto.Length);
-                    con[texto.Length] = '\0';
-                    Marshal.Copy(con, 0, donde, con.Length);
+                    char[] caracteres = new char[texto.Length + 1];
+                    texto.CopyTo(0, caracteres, 0, texto.Length);
+                    caracteres[texto.Length] = '\0';
+                    Marshal.Copy(caracteres, 0, donde, caracteres.Length);
                 }
                 finally
                 {
@@ -199,10 +199,10 @@ public class Portapapeles : IPortapapeles
                 if (SetClipboardData(CF_UNICODETEXT, bloque) == IntPtr.Zero)
                 {
                     // The error is read before GlobalFree, which could overwrite the last error.
-                    int motivo = Marshal.GetLastWin32Error();
+                    int error = Marshal.GetLastWin32Error();
                     GlobalFree(bloque);
                     return ResultadoDePortapapeles.Mal(NO_PUDO,
-                        Textos.Activa().T("portapapeles.set_clipboard_data", motivo));
+                        Textos.Activa().T("portapapeles.set_clipboard_data", error));
                 }
 
                 return ResultadoDePortapapeles.Bien();
