@@ -288,7 +288,7 @@ public class Portapapeles : IPortapapeles
             // There is no sleep after the last attempt, so the worst case waits 4 × 80 = 320 ms.
             if (i < INTENTOS - 1)
             {
-                System.Threading.Thread.Sleep(ESPERA_MS);
+                Thread.Sleep(ESPERA_MS);
             }
         }
         return false;
