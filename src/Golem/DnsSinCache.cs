@@ -41,14 +41,14 @@ namespace Golem
 
         public const string DOH = "https://1.1.1.1/dns-query";
 
-        static System.Net.Http.HttpClient _http;
-        static System.Net.Http.HttpClient Http
+        static HttpClient _http;
+        static HttpClient Http
         {
             get
             {
                 // A single lazily created client with a 4-second timeout is shared across all DoH
                 // queries.
-                if (_http == null) { _http = new System.Net.Http.HttpClient(); _http.Timeout = TimeSpan.FromSeconds(4); }
+                if (_http == null) { _http = new HttpClient(); _http.Timeout = TimeSpan.FromSeconds(4); }
                 return _http;
             }
         }
@@ -117,7 +117,7 @@ namespace Golem
                 // It stops before a sleep that would overrun the deadline. For example, with 10 s
                 // and 500 ms steps, it gives up once more than 9500 ms have passed.
                 if (reloj.ElapsedMilliseconds + pasoMs > segundos * 1000) return false;    // se acaba el plazo, no nos quedamos colgados
-                System.Threading.Thread.Sleep(pasoMs);
+                Thread.Sleep(pasoMs);
             }
         }
     }
