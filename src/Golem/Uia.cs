@@ -85,8 +85,8 @@ public static class Uia {
             if (_motor != null) return _motor;
             // With throwOnError set to true, an unregistered CLSID throws immediately here,
             // instead of returning null and failing later.
-            Type cuenta = Type.GetTypeFromCLSID(new Guid(CLSID_CUIAutomation), throwOnError: true);
-            if (Activator.CreateInstance(cuenta) is not IUIAutomation motor)
+            Type tipo = Type.GetTypeFromCLSID(new Guid(CLSID_CUIAutomation), throwOnError: true);
+            if (Activator.CreateInstance(tipo) is not IUIAutomation motor)
                 throw new InvalidOperationException("CUIAutomation does not give IUIAutomation.");
             _motor = motor;
             return motor;
@@ -98,9 +98,9 @@ public static class Uia {
         // The index into TIPOS relies on the ids being consecutive from 50000. For example, 50037
         // - 50000 = 37, which is "TitleBar", matching UIA_TitleBarControlTypeId. Inserting or
         // reordering a name would shift every later entry.
-        int fuera = id - PRIMER_TIPO;
+        int indice = id - PRIMER_TIPO;
         // Ids outside the table, including negative offsets, come back as their number in text.
-        return fuera >= 0 && fuera < TIPOS.Length ? TIPOS[fuera] : id.ToString();
+        return indice >= 0 && indice < TIPOS.Length ? TIPOS[indice] : id.ToString();
     }
 
     /// <summary>El patron de un control, sin desempaquetarlo. Lo que no tiene no esta: <c>null</c>, y no una excepcion rara.</summary>
