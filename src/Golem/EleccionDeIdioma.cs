@@ -137,7 +137,7 @@ namespace Golem {
             try {
                 // If reading the environment fails, env stays null and the choice falls back to
                 // the culture.
-                env = Environment.GetEnvironmentVariable("GOLEM_LANG");
+                env = Environment.GetEnvironmentVariable(VARIABLE);
             }
             catch (Exception) {
                 // leyendo el entorno no pega petarse
