@@ -189,7 +189,7 @@ namespace Golem
         {
             // Matching ignores case, so "EN" and "En" give English. Null, empty text or any other
             // code gives Spanish.
-            return string.Equals(codigo, "en", StringComparison.OrdinalIgnoreCase)
+            return string.Equals(codigo, Idioma.EN, StringComparison.OrdinalIgnoreCase)
                 ? _en : _es;
         }
 

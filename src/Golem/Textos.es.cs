@@ -19,8 +19,8 @@ namespace Golem
 
             // The Textos objects are created before the tables are filled. This works because they
             // hold the same dictionary references that Cargar fills below.
-            _es = new Textos("es", es, null);
-            _en = new Textos("en", en, null);
+            _es = new Textos(Idioma.ES, es, null);
+            _en = new Textos(Idioma.EN, en, null);
             // The two tables can only point at each other once both exist, so the links are set
             // after construction rather than passed to it.
             _es.Respaldar(_en);
