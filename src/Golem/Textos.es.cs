@@ -12,10 +12,10 @@ namespace Golem
         static Textos()
         {
             // Both tables use ordinal comparison, as the constructor does for a null table.
-            var es = new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.Ordinal);
-            var en = new System.Collections.Generic.Dictionary<string, string>(System.StringComparer.Ordinal);
+            var es = new Dictionary<string, string>(StringComparer.Ordinal);
+            var en = new Dictionary<string, string>(StringComparer.Ordinal);
             // Must exist before Cargar, because Par adds to it on every repeated key.
-            _repetidas = new System.Collections.Generic.List<string>();
+            _repetidas = new List<string>();
 
             // The Textos objects are created before the tables are filled. This works because they
             // hold the same dictionary references that Cargar fills below.
@@ -32,8 +32,8 @@ namespace Golem
             Cargar(es, en);
         }
 
-        private static void Cargar(System.Collections.Generic.Dictionary<string, string> es,
-                                   System.Collections.Generic.Dictionary<string, string> en) {
+        private static void Cargar(Dictionary<string, string> es,
+                                   Dictionary<string, string> en) {
         // -------------------------------------------------------------------
         // El arranque: opciones, ficheros y lo que lo aborta
         // -------------------------------------------------------------------
