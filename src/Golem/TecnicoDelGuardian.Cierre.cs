@@ -24,11 +24,11 @@ public static partial class TecnicoDelGuardian
         {
             // The envelope is decrypted again to get the URL, token and fingerprint of the session
             // being released.
-            var dedLinea = LineaDeConexion.Repartir(Descifrar(armado.Clave, publicado, armado.Nonce), null, null);
+            var linea = LineaDeConexion.Repartir(Descifrar(armado.Clave, publicado, armado.Nonce), null, null);
             // Without https or a token there is nothing to close; the session is left to close on
             // its own.
-            if (!dedLinea.EsHttps() || string.IsNullOrEmpty(dedLinea.Token)) return;
-            var r = await PedirCierreAsync(dedLinea.Url, dedLinea.Token, dedLinea.Huella, MOTIVO_IDENTIDAD);
+            if (!linea.EsHttps() || string.IsNullOrEmpty(linea.Token)) return;
+            var r = await PedirCierreAsync(linea.Url, linea.Token, linea.Huella, MOTIVO_IDENTIDAD);
             if (log != null)
             {
                 if (r.Estado > 0) log.Nota("sesion del toque rechazado: cierre pedido al guardian, HTTP " + r.Estado);
