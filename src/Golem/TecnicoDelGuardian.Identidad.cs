@@ -353,8 +353,8 @@ public static partial class TecnicoDelGuardian
                     return fuera;
                 }
 
-                string respuesta0;
-                try { respuesta0 = Descifrar(clave, cuerpo, nonce); }
+                string linea;
+                try { linea = Descifrar(clave, cuerpo, nonce); }
                 catch (Exception ex)
                 {
                     fuera.Fallo = Fallo.De("guardian_respuesta_ilegible",
@@ -363,13 +363,13 @@ public static partial class TecnicoDelGuardian
                     return fuera;
                 }
 
-                var partes0 = respuesta0.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                var partes = linea.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 // The fourth word of the decrypted line is the fingerprint the guardian declares.
                 // A shorter line yields "" and is refused below.
-                var hDoc = partes0.Length >= 4 ? partes0[3] : "";
+                var huellaDeLaLinea = partes.Length >= 4 ? partes[3] : "";
                 // With no certificate seen, or a different one, nothing is returned, even though
                 // the line could be decrypted.
-                if (string.IsNullOrEmpty(visto.Huella) || !string.Equals(hDoc, visto.Huella, StringComparison.OrdinalIgnoreCase))
+                if (string.IsNullOrEmpty(visto.Huella) || !string.Equals(huellaDeLaLinea, visto.Huella, StringComparison.OrdinalIgnoreCase))
                 {
                     fuera.Fallo = Fallo.De("guardian_cert_no_casa",
                         "The TLS certificate seen when knocking is not the guardian's: something is in the middle.",
@@ -377,7 +377,7 @@ public static partial class TecnicoDelGuardian
                     return fuera;
                 }
 
-                fuera.Linea    = respuesta0;
+                fuera.Linea    = linea;
                 fuera.Guardian = armado.ParaElEstado("direct");
                 // The takeover record is optional: if it is missing or unreadable, the knock still
                 // succeeds.

@@ -276,8 +276,8 @@ public static partial class TecnicoDelGuardian
                 return fuera;
             }
 
-            string respuesta0;
-            try { respuesta0 = Descifrar(armado.Clave, publicado, armado.Nonce); }
+            string linea;
+            try { linea = Descifrar(armado.Clave, publicado, armado.Nonce); }
             catch (Exception ex)
             {
                 fuera.Fallo = Fallo.De("guardian_respuesta_ilegible",
@@ -286,7 +286,7 @@ public static partial class TecnicoDelGuardian
                 return fuera;
             }
             // A valid decryption is not enough: only a connection line over https is accepted.
-            if (!respuesta0.StartsWith("golem_connect https://", StringComparison.Ordinal))
+            if (!linea.StartsWith("golem_connect https://", StringComparison.Ordinal))
             {
                 fuera.Fallo = Fallo.De("guardian_respuesta_ilegible",
                     "The guardian's answer is not a connection line.",
@@ -301,7 +301,7 @@ public static partial class TecnicoDelGuardian
             {
                 // The identity is stored only after decryption and the line check succeed, so a
                 // failed knock never changes the pin.
-                IdentidadesConocidas.Guardar(carpeta, ranura, identidad, HostDe(respuesta0), log);
+                IdentidadesConocidas.Guardar(carpeta, ranura, identidad, HostDe(linea), log);
                 fuera.Nota = pin != null
                     ? "The identity of the guardian of slot " + Cerradura.RanuraLegible(ranura) + " matched the fingerprint you gave (" + identidad + ") and is now pinned on this computer."
                     : "First connection to the guardian of slot " + Cerradura.RanuraLegible(ranura) + ": its identity " + identidad + " is now pinned on this computer. Check it against the one 'golem guardian install' printed (or 'golem guardian status' on the server); from now on a different identity is refused.";
@@ -311,7 +311,7 @@ public static partial class TecnicoDelGuardian
             ident["fingerprint"] = identidad;
             ident["first_seen"]  = identidadDistinta;
             fuera.Identidad = ident;
-            fuera.Linea     = respuesta0;
+            fuera.Linea     = linea;
             fuera.Guardian  = armado.ParaElEstado(CONFIANZA_PORTAL);
             fuera.Guardian.Add("identity", identidad);
             try { fuera.Relevo = LeerRelevo(respObj, armado, Convert.FromBase64String(respObj["guardian"].GetValue<string>())); }
