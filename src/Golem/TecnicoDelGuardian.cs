@@ -33,7 +33,7 @@ public static partial class TecnicoDelGuardian
     /// <summary>Descanso por defecto entre dos reclamos al portal.</summary>
     public const int MS_ENTRE_RECLAMOS   = 2000;
     /// <summary>
-    /// Not read anywhere in these files.
+    /// Not read anywhere.
     /// </summary>
     public const int SEGUNDOS_DE_DNS     = 45;
     /// <summary>A menos de esto de caducar se renueva la credencial.</summary>
