@@ -263,11 +263,9 @@ public class Cerradura
         // its fallback value.
         if (mal != null) return Rechazar(fuera, RECHAZO_TIPO, textos.T("cerradura.tipo", mal));
 
-        // Validar returns the code and places the human text in the out parameter, so these two
-        // names carry the opposite contents. The call to Rechazar still passes the code first and
-        // the text second.
-        var motivo = c.Validar(textos, out var codigo);
-        if (motivo != null) return Rechazar(fuera, motivo, codigo);
+        // Validar returns the code and places the human text in the out parameter.
+        var codigo = c.Validar(textos, out var motivo);
+        if (codigo != null) return Rechazar(fuera, codigo, motivo);
 
         fuera.Cerradura = c;
         return fuera;
