@@ -145,10 +145,10 @@ namespace Golem
             }
 
             // El portal primero: la ranura va dentro de la cerradura.
-            string ranuraSacada = null;
+            string porQueSinRanura = null;
             // A failed portal call does not stop the install; the reason is kept and shown in red
             // at the end.
-            if (ConPortal) ranuraSacada = RegistrarRanura(cerradura, opciones.RutaDeLaCredencial);
+            if (ConPortal) porQueSinRanura = RegistrarRanura(cerradura, opciones.RutaDeLaCredencial);
 
             string ruta = RutaDeLaCerradura;
             // The lock file has to be on disk before the service is created, because OnStart
@@ -192,8 +192,8 @@ namespace Golem
             if (Eventos != null) Eventos.Instalado(credencial.Isv, credencial.Titular, cerradura.Modo, huella);
             if (ConPortal)
             {
-                if (ranuraSacada == null) _salida.WriteLine(_textos.T("guardian.ranura_registrada", Cerradura.RanuraLegible(cerradura.Ranura), cerradura.Portal));
-                else EnRojo(_textos.T("guardian.sin_ranura_al_instalar", cerradura.Portal, ranuraSacada));
+                if (porQueSinRanura == null) _salida.WriteLine(_textos.T("guardian.ranura_registrada", Cerradura.RanuraLegible(cerradura.Ranura), cerradura.Portal));
+                else EnRojo(_textos.T("guardian.sin_ranura_al_instalar", cerradura.Portal, porQueSinRanura));
             }
             return SALIDA_OK;
         }
