@@ -254,7 +254,7 @@ namespace Golem
             return _log != null ? _log.Ruta : "golem-audit.log";
         }
 
-        private string ListaParaElLog(System.Collections.Generic.List<string> lista)
+        private string ListaParaElLog(List<string> lista)
         {
             if (lista == null) return "(todas)";
             return string.Join(",", lista);
