@@ -57,12 +57,12 @@ namespace Golem
             // setup; a refusal is ignored.
             try { RequestAdditionalTime(60 * 1000); } catch (Exception) { }
             Plazos.Fijar(false);
-            string porQuePortaAntes = null;
+            string porQueNoArranca = null;
             // The port is checked first so a busy port gives a clear reason rather than an agent
             // bind error.
             if (new EscuchasDeWindows().Ocupados().Contains(cerradura.Puerto))
-                porQuePortaAntes = "el puerto " + cerradura.Puerto + " ya lo usa otro programa (lo mas probable, una ventana de 'golem serve'); cierralo y el servicio arranca solo en su siguiente reintento";
-            if (porQuePortaAntes == null)
+                porQueNoArranca = "el puerto " + cerradura.Puerto + " ya lo usa otro programa (lo mas probable, una ventana de 'golem serve'); cierralo y el servicio arranca solo en su siguiente reintento";
+            if (porQueNoArranca == null)
             {
                 try
                 {
@@ -79,16 +79,16 @@ namespace Golem
                         _agente.Identidad = CertificadoDelGuardian.Cargar(_carpeta, _log); // firma los eventos
                     }
                     _log.Nota("identidad del guardian: " + CertificadoDelGuardian.IdentidadDe(_agente.Identidad));
-                    porQuePortaAntes = _agente.Arrancar();
+                    porQueNoArranca = _agente.Arrancar();
                 }
-                catch (Exception e) { porQuePortaAntes = e.GetType().Name + ": " + e.Message; }
+                catch (Exception e) { porQueNoArranca = e.GetType().Name + ": " + e.Message; }
             }
-            if (porQuePortaAntes != null)
+            if (porQueNoArranca != null)
             {
-                _log.Nota("guardian NO arranca: " + porQuePortaAntes);
-                EstadoDelArranque.Fallo(_carpeta, porQuePortaAntes);
+                _log.Nota("guardian NO arranca: " + porQueNoArranca);
+                EstadoDelArranque.Fallo(_carpeta, porQueNoArranca);
                 ExitCode = SALIDA_ARRANQUE_FALLIDO;
-                throw new InvalidOperationException(porQuePortaAntes);
+                throw new InvalidOperationException(porQueNoArranca);
             }
             // Clears the previous start failure so status stops showing it after a good start.
             EstadoDelArranque.Borrar(_carpeta);
