@@ -33,10 +33,10 @@ namespace Golem
             Permitidas = null;
             SoloLectura = false;
             MinutosDeInactividad = 30;
-            MinutosDeCesion = 5;
+            MinutosDeCesion = Cerradura.CESION_POR_DEFECTO;
             Portal = Golem.Portal.Donde();
             Puerto = 8797;
-            SegundosDeSondeo = 60;
+            SegundosDeSondeo = Cerradura.SONDEO_POR_DEFECTO;
             HostPublico = "";
             Error = null;
         }
