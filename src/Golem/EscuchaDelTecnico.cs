@@ -56,7 +56,7 @@ namespace Golem
         public static async Task<JsonObject> PorQueSeCerroAsync(PuntoDelBuzon punto)
         {
             System.Net.Http.HttpRequestMessage peticion = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, punto.Base + "/guardian/close");
-            RespuestaDelBuzon r = await EnviarAsync(punto, peticion, 5, CancellationToken.None);
+            RespuestaDelBuzon r = await EnviarAsync(punto, peticion, TecnicoDelGuardian.SEGUNDOS_POR_QUE, CancellationToken.None);
             // Returns null unless the service answered 200 with a "reason". Callers print nothing
             // in that case.
             if (r.Estado != 200 || r.Cuerpo == null || r.Cuerpo["reason"] == null) return null;
@@ -256,7 +256,7 @@ namespace Golem
             }
             // 25 s waits with 5 s pauses between failures, so 12 straight failures take at least
             // about a minute.
-            return EscucharAsync(ruta, Console.Out, 25, SEGUNDOS_ENTRE_FALLOS * 1000, CancellationToken.None).GetAwaiter().GetResult();
+            return EscucharAsync(ruta, Console.Out, BuzonDelGuardian.SEGUNDOS_DE_ESPERA, SEGUNDOS_ENTRE_FALLOS * 1000, CancellationToken.None).GetAwaiter().GetResult();
         }
     }
 }
