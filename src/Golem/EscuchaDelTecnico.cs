@@ -22,13 +22,13 @@ namespace Golem
         public const string EXTENSION_FICHERO = ".token";
         public const string ORDEN = "--guardian-listen";
 
-        private static System.Net.Http.HttpClient Cliente(PuntoDelBuzon punto, int segundos)
+        private static HttpClient Cliente(PuntoDelBuzon punto, int segundos)
         {
-            System.Net.Http.HttpClientHandler clienteHttp = new System.Net.Http.HttpClientHandler();
+            HttpClientHandler clienteHttp = new HttpClientHandler();
             clienteHttp.ServerCertificateCustomValidationCallback =
-                (System.Net.Http.HttpRequestMessage m, System.Security.Cryptography.X509Certificates.X509Certificate2 c, System.Security.Cryptography.X509Certificates.X509Chain ch, System.Net.Security.SslPolicyErrors e) =>
+                (HttpRequestMessage m, System.Security.Cryptography.X509Certificates.X509Certificate2 c, System.Security.Cryptography.X509Certificates.X509Chain ch, System.Net.Security.SslPolicyErrors e) =>
                     punto.Vale(c, e);
-            System.Net.Http.HttpClient http = new System.Net.Http.HttpClient(clienteHttp);
+            HttpClient http = new HttpClient(clienteHttp);
             http.Timeout = TimeSpan.FromSeconds(segundos);
             return http;
         }
@@ -39,14 +39,14 @@ namespace Golem
             if (!string.IsNullOrWhiteSpace(para)) caja.Add("to", JsonValue.Create(para.Trim()));
             caja.Add("text", JsonValue.Create(texto ?? ""));
 
-            System.Net.Http.HttpRequestMessage peticion = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, punto.Base + "/guardian/notes");
-            peticion.Content = new System.Net.Http.StringContent(caja.ToJsonString(), Encoding.UTF8, "application/json");
+            HttpRequestMessage peticion = new HttpRequestMessage(HttpMethod.Post, punto.Base + "/guardian/notes");
+            peticion.Content = new StringContent(caja.ToJsonString(), Encoding.UTF8, "application/json");
             return await EnviarAsync(punto, peticion, SEGUNDOS_NOTA, CancellationToken.None);
         }
 
         public static async Task<RespuestaDelBuzon> EventosAsync(PuntoDelBuzon punto, int segundos, CancellationToken ct)
         {
-            System.Net.Http.HttpRequestMessage peticion = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, punto.UrlDeEventos() + "?wait_s=" + segundos);
+            HttpRequestMessage peticion = new HttpRequestMessage(HttpMethod.Get, punto.UrlDeEventos() + "?wait_s=" + segundos);
             // The HTTP timeout is the server wait plus SEGUNDOS_DE_MARGEN, so a long poll that the
             // service holds for the full wait is not cut off locally. For example, a 25 s wait
             // gets a 40 s client timeout.
@@ -55,7 +55,7 @@ namespace Golem
 
         public static async Task<JsonObject> PorQueSeCerroAsync(PuntoDelBuzon punto)
         {
-            System.Net.Http.HttpRequestMessage peticion = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, punto.Base + "/guardian/close");
+            HttpRequestMessage peticion = new HttpRequestMessage(HttpMethod.Get, punto.Base + "/guardian/close");
             RespuestaDelBuzon r = await EnviarAsync(punto, peticion, TecnicoDelGuardian.SEGUNDOS_POR_QUE, CancellationToken.None);
             // Returns null unless the service answered 200 with a "reason". Callers print nothing
             // in that case.
@@ -67,15 +67,15 @@ namespace Golem
             return caja;
         }
 
-        private static async Task<RespuestaDelBuzon> EnviarAsync(PuntoDelBuzon punto, System.Net.Http.HttpRequestMessage peticion, int segundos, CancellationToken ct)
+        private static async Task<RespuestaDelBuzon> EnviarAsync(PuntoDelBuzon punto, HttpRequestMessage peticion, int segundos, CancellationToken ct)
         {
             RespuestaDelBuzon fuera = new RespuestaDelBuzon();
             try
             {
-                using (System.Net.Http.HttpClient http = Cliente(punto, segundos))
+                using (HttpClient http = Cliente(punto, segundos))
                 {
                     peticion.Headers.TryAddWithoutValidation("Authorization", "Bearer " + punto.Token);
-                    using (System.Net.Http.HttpResponseMessage r = await http.SendAsync(peticion, ct))
+                    using (HttpResponseMessage r = await http.SendAsync(peticion, ct))
                     {
                         fuera.Estado = (int)r.StatusCode;
                         string texto = await r.Content.ReadAsStringAsync();
