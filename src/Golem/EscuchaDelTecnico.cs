@@ -24,11 +24,11 @@ namespace Golem
 
         private static HttpClient Cliente(PuntoDelBuzon punto, int segundos)
         {
-            HttpClientHandler clienteHttp = new HttpClientHandler();
-            clienteHttp.ServerCertificateCustomValidationCallback =
+            HttpClientHandler handler = new HttpClientHandler();
+            handler.ServerCertificateCustomValidationCallback =
                 (HttpRequestMessage m, System.Security.Cryptography.X509Certificates.X509Certificate2 c, System.Security.Cryptography.X509Certificates.X509Chain ch, System.Net.Security.SslPolicyErrors e) =>
                     punto.Vale(c, e);
-            HttpClient http = new HttpClient(clienteHttp);
+            HttpClient http = new HttpClient(handler);
             http.Timeout = TimeSpan.FromSeconds(segundos);
             return http;
         }
