@@ -41,7 +41,7 @@ namespace Golem
             return TocarAsync(ranura, toque).GetAwaiter().GetResult();
         }
 
-        public System.Threading.Tasks.Task<RespuestaDelGuardian> TocarAsync(string ranura, string toque)
+        public Task<RespuestaDelGuardian> TocarAsync(string ranura, string toque)
         {
             // The touch text is sent as is under a JSON content type, so the caller must pass
             // valid JSON; no secret header is sent.
@@ -68,7 +68,7 @@ namespace Golem
             return ReclamarAsync(ranura, nonce).GetAwaiter().GetResult();
         }
 
-        public async System.Threading.Tasks.Task<RespuestaDelGuardian> ReclamarAsync(string ranura, string nonce)
+        public async Task<RespuestaDelGuardian> ReclamarAsync(string ranura, string nonce)
         {
             JsonObject cuerpo = new JsonObject();
             cuerpo["nonce"] = nonce;
@@ -80,7 +80,7 @@ namespace Golem
             return LlamarAsync(metodo, ruta, cuerpo, secreto).GetAwaiter().GetResult();
         }
 
-        private async System.Threading.Tasks.Task<RespuestaDelGuardian> LlamarAsync(HttpMethod metodo, string ruta, byte[] cuerpo, string secreto)
+        private async Task<RespuestaDelGuardian> LlamarAsync(HttpMethod metodo, string ruta, byte[] cuerpo, string secreto)
         {
             RespuestaDelGuardian fuera = new RespuestaDelGuardian();
             try
@@ -89,13 +89,13 @@ namespace Golem
                 {
                     // Segundos is read per call, so a change to it applies to the next request. A
                     // new client is built each time; the default is 15 seconds.
-                    http.Timeout = System.TimeSpan.FromSeconds(Segundos);
+                    http.Timeout = TimeSpan.FromSeconds(Segundos);
                     using (HttpRequestMessage peticion = new HttpRequestMessage(metodo, _base + ruta))
                     {
                         if (secreto != null) peticion.Headers.TryAddWithoutValidation(CABECERA_SECRETO, secreto);
                         if (cuerpo != null)
                         {
-                            System.Net.Http.ByteArrayContent contenido = new System.Net.Http.ByteArrayContent(cuerpo);
+                            ByteArrayContent contenido = new ByteArrayContent(cuerpo);
                             contenido.Headers.TryAddWithoutValidation("Content-Type", "application/json; charset=utf-8");
                             peticion.Content = contenido;
                         }
@@ -104,7 +104,7 @@ namespace Golem
                         using (HttpResponseMessage r = await http.SendAsync(peticion).ConfigureAwait(false))
                         {
                             fuera.Estado = (int)r.StatusCode;
-                            System.Collections.Generic.IEnumerable<string> sondeoOrdenado;
+                            IEnumerable<string> sondeoOrdenado;
                             if (r.Headers.TryGetValues(CABECERA_SONDEO, out sondeoOrdenado))
                                 foreach (string s in sondeoOrdenado) { fuera.SondeoOrdenado = s; break; }
                             string texto = await r.Content.ReadAsStringAsync().ConfigureAwait(false);
@@ -115,24 +115,24 @@ namespace Golem
                             {
                                 // A blank body is parsed as the JSON literal null, which is not a
                                 // JsonObject, so Datos stays null and no exception is thrown.
-                                JsonObject o = System.Text.Json.Nodes.JsonNode.Parse(string.IsNullOrWhiteSpace(texto) ? "null" : texto) as JsonObject;
+                                JsonObject o = JsonNode.Parse(string.IsNullOrWhiteSpace(texto) ? "null" : texto) as JsonObject;
                                 if (o != null)
                                 {
                                     if (o["message"] != null) fuera.Mensaje = o["message"].ToString();
                                     fuera.Datos = o["data"] as JsonObject;
                                 }
                             }
-                            catch (System.Exception) { }
+                            catch (Exception) { }
                         }
                     }
                 }
             }
-            catch (System.Threading.Tasks.TaskCanceledException)
+            catch (TaskCanceledException)
             {
                 fuera.Estado = 0;
                 fuera.Mensaje = "sin_respuesta";
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 // Estado 0 also covers connection and DNS failures; the innermost exception
                 // message is kept for the detail.
