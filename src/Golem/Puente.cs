@@ -32,7 +32,7 @@ namespace Golem
         /// Lo que una llamada puede tardar en el agente antes de contestar pending: el tiempo que ha
         /// demostrado que un cliente MCP tolera sin romperse.
         /// </summary>
-        public int SegundosPorLlamada { get; set; } = Transferencia.PorLaVariable(45);
+        public int SegundosPorLlamada { get; set; } = Transferencia.PorLaVariable(SEGUNDOS_POR_LLAMADA);
         public Func<DateTimeOffset> Ahora { get; set; } = () => DateTimeOffset.UtcNow;
         public const int SEGUNDOS_POR_LLAMADA = 45;
         public const int MINUTOS_SIN_RECOGER = 10;
