@@ -580,8 +580,7 @@ namespace Golem
         /// golem_disconnect pueda contarlo.</summary>
         public async Task<Retirada> RetirarAsync(string alias)
         {
-            Retirada r = await RetirarAsync(alias, true);
-            return r;
+            return await RetirarAsync(alias, true);
         }
 
         public async Task<Retirada> RetirarAsync(string alias, bool soltarGuardian)
@@ -602,8 +601,7 @@ namespace Golem
             // tecnico, y sin soltarla una reapertura se encontraria con su propia sesion en uso.
             if (c.Guardian != null & soltarGuardian)
             {
-                CierreDelGuardian cierre = await SoltarGuardianAsync(c);
-                r.Cierre = cierre;
+                r.Cierre = await SoltarGuardianAsync(c);
             }
 
             // The connection is closed only after the guardian is released, because releasing it
