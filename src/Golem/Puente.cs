@@ -599,7 +599,7 @@ namespace Golem
 
             // La sesion del guardian, cuando la hubo: un guardian tiene una sesion por maquina
             // tecnico, y sin soltarla una reapertura se encontraria con su propia sesion en uso.
-            if (c.Guardian != null & soltarGuardian)
+            if (c.Guardian != null && soltarGuardian)
             {
                 r.Cierre = await SoltarGuardianAsync(c);
             }
