@@ -229,7 +229,7 @@ namespace Golem
         private Auditoria _log;
 
         /// <summary>alias -> conexion.</summary>
-        private Dictionary<string, Conexion> _por
+        private Dictionary<string, Conexion> _porAlias
             = new Dictionary<string, Conexion>(StringComparer.OrdinalIgnoreCase);
         private object _candado;
 
@@ -259,7 +259,7 @@ namespace Golem
         {
             _mcp = mcp;
             _log = log;
-            _por = new Dictionary<string, Conexion>(StringComparer.OrdinalIgnoreCase);
+            _porAlias = new Dictionary<string, Conexion>(StringComparer.OrdinalIgnoreCase);
             _candado = new object();
             // The constructor creates new maps again, replacing the ones from the field
             // initialisers. _candado exists only from here on.
@@ -269,7 +269,7 @@ namespace Golem
 
         public List<Conexion> Conexiones()
         {
-            lock (_candado) { return new List<Conexion>(_por.Values); }
+            lock (_candado) { return new List<Conexion>(_porAlias.Values); }
         }
 
         public Conexion Buscar(string alias)
@@ -277,13 +277,13 @@ namespace Golem
             Conexion c = null;
             // A null alias is looked up as "". Lookups ignore case because of the dictionary's
             // comparer.
-            lock (_candado) { _por.TryGetValue(alias ?? "", out c); }
+            lock (_candado) { _porAlias.TryGetValue(alias ?? "", out c); }
             return c;
         }
 
         public bool Ocupado(string alias) { return Buscar(alias) != null; }
 
-        public int Cuantas() { lock (_candado) { return _por.Count; } }
+        public int Cuantas() { lock (_candado) { return _porAlias.Count; } }
 
         /// <summary>
         /// La conexion sobre la que actuar en una llamada a una herramienta: la que pide
@@ -364,9 +364,9 @@ namespace Golem
         {
             JsonArray saltadas = new JsonArray();
             // The connection is registered before its tools are published. If the alias already
-            // exists, the new connection replaces the old one in _por, but the old connection's
+            // exists, the new connection replaces the old one in _porAlias, but the old connection's
             // tools are not removed here.
-            lock (_candado) { _por[conexion.Alias] = conexion; }
+            lock (_candado) { _porAlias[conexion.Alias] = conexion; }
 
             if (remotas != null)
             {
@@ -513,18 +513,18 @@ namespace Golem
             // concluyente, se pide la lista de herramientas como a cualquier otro.
             if (conexion.Guardian != null)
             {
-                int feTecnico = await TecnicoDelGuardian.SesionVivaAsync(conexion.Url, TokenDe(conexion),
+                int estado = await TecnicoDelGuardian.SesionVivaAsync(conexion.Url, TokenDe(conexion),
                     conexion.Huella, plazoMs);
                 // Only 200, 401 and 0 settle the answer. Any other code from the guardian falls
                 // through to the tool list probe.
-                if (feTecnico == 200) { s.Viva = true; return s; }
-                if (feTecnico == 401)
+                if (estado == 200) { s.Viva = true; return s; }
+                if (estado == 401)
                 {
                     s.Viva = false;
                     s.Motivo = "HTTP 401: the guardian no longer accepts this connection's token";
                     return s;
                 }
-                if (feTecnico == 0)
+                if (estado == 0)
                 {
                     s.Viva = false;
                     // Integer division: a 5500 ms timeout reads as 5 s.
@@ -588,9 +588,9 @@ namespace Golem
             Retirada r = new Retirada();
             Conexion c = Buscar(alias);
             if (c == null) { return r; }
-            // The connection leaves _por before its tools are removed, so Elegir can no longer
+            // The connection leaves _porAlias before its tools are removed, so Elegir can no longer
             // pick it while it is being taken apart.
-            lock (_candado) { _por.Remove(c.Alias); }
+            lock (_candado) { _porAlias.Remove(c.Alias); }
 
             foreach (var n in c.Nombres)
             {
