@@ -428,10 +428,10 @@ public class RutasDeFicheros
 
     public static JsonObject Capacidades()
     {
-        var peticiones = new JsonObject();
-        peticiones["chunks"] = true;
-        peticiones["max_body_bytes"] = MAX_SUBIDA;
-        return peticiones;
+        var capacidades = new JsonObject();
+        capacidades["chunks"] = true;
+        capacidades["max_body_bytes"] = MAX_SUBIDA;
+        return capacidades;
     }
 
     // --- leer -----------------------------------------------------------------------------------
