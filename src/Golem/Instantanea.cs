@@ -61,7 +61,7 @@ public static class Instantanea {
         // Trims whitespace before stripping the separator, so "C:\x\ " also loses its final
         // backslash. A bare root such as "C:\" keeps its separator, because
         // TrimEndingDirectorySeparator never strips a root.
-        return System.IO.Path.TrimEndingDirectorySeparator(ruta.Trim());
+        return Path.TrimEndingDirectorySeparator(ruta.Trim());
     }
 
     /// <summary>
@@ -75,7 +75,7 @@ public static class Instantanea {
         if (string.IsNullOrWhiteSpace(carpeta)) { r.Error = "no folder to back up was given"; return r; }
         // Una carpeta que aun no existe no es un fallo: la copia viene antes de
         // escribir, y la primera escritura es la que la crea.
-        if (!System.IO.Directory.Exists(carpeta)) {
+        if (!Directory.Exists(carpeta)) {
             r.Nota = $"there was nothing to back up: '{carpeta}' does not exist yet";
             return r;
         }
@@ -83,7 +83,7 @@ public static class Instantanea {
         // same second takes the next free number after it and the first copy is kept.
         string sello = Sello();
         string torre = NombreDeCopia(carpeta, sello);
-        for (int n = 2; System.IO.Directory.Exists(torre); n++) torre = NombreDeCopia(carpeta, sello + "-" + n);
+        for (int n = 2; Directory.Exists(torre); n++) torre = NombreDeCopia(carpeta, sello + "-" + n);
         string a_medias = torre + EN_CURSO;
         try {
             // Si ya hay una copia a medias de la misma carpeta, de un intento que se
@@ -97,7 +97,7 @@ public static class Instantanea {
             Borrar(torre);
             // The rename is the last step. Only after it succeeds are Ruta and Nota set, so a
             // failure anywhere before leaves Hubo() false.
-            System.IO.Directory.Move(a_medias, torre);
+            Directory.Move(a_medias, torre);
             r.Ruta = torre;
             r.Nota = $"a copy of '{carpeta}' was made before anything was touched";
             if (r.Saltados.Count > 0)
@@ -116,28 +116,28 @@ public static class Instantanea {
     public static void Borrar(string carpeta) {
         // Errors are swallowed on purpose, so a cleanup inside the catch in Tomar can never throw
         // over the original error.
-        try { if (System.IO.Directory.Exists(carpeta)) System.IO.Directory.Delete(carpeta, recursive: true); }
+        try { if (Directory.Exists(carpeta)) Directory.Delete(carpeta, recursive: true); }
         catch (Exception) { }
     }
 
     private static void Copiar(string origen, string destino, ResultadoDeInstantanea r) {
-        System.IO.Directory.CreateDirectory(destino);
-        foreach (string fichero in System.IO.Directory.EnumerateFiles(origen)) {
+        Directory.CreateDirectory(destino);
+        foreach (string fichero in Directory.EnumerateFiles(origen)) {
             // Links are recorded in Saltados rather than followed. This applies to files as well
             // as folders.
             if (Manifiesto.EsEnlace(fichero)) { r.Saltados.Add(fichero); continue; }
-            string copia = System.IO.Path.Combine(destino, System.IO.Path.GetFileName(fichero));
-            System.IO.File.Copy(fichero, copia, overwrite: true);
+            string copia = Path.Combine(destino, Path.GetFileName(fichero));
+            File.Copy(fichero, copia, overwrite: true);
             r.Ficheros++;
             // Bytes are measured on the copy, not the source, so the total reflects what actually
             // landed on disk.
-            r.Bytes += new System.IO.FileInfo(copia).Length;
+            r.Bytes += new FileInfo(copia).Length;
         }
-        foreach (string carpeta in System.IO.Directory.EnumerateDirectories(origen)) {
+        foreach (string carpeta in Directory.EnumerateDirectories(origen)) {
             if (Manifiesto.EsEnlace(carpeta)) { r.Saltados.Add(carpeta); continue; }
             // Recurses with no depth limit. Only the reparse-point check above keeps a junction
             // loop from recursing forever.
-            Copiar(carpeta, System.IO.Path.Combine(destino, System.IO.Path.GetFileName(carpeta)), r);
+            Copiar(carpeta, Path.Combine(destino, Path.GetFileName(carpeta)), r);
         }
     }
 

@@ -143,7 +143,7 @@ namespace Golem
             }
         }
 
-        private System.Threading.Tasks.Task TrasElCierreDeMcp(HttpContext ctx, string presentado)
+        private Task TrasElCierreDeMcp(HttpContext ctx, string presentado)
         {
             try
             {
@@ -159,7 +159,7 @@ namespace Golem
             {
                 // Anotar el cierre no es imprescindible.
             }
-            return System.Threading.Tasks.Task.CompletedTask;
+            return Task.CompletedTask;
         }
 
         private static string CabeceraDe(HttpContext ctx)

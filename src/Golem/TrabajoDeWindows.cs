@@ -22,7 +22,7 @@ public class TrabajoDeWindows : IDisposable
     private const int INFO_LIMITES_EXTENDIDOS = 9;
     private const int MATAR_AL_CERRAR = 0x00002000;
 
-    private System.IntPtr _mango;
+    private IntPtr _mango;
     private bool _vivo;
 
     [DllImport("kernel32.dll", SetLastError = true)]
@@ -47,11 +47,11 @@ public class TrabajoDeWindows : IDisposable
 
     public TrabajoDeWindows()
     {
-        _mango = System.IntPtr.Zero;
+        _mango = IntPtr.Zero;
         _vivo = false;
         // An unnamed job with default attributes; no other process can open it by name.
-        _mango = CreateJobObject(System.IntPtr.Zero, null);
-        if (_mango == System.IntPtr.Zero)
+        _mango = CreateJobObject(IntPtr.Zero, null);
+        if (_mango == IntPtr.Zero)
         {
             Console.Error.WriteLine("[TRABAJO] " + Textos.Activa().T("diag.job_object", Marshal.GetLastWin32Error()));
             return;
@@ -61,15 +61,15 @@ public class TrabajoDeWindows : IDisposable
             Console.Error.WriteLine("[TRABAJO] " + Textos.Activa().T("diag.kill_on_job_close", Marshal.GetLastWin32Error()));
             // The handle is closed here so a job without kill-on-close is never used.
             CloseHandle(_mango);
-            _mango = System.IntPtr.Zero;
+            _mango = IntPtr.Zero;
             return;
         }
         _vivo = true;
     }
 
-    public bool Asignar(System.IntPtr mango)
+    public bool Asignar(IntPtr mango)
     {
-        if (!_vivo || mango == System.IntPtr.Zero)
+        if (!_vivo || mango == IntPtr.Zero)
         {
             return false;
         }
@@ -121,14 +121,14 @@ public class TrabajoDeWindows : IDisposable
 
     public void Dispose()
     {
-        if (_mango == System.IntPtr.Zero)
+        if (_mango == IntPtr.Zero)
         {
             return;
         }
         // Closing the last handle kills every assigned process, because of the limit set in
         // FijarMatarAlCerrar.
         CloseHandle(_mango);
-        _mango = System.IntPtr.Zero;
+        _mango = IntPtr.Zero;
         _vivo = false;
     }
 
@@ -137,7 +137,7 @@ public class TrabajoDeWindows : IDisposable
         JOBOBJECT_EXTENDED_LIMIT_INFORMATION info = new JOBOBJECT_EXTENDED_LIMIT_INFORMATION();
         info.BasicLimitInformation.LimitFlags = MATAR_AL_CERRAR;
         int tamano = Marshal.SizeOf(typeof(JOBOBJECT_EXTENDED_LIMIT_INFORMATION));
-        System.IntPtr puntero = Marshal.AllocHGlobal(tamano);
+        IntPtr puntero = Marshal.AllocHGlobal(tamano);
         try
         {
             // false: the fresh block holds no earlier structure whose contents would need freeing.
