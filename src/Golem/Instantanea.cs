@@ -82,30 +82,30 @@ public static class Instantanea {
         // The stamp has one-second resolution, so a second backup of the same folder within the
         // same second takes the next free number after it and the first copy is kept.
         string sello = Sello();
-        string torre = NombreDeCopia(carpeta, sello);
-        for (int n = 2; Directory.Exists(torre); n++) torre = NombreDeCopia(carpeta, sello + "-" + n);
-        string a_medias = torre + EN_CURSO;
+        string copia = NombreDeCopia(carpeta, sello);
+        for (int n = 2; Directory.Exists(copia); n++) copia = NombreDeCopia(carpeta, sello + "-" + n);
+        string aMedias = copia + EN_CURSO;
         try {
             // Si ya hay una copia a medias de la misma carpeta, de un intento que se
             // topo con algo en medio, se deshace: nunca se mezclan las dos.
-            Borrar(a_medias);
+            Borrar(aMedias);
             // Copies into the ".tmp" name first, so a copy that stops halfway never carries the
             // final name that Hubo() trusts.
-            Copiar(carpeta, a_medias, r);
+            Copiar(carpeta, aMedias, r);
             // Una copia antigua con el mismo nombre, aunque no deberia darse:
             // por si acaso, porque renombrar encima de una carpeta que ya existe no se puede.
-            Borrar(torre);
+            Borrar(copia);
             // The rename is the last step. Only after it succeeds are Ruta and Nota set, so a
             // failure anywhere before leaves Hubo() false.
-            Directory.Move(a_medias, torre);
-            r.Ruta = torre;
+            Directory.Move(aMedias, copia);
+            r.Ruta = copia;
             r.Nota = $"a copy of '{carpeta}' was made before anything was touched";
             if (r.Saltados.Count > 0)
                 r.Nota += $". {r.Saltados.Count} link(s) were NOT walked into: see 'skipped'";
         } catch (Exception e) {
             // Removes the partial copy and zeroes the counters, because Ficheros and Bytes may
             // already count files that were copied before the exception.
-            Borrar(a_medias);
+            Borrar(aMedias);
             r.Ruta = null; r.Ficheros = 0; r.Bytes = 0;
             r.Error = e.Message;
         }
