@@ -177,7 +177,7 @@ public static class Lector
         return 0;
     }
 
-    private static bool EsSaltoDeLinea(byte[] bloque, int i, long baseBase, bool utf16)
+    private static bool EsSaltoDeLinea(byte[] bloque, int i, long inicioBloque, bool utf16)
     {
         if (bloque[i] != 0x0A)
         {
@@ -189,7 +189,7 @@ public static class Lector
         }
         // En UTF-16 el salto son dos bytes: solo cuenta en posición par y
         // seguido de un 0.
-        if ((baseBase + i) % 2 != 0)
+        if ((inicioBloque + i) % 2 != 0)
         {
             return false;
         }
