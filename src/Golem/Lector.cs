@@ -129,7 +129,7 @@ public static class Lector
     {
         using (FileStream flujo = new FileStream(ruta, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
         {
-            int pedir = (int)Math.Min((long)cuantos, flujo.Length);
+            int pedir = (int)Math.Min(cuantos, flujo.Length);
             byte[] bytes = new byte[pedir];
             int leidos = LeerDelTodo(flujo, bytes, pedir);
             if (leidos == pedir)
@@ -150,7 +150,7 @@ public static class Lector
         {
             while (posicion > 0)
             {
-                int cuantos = (int)Math.Min((long)BLOQUE, posicion);
+                int cuantos = (int)Math.Min(BLOQUE, posicion);
                 long inicioBloque = posicion - cuantos;
                 posicion = inicioBloque;
                 byte[] bloque = new byte[cuantos];
