@@ -157,15 +157,15 @@ public class ColaDeEspera
         lock (_candado)
         {
             Purgar(ahora);
-            int donde = 0;
+            int cuantos = 0;
             foreach (EsperanteDelGuardian e in _lista)
             {
                 if (e.Espera)
                 {
-                    donde++;
+                    cuantos++;
                 }
             }
-            return donde;
+            return cuantos;
         }
     }
 
