@@ -129,7 +129,7 @@ public static class Lector
     {
         using (FileStream flujo = new FileStream(ruta, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
         {
-            int pedir = (int)Math.Min((long)cuantos, flujo.Length);
+            int pedir = (int)Math.Min(cuantos, flujo.Length);
             byte[] bytes = new byte[pedir];
             int leidos = LeerDelTodo(flujo, bytes, pedir);
             if (leidos == pedir)
@@ -150,7 +150,7 @@ public static class Lector
         {
             while (posicion > 0)
             {
-                int cuantos = (int)Math.Min((long)BLOQUE, posicion);
+                int cuantos = (int)Math.Min(BLOQUE, posicion);
                 long inicioBloque = posicion - cuantos;
                 posicion = inicioBloque;
                 byte[] bloque = new byte[cuantos];
@@ -177,7 +177,7 @@ public static class Lector
         return 0;
     }
 
-    private static bool EsSaltoDeLinea(byte[] bloque, int i, long baseBase, bool utf16)
+    private static bool EsSaltoDeLinea(byte[] bloque, int i, long inicioBloque, bool utf16)
     {
         if (bloque[i] != 0x0A)
         {
@@ -189,7 +189,7 @@ public static class Lector
         }
         // En UTF-16 el salto son dos bytes: solo cuenta en posición par y
         // seguido de un 0.
-        if ((baseBase + i) % 2 != 0)
+        if ((inicioBloque + i) % 2 != 0)
         {
             return false;
         }
