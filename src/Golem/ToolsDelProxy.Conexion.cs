@@ -51,7 +51,7 @@ namespace Golem
         /// Held from the licence cap's check to the end of the open of a new connection, so two
         /// golem_connect calls sent together cannot both pass the cap.
         /// </summary>
-        private System.Threading.SemaphoreSlim _abriendo = new System.Threading.SemaphoreSlim(1, 1);
+        private SemaphoreSlim _abriendo = new SemaphoreSlim(1, 1);
 
         /// <summary>
         /// The schema text is what the MCP client shows to Claude: the limits it states (one knock
@@ -177,7 +177,7 @@ namespace Golem
                 + " For a guardian, pass 'session' with your own conversation id if you can get it (get_session('self') gives 'local_...'): it travels with the knock, outside its signature, and the other technician sees it in 'detail.session_ref' or in 'waiting'."
                 + " While the session is taken, golem_notify writes to whoever holds it and golem_listen gives you a command to hear back.",
                 ESQUEMA_CONNECT,
-                new McpToolHandler((JsonNode args, System.Threading.CancellationToken ct) => ConnectAsync(args, ct)));
+                new McpToolHandler((JsonNode args, CancellationToken ct) => ConnectAsync(args, ct)));
             // golem_disconnect refuses to close several connections without 'all', because in
             // Claude Desktop they can belong to other conversations.
             ToolAuditada.Registrar(_mcp, log, "golem_disconnect",
@@ -186,7 +186,7 @@ namespace Golem
                 + " A connection opened through a guardian also releases the guardian session, so the slot is free for other technicians at once: the answer says so in 'guardian_session_released' (and 'guardian_release_error' when the guardian could not be told; the local side is closed anyway)."
                 + " In Claude Desktop that guardian connection is shared by every conversation on this machine, so disconnecting it cuts them all off that server.",
                 ESQUEMA_DISCONNECT,
-                new McpToolHandler((JsonNode args, System.Threading.CancellationToken ct) => DisconnectAsync(args, ct)));
+                new McpToolHandler((JsonNode args, CancellationToken ct) => DisconnectAsync(args, ct)));
             // Every status call probes each agent with the token, which counts as activity on the
             // remote side.
             ToolAuditada.Registrar(_mcp, log, "golem_status",
@@ -194,13 +194,13 @@ namespace Golem
                 + " Careful: because that call carries the token, it COUNTS AS ACTIVITY and resets the agent's idle countdown. It returns no token."
                 + " A connection opened through a Golem Guardian also carries 'guardian': {holder, isv, expires, via ('portal' or 'direct'), identity (through the portal), and renewal when the technician credential renewal was attempted ('renewed' or 'failed: <code>')}; never the credential itself.",
                 "{\"type\":\"object\",\"properties\":{},\"required\":[]}",
-                new McpToolHandler((JsonNode args, System.Threading.CancellationToken ct) => StatusAsync(args, ct)));
+                new McpToolHandler((JsonNode args, CancellationToken ct) => StatusAsync(args, ct)));
             ToolAuditada.Registrar(_mcp, log, "golem_tools",
                 "The remote agent's catalog, with the whole schemas, AND it republishes it here. IN CLAUDE CODE THIS IS THE NORMAL PATH: that client does not refresh the list after connecting, so the '<alias>__*' tools will not show up and this is how you find out what is there."
                 + " In Claude Desktop, which does refresh, you only need it if something looks off."
                 + " AND CALL IT AGAIN WHENEVER A TOOL ANSWERS 'tool_retirada': the agent's catalog changes while you are connected -- a child MCP server restarts with a different set, a policy publishes more or fewer -- and this is what brings those changes across. It says in 'republished' what it added and removed.",
                 ESQUEMA_ALIAS_OPCIONAL,
-                new McpToolHandler((JsonNode args, System.Threading.CancellationToken ct) => ToolsAsync(args, ct)));
+                new McpToolHandler((JsonNode args, CancellationToken ct) => ToolsAsync(args, ct)));
             // The number in the description is read from the Puente when registering, so it
             // reflects the Puente's budget at that moment.
             ToolAuditada.Registrar(_mcp, log, "golem_call",
@@ -211,20 +211,20 @@ namespace Golem
                 + " Call golem_call again with 'resume' set to that call_id to keep waiting for that SAME call; it is not run again."
                 + " The cap exists because an MCP client that gives up on a call restarts this proxy and every connection is lost.",
                 ESQUEMA_CALL,
-                new McpToolHandler((JsonNode args, System.Threading.CancellationToken ct) => CallAsync(args, ct)));
+                new McpToolHandler((JsonNode args, CancellationToken ct) => CallAsync(args, ct)));
             ToolAuditada.Registrar(_mcp, log, "golem_notify",
                 "Leaves a short note (2 KB at most) for the OTHER technician on a Golem Guardian, through the guardian itself. Two cases: with 'alias' of a connection you hold through a guardian, you are the holder and it goes to someone waiting for that session ('to' = the 'id' from 'waiting'; without 'to', the first in line)."
                 + " With 'slot' -- the eight digits or 'guardian:https://...' you passed to golem_connect and that answered busy -- you are waiting and it goes to the holder."
                 + " The holder reads it through golem_listen, or in 'notes' of their next tool result. At most 20 of your notes can be undelivered at once (too_many_notes). Against a guardian older than 1.6 it answers guardian_too_old.",
                 ESQUEMA_NOTIFY,
-                new McpToolHandler((JsonNode args, System.Threading.CancellationToken ct) => NotifyAsync(args, ct)));
+                new McpToolHandler((JsonNode args, CancellationToken ct) => NotifyAsync(args, ct)));
             ToolAuditada.Registrar(_mcp, log, "golem_listen",
                 "Gives you a 'command' to run with your Monitor tool (or a background shell) to hear a Golem Guardian while you work: it prints ONE JSON LINE PER EVENT -- 'note' (a note for you), 'waiting' (as the holder: someone joined the line), 'session_released' and 'session_yielded' (as a waiting technician: the session is free, knock again; 'to_you' says it was handed to you) -- and ends by itself with a 'listen_ended' line when the connection or the wait closes."
                 + " Pass 'alias' of a connection you hold through a guardian, or 'slot' of a guardian you are waiting for. Nothing listens unless you run the command: this proxy never polls by itself."
                 + " The token stays in a file only your account can read, never in the command line. 'expires_in_s' is how long the wait token lasts (null for a session). Events already pending come back in 'events'."
                 + " A Monitor expires after 30 minutes: call golem_listen again to re-arm it.",
                 ESQUEMA_LISTEN,
-                new McpToolHandler((JsonNode args, System.Threading.CancellationToken ct) => ListenAsync(args, ct)));
+                new McpToolHandler((JsonNode args, CancellationToken ct) => ListenAsync(args, ct)));
         }
 
         // -- golem_connect ---------------------------------------------------
@@ -315,8 +315,8 @@ namespace Golem
         /// Entry for golem_connect. Order matters: resume first, then an existing wait on the same
         /// door, and only then a real knock.
         /// </summary>
-        private async System.Threading.Tasks.Task<JsonNode> ConnectAsync(
-            JsonNode args, System.Threading.CancellationToken ct)
+        private async Task<JsonNode> ConnectAsync(
+            JsonNode args, CancellationToken ct)
         {
             // La vuelta de un connect que respondio pending: no se knockea otra
             // vez, se espera por el mismo. Se reconoce por resume; una llamada
@@ -385,8 +385,8 @@ namespace Golem
         // otra vez por el mismo call_id cuando toca, y entre toques se devuelve
         // el pending sin tocar la red. Sin resume en 60 s la espera se suelta;
         // a los 10 minutos caduca.
-        private async System.Threading.Tasks.Task<JsonNode> ReanudarEsperaAsync(
-            string id, bool reusada, System.Threading.CancellationToken ct)
+        private async Task<JsonNode> ReanudarEsperaAsync(
+            string id, bool reusada, CancellationToken ct)
         {
             // Handles a resume. A missing wait is either one dropped for lack of resumes, reported
             // as such, or a call_id never seen here.
@@ -482,7 +482,7 @@ namespace Golem
         {
             // Seconds until the next knock, never negative. Example: delay 60, last knock 42.3 s
             // ago gives Ceiling(17.7) = 18.
-            int proximo = System.Math.Max(0, (int)System.Math.Ceiling(espera.SegundosHastaElSiguiente
+            int proximo = Math.Max(0, (int)Math.Ceiling(espera.SegundosHastaElSiguiente
                 - (ahora - espera.UltimoToque).TotalSeconds));
             if (espera.EnCurso)
             {
@@ -490,14 +490,14 @@ namespace Golem
             }
             // What is left of the ten minutes, in whole seconds and never negative; 600 has to
             // match the limit in ReanudarEsperaAsync.
-            int queda = System.Math.Max(0, (int)System.Math.Ceiling(600d - (ahora - espera.PrimerToque).TotalSeconds));
+            int queda = Math.Max(0, (int)Math.Ceiling(600d - (ahora - espera.PrimerToque).TotalSeconds));
 
             JsonObject salida = new JsonObject();
             salida["status"] = JsonValue.Create("pending");
             salida["call_id"] = JsonValue.Create(espera.CallId);
             salida["door"] = JsonValue.Create(espera.Puerta);
             salida["knocks"] = JsonValue.Create(espera.Toques);
-            salida["elapsed_s"] = JsonValue.Create((int)System.Math.Round((ahora - espera.PrimerToque).TotalSeconds));
+            salida["elapsed_s"] = JsonValue.Create((int)Math.Round((ahora - espera.PrimerToque).TotalSeconds));
             salida["next_knock_in_s"] = JsonValue.Create(proximo);
             salida["wait_expires_in_s"] = JsonValue.Create(queda);
             if (reusada)
@@ -531,7 +531,7 @@ namespace Golem
                     }
                 }
             }
-            catch (System.Exception)
+            catch (Exception)
             {
             }
 
@@ -554,7 +554,7 @@ namespace Golem
         // entre 1 y lo que cabe en una sola llamada.
         public static int ConsejoDeResume(int proximo)
         {
-            return System.Math.Max(1, System.Math.Min(proximo, SEGUNDOS_POR_LLAMADA));
+            return Math.Max(1, Math.Min(proximo, SEGUNDOS_POR_LLAMADA));
         }
 
         // Los argumentos sin wait ni resume: los que viajan dentro de la
@@ -601,8 +601,8 @@ namespace Golem
         /// whether the guardian was busy (Ocupado), not yet answered (EnCurso) or busy without the
         /// detail that carries a wait.
         /// </summary>
-        private async System.Threading.Tasks.Task<JsonNode> ConectarAsync(
-            JsonNode args, System.Threading.CancellationToken ct, InformeDelToque informe)
+        private async Task<JsonNode> ConectarAsync(
+            JsonNode args, CancellationToken ct, InformeDelToque informe)
         {
             string pegado = McpArgs.Str(args, "url", null);
             System.Diagnostics.Stopwatch reloj = System.Diagnostics.Stopwatch.StartNew();
@@ -843,7 +843,7 @@ namespace Golem
                 respuesta["content"][0]["text"] = JsonValue.Create(dentro.ToJsonString());
                 return respuesta;
             }
-            catch (System.Exception)
+            catch (Exception)
             {
                 return respuesta;
             }
@@ -909,7 +909,7 @@ namespace Golem
                 respuesta["content"][0]["text"] = JsonValue.Create(dentro.ToJsonString());
                 return respuesta;
             }
-            catch (System.Exception)
+            catch (Exception)
             {
                 return respuesta;
             }
@@ -917,13 +917,13 @@ namespace Golem
 
         // El toque por el portal; si sale bien, antes de seguir se espera a
         // que el nombre del tunel resuelva, hasta SegundosDeDns.
-        private async System.Threading.Tasks.Task<ToqueDelTecnico> EntrarPorRanuraAsync(
+        private async Task<ToqueDelTecnico> EntrarPorRanuraAsync(
             string ranura, string pin, string sesionDelClaude, int espera)
         {
             ToqueDelTecnico entrado = await TecnicoDelGuardian.TocarPorPortalAsync(
                 ranura, pin, CarpetaDelTecnico ?? TecnicoDelGuardian.Carpeta(),
                 PortalDelTecnico ?? Portal.Donde(), SegundosDeReclamo, MsEntreReclamos,
-                _log, sesionDelClaude, espera, System.Threading.CancellationToken.None);
+                _log, sesionDelClaude, espera, CancellationToken.None);
             if (entrado.Fallo == null)
             {
                 string[] partido = entrado.Linea.Split(
@@ -934,7 +934,7 @@ namespace Golem
                 if (partido.Length == 3)
                 {
                     string dominioDelTunel = partido[1];
-                    await System.Threading.Tasks.Task.Run(() =>
+                    await Task.Run(() =>
                         DnsSinCache.Esperar(dominioDelTunel, Resuelve, SegundosDeDns, 3000));
                 }
             }
@@ -946,10 +946,10 @@ namespace Golem
         // en curso por ranura y PIN: si no acaba en 'segundos', se contesta
         // en curso, y la siguiente llamada con los mismos digitos recoge el
         // mismo toque en lugar de mandar otro.
-        private async System.Threading.Tasks.Task<ToqueDelTecnico>
+        private async Task<ToqueDelTecnico>
             ToqueDeLaRanuraAsync(
                 string ranura, string pin, string sesionDelClaude, int espera,
-                System.Threading.CancellationToken ct, int segundos)
+                CancellationToken ct, int segundos)
         {
             // Knocks are shared only when both slot and pin match, so the same slot with a
             // different identity gets its own knock.

@@ -102,9 +102,9 @@ namespace Golem
         }
 
         // -- Lo que pasa cuando ya había un alias con ese nombre -----------
-        private async System.Threading.Tasks.Task<JsonNode> ResolverAliasAsync(
+        private async Task<JsonNode> ResolverAliasAsync(
             Conexion vieja, LineaDeConexion linea, string alias,
-            System.Threading.CancellationToken ct)
+            CancellationToken ct)
         {
             // Probes with a 5000 ms timeout; a slow agent that misses it is treated as dead and
             // replaced.
@@ -135,7 +135,7 @@ namespace Golem
 
         // Ya hay una conexion por ese guardian: si esta viva no se toca otra
         // vez; si ha muerto, se suelta y se deja pasar.
-        private async System.Threading.Tasks.Task<JsonNode> YaHaySesionAsync(
+        private async Task<JsonNode> YaHaySesionAsync(
             Conexion dentro, string alias)
         {
             Sondeo sondeo = await _puente.SondearAsync(dentro, 5000);
@@ -169,7 +169,7 @@ namespace Golem
         }
 
         // Una conexion reusada: sus datos, y el host preguntado otra vez.
-        private async System.Threading.Tasks.Task<JsonNode> ReusadaAsync(Conexion vieja, string mensaje)
+        private async Task<JsonNode> ReusadaAsync(Conexion vieja, string mensaje)
         {
             JsonObject o = RespuestaDeConexion(vieja, new JsonArray());
             o["reused"] = JsonValue.Create(true);
@@ -179,13 +179,13 @@ namespace Golem
         }
 
         // -- Abrir ---------------------------------------------------------
-        private async System.Threading.Tasks.Task<JsonNode> AbrirAsync(
-            LineaDeConexion linea, string alias, System.Threading.CancellationToken ct)
+        private async Task<JsonNode> AbrirAsync(
+            LineaDeConexion linea, string alias, CancellationToken ct)
         {
             // Header names are compared ignoring case, so the licence headers cannot add a second
             // Authorization.
             Dictionary<string, string> cabeceras =
-                new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
+                new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             cabeceras["Authorization"] = "Bearer " + linea.Token;
             PonerLicencia(cabeceras, _licencia);
             HttpTransport transporte = new HttpTransport(linea.Endpoint(), cabeceras, 250);
@@ -212,7 +212,7 @@ namespace Golem
             sesion.StartReader();
             // Initialize and List block, so they run on the thread pool, each with a 30,000 ms
             // timeout.
-            RpcResponse saludo = await System.Threading.Tasks.Task.Run(
+            RpcResponse saludo = await Task.Run(
                 () => sesion.Initialize("golem-proxy", Arranque.Version(), 30000));
             if (saludo == null || saludo.IsError || !sesion.Initialized)
             {
@@ -224,7 +224,7 @@ namespace Golem
                 return porQue;
             }
 
-            McpToolList lista = await System.Threading.Tasks.Task.Run(
+            McpToolList lista = await Task.Run(
                 () => McpTools.List(sesion, 30000));
             if (!lista.Ok)
             {
@@ -424,11 +424,11 @@ namespace Golem
 
         // Lo que contesta la máquina sobre SÍ misma. No es fatal si falla:
         // devuelve null y la conexion sigue.
-        private async System.Threading.Tasks.Task<JsonNode> HostRemotoAsync(Conexion conexion)
+        private async Task<JsonNode> HostRemotoAsync(Conexion conexion)
         {
             try
             {
-                McpToolCall resultado = await System.Threading.Tasks.Task.Run(
+                McpToolCall resultado = await Task.Run(
                     () => McpTools.Call(conexion.Sesion, "host_info", "{}", 30000));
                 if (resultado.Ok && !resultado.IsError)
                 {
@@ -452,8 +452,8 @@ namespace Golem
         // Fuera una conexión --todas sus tools a la vez-- o todas, soltando
         // tambien la sesion del guardian si la habia.
 
-        private async System.Threading.Tasks.Task<JsonNode> DisconnectAsync(
-            JsonNode args, System.Threading.CancellationToken ct)
+        private async Task<JsonNode> DisconnectAsync(
+            JsonNode args, CancellationToken ct)
         {
             string alias = McpArgs.Str(args, "alias", null);
             JsonArray cerradas = new JsonArray();
@@ -542,7 +542,7 @@ namespace Golem
         // Cuántas conexiones hay, desde cuándo, cuántas tools tiene cada una
         // y si el agente sigue vivo ahora mismo.
 
-        private async System.Threading.Tasks.Task<JsonNode> StatusConSondeoAsync(JsonNode args)
+        private async Task<JsonNode> StatusConSondeoAsync(JsonNode args)
         {
             JsonArray arr = new JsonArray();
             foreach (Conexion conexion in _puente.Conexiones())
@@ -619,14 +619,14 @@ namespace Golem
             return o;
         }
 
-        private System.Threading.Tasks.Task<JsonNode> StatusAsync(JsonNode args, System.Threading.CancellationToken ct)
+        private Task<JsonNode> StatusAsync(JsonNode args, CancellationToken ct)
         {
             return StatusConSondeoAsync(args);
         }
 
         // -- golem_tools ---------------------------------------------------
-        private async System.Threading.Tasks.Task<JsonNode> ToolsAsync(
-            JsonNode args, System.Threading.CancellationToken ct)
+        private async Task<JsonNode> ToolsAsync(
+            JsonNode args, CancellationToken ct)
         {
             JsonNode mal;
             Conexion conexion = _puente.Elegir(args, out mal);
@@ -635,7 +635,7 @@ namespace Golem
                 return mal;
             }
 
-            McpToolList lista = await System.Threading.Tasks.Task.Run(
+            McpToolList lista = await Task.Run(
                 () => McpTools.List(conexion.Sesion, 30000));
             if (!lista.Ok)
             {
@@ -659,8 +659,8 @@ namespace Golem
         // Una llamada nunca bloquea mas que el tope del puente: pasado eso
         // contesta pending con un call_id, y 'resume' sigue esperando por la
         // misma llamada (o por la espera de un connect).
-        private async System.Threading.Tasks.Task<JsonNode> CallAsync(
-            JsonNode args, System.Threading.CancellationToken ct)
+        private async Task<JsonNode> CallAsync(
+            JsonNode args, CancellationToken ct)
         {
             string resume = McpArgs.Str(args, "resume", null);
             if (!String.IsNullOrWhiteSpace(resume))
@@ -697,8 +697,8 @@ namespace Golem
 
         // -- El buzon del guardian -----------------------------------------
 
-        private async System.Threading.Tasks.Task<JsonNode> NotifyAsync(
-            JsonNode args, System.Threading.CancellationToken ct)
+        private async Task<JsonNode> NotifyAsync(
+            JsonNode args, CancellationToken ct)
         {
             JsonNode mal;
             string clave;
@@ -731,8 +731,8 @@ namespace Golem
             return McpToolResult.Json(salida);
         }
 
-        private async System.Threading.Tasks.Task<JsonNode> ListenAsync(
-            JsonNode args, System.Threading.CancellationToken ct)
+        private async Task<JsonNode> ListenAsync(
+            JsonNode args, CancellationToken ct)
         {
             JsonNode mal;
             string clave;
