@@ -397,7 +397,7 @@ namespace Golem
                 {
                     return Fallo.De("guardian_wait_dropped",
                         "The wait '" + id + "' was dropped: no resume came within "
-                        + 60 + " s of the last pending answer, and nothing knocks by itself.",
+                        + Puente.SEGUNDOS_SIN_RESUME + " s of the last pending answer, and nothing knocks by itself.",
                         "Call golem_connect again with wait=true if you still need the session.");
                 }
                 return Puente.LlamadaDesconocida(id);
@@ -405,22 +405,22 @@ namespace Golem
             DateTimeOffset ahora = _puente.Ahora();
             // The 60 s count runs from the last pending answer, so every resume, even one that
             // does not knock, keeps the wait alive.
-            if ((ahora - espera.UltimaRespuesta).TotalSeconds > 60)
+            if ((ahora - espera.UltimaRespuesta).TotalSeconds > Puente.SEGUNDOS_SIN_RESUME)
             {
                 _puente.OlvidarEsperaDeConexion(espera, true);
                 return Fallo.De("guardian_wait_dropped",
                     "The wait '" + espera.CallId + "' was dropped: no resume came within "
-                    + 60 + " s of the last pending answer, and nothing knocks by itself.",
+                    + Puente.SEGUNDOS_SIN_RESUME + " s of the last pending answer, and nothing knocks by itself.",
                     "Call golem_connect again with wait=true if you still need the session.");
             }
             // The ten-minute limit runs from the first knock, whatever happened since. Example:
             // first knock at 12:00:00, a resume at 12:10:00 expires.
-            if ((ahora - espera.PrimerToque).TotalMinutes >= 10)
+            if ((ahora - espera.PrimerToque).TotalMinutes >= Puente.MINUTOS_DE_ESPERA)
             {
                 _puente.OlvidarEsperaDeConexion(espera, false);
                 return Fallo.De("guardian_wait_expired",
                     "The wait '" + espera.CallId + "' on " + espera.Puerta + " reached its "
-                    + 10 + " minutes and the session is still taken.",
+                    + Puente.MINUTOS_DE_ESPERA + " minutes and the session is still taken.",
                     "Knock again with wait=true if you still need it.");
             }
 
@@ -488,9 +488,8 @@ namespace Golem
             {
                 proximo = 0; // el toque ya esta en marcha
             }
-            // What is left of the ten minutes, in whole seconds and never negative; 600 has to
-            // match the limit in ReanudarEsperaAsync.
-            int queda = Math.Max(0, (int)Math.Ceiling(600d - (ahora - espera.PrimerToque).TotalSeconds));
+            // What is left of the ten minutes, in whole seconds and never negative.
+            int queda = Math.Max(0, (int)Math.Ceiling(Puente.MINUTOS_DE_ESPERA * 60d - (ahora - espera.PrimerToque).TotalSeconds));
 
             JsonObject salida = new JsonObject();
             salida["status"] = JsonValue.Create("pending");
@@ -545,8 +544,8 @@ namespace Golem
                 + " (golem_call with that resume works too)"
                 + (proximo > 0 ? " in about " + ConsejoDeResume(proximo) + " s" : " now")
                 + ": each resume knocks again at most once a minute, or as soon as the holder's time runs out,"
-                + " for up to " + 10 + " minutes. Nothing knocks by itself: without a resume within "
-                + 60 + " s the wait is dropped.");
+                + " for up to " + Puente.MINUTOS_DE_ESPERA + " minutes. Nothing knocks by itself: without a resume within "
+                + Puente.SEGUNDOS_SIN_RESUME + " s the wait is dropped.");
             return McpToolResult.Json(salida);
         }
 
@@ -676,7 +675,7 @@ namespace Golem
             }
 
             // Con la espera activada el toque se pide en modo espera.
-            int espera = informe != null && informe.Espera ? 1 : 2;
+            int espera = informe != null && informe.Espera ? TecnicoDelGuardian.ESPERA_SI : TecnicoDelGuardian.ESPERA_NO;
 
             // Un guardian se toca primero: lo que devuelve es la linea larga
             // con la que se abre.
