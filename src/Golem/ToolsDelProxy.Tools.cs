@@ -108,7 +108,7 @@ namespace Golem
         {
             // Probes with a 5000 ms timeout; a slow agent that misses it is treated as dead and
             // replaced.
-            Sondeo sondeo = await _puente.SondearAsync(vieja, 5000);
+            Sondeo sondeo = await _puente.SondearAsync(vieja, Puente.PLAZO_DE_SONDEO_MS);
             if (sondeo.Viva)
             {
                 // Viva: si es el MISMO agente se reusa; si es otro, se deja
@@ -138,7 +138,7 @@ namespace Golem
         private async Task<JsonNode> YaHaySesionAsync(
             Conexion dentro, string alias)
         {
-            Sondeo sondeo = await _puente.SondearAsync(dentro, 5000);
+            Sondeo sondeo = await _puente.SondearAsync(dentro, Puente.PLAZO_DE_SONDEO_MS);
             if (!(sondeo.Viva))
             {
                 // The replacement reason is kept only when the dead connection had this same
@@ -560,7 +560,7 @@ namespace Golem
                 {
                     o["guardian"] = conexion.Guardian.DeepClone();
                 }
-                Sondeo sondeo = await _puente.SondearAsync(conexion, 5000);
+                Sondeo sondeo = await _puente.SondearAsync(conexion, Puente.PLAZO_DE_SONDEO_MS);
                 o["alive"] = JsonValue.Create(sondeo.Viva);
                 o["alive_checked_at"] = JsonValue.Create(Fecha(DateTimeOffset.Now));
                 if (!(sondeo.Viva))
@@ -777,7 +777,7 @@ namespace Golem
                 // A waiting key has the form "door:<door>"; the prefix is taken off to find the
                 // saved wait.
                 EsperaDelGuardian espera = _puente.EsperaDe(
-                    clave.Substring("door:".Length));
+                    clave.Substring(Puente.ESCUCHA_PUERTA.Length));
                 // 600 s from when the wait was saved, never below 0; with no saved wait the answer
                 // is 0.
                 int queda = espera == null ? 0
@@ -831,7 +831,7 @@ namespace Golem
                         + " (eight digits or guardian:https://...).");
                     return null;
                 }
-                clave = "alias:" + dentro.Alias;
+                clave = Puente.ESCUCHA_ALIAS + dentro.Alias;
                 return PuntoDelBuzon.DeConexion(dentro);
             }
             if (!String.IsNullOrWhiteSpace(slot))
@@ -864,7 +864,7 @@ namespace Golem
                     fallo = GuardianViejo();
                     return null;
                 }
-                clave = "door:" + puerta;
+                clave = Puente.ESCUCHA_PUERTA + puerta;
                 return punto;
             }
             fallo = Fallo.De("argumento_obligatorio",
