@@ -725,7 +725,7 @@ namespace Golem
             salida["id"] = r.Cuerpo == null || r.Cuerpo["id"] == null ? null : r.Cuerpo["id"].DeepClone();
             salida["as"] = JsonValue.Create(punto.Rol);
             // As holder, with no 'to', the note goes to the first one waiting.
-            salida["to"] = JsonValue.Create(punto.Rol == "holder"
+            salida["to"] = JsonValue.Create(punto.Rol == PuntoDelBuzon.ROL_TITULAR
                 ? (String.IsNullOrWhiteSpace(para) ? "first waiting" : para.Trim())
                 : "holder");
             return McpToolResult.Json(salida);
@@ -772,7 +772,7 @@ namespace Golem
             salida["command_powershell"] = JsonValue.Create(EscuchaDelTecnico.ComandoPowerShell(programa, fichero));
             salida["events_url"] = JsonValue.Create(punto.UrlDeEventos());
             salida["as"] = JsonValue.Create(punto.Rol);
-            if (punto.Rol == "waiting")
+            if (punto.Rol == PuntoDelBuzon.ROL_ESPERA)
             {
                 // A waiting key has the form "door:<door>"; the prefix is taken off to find the
                 // saved wait.
@@ -794,8 +794,8 @@ namespace Golem
             salida["message"] = JsonValue.Create(
                 "Run 'command' with your Monitor tool (in PowerShell, 'command_powershell')."
                 + " It prints one JSON line per event and ends with a 'listen_ended' line when the "
-                + (punto.Rol == "holder" ? "connection" : "wait") + " closes. "
-                + (punto.Rol == "waiting"
+                + (punto.Rol == PuntoDelBuzon.ROL_TITULAR ? "connection" : "wait") + " closes. "
+                + (punto.Rol == PuntoDelBuzon.ROL_ESPERA
                     ? "On 'session_released' or 'session_yielded', knock again with golem_connect: nothing enters by itself."
                       + " Each knock while it is busy renews the wait token for another 10 minutes."
                     : "On 'note', answer with golem_notify (to = its 'from_id'); 'waiting' lists who is in line."));
@@ -944,7 +944,7 @@ namespace Golem
         {
             // 0 means no HTTP answer; 401 is checked before the route test; then come the specific
             // statuses.
-            bool delTenedor = punto.Rol == "holder";
+            bool delTenedor = punto.Rol == PuntoDelBuzon.ROL_TITULAR;
             if (r.Estado == 0)
             {
                 return Fallo.De("guardian_unreachable",
