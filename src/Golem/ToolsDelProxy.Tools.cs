@@ -977,11 +977,11 @@ namespace Golem
                                    : "Knock again with golem_connect: if the session is taken, the busy answer puts you back in line.");
                 case 413:
                     return Fallo.De("note_too_large",
-                        "The note is longer than " + 2048 + " bytes.",
+                        "The note is longer than " + BuzonDelGuardian.TOPE_TEXTO + " bytes.",
                         "Make it shorter: notes are for coordinating, not for files.");
                 case 429:
                     return Fallo.De("too_many_notes",
-                        "You already have " + 20 + " notes the other technician has not received.",
+                        "You already have " + BuzonDelGuardian.TOPE_PENDIENTES + " notes the other technician has not received.",
                         "Wait until they read them before sending more.");
                 case 400:
                     return Fallo.De("note_invalid",
