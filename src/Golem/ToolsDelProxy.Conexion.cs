@@ -250,10 +250,10 @@ namespace Golem
             // Trades a twelve-digit Golem number for the long line: split into slot and check,
             // claim at the portal, decrypt with the check. On any failure Linea stays "" and Fallo
             // is set.
-            string sitio;
+            string ranura;
             string check;
             NumeroResuelto salida = new NumeroResuelto();
-            if (!Cita.Partir(numero, out sitio, out check))
+            if (!Cita.Partir(numero, out ranura, out check))
             {
                 salida.Fallo = Fallo.De("numero_invalido",
                     "'" + numero + "' is not a Golem number.",
@@ -264,7 +264,7 @@ namespace Golem
 
             // Only a verifier derived from the check is sent; the check itself stays here and is
             // the key that decrypts the blob.
-            RespuestaDelPortal recibo = Portal.Reclamar(sitio, Cita.Verificador(check, sitio));
+            RespuestaDelPortal recibo = Portal.Reclamar(ranura, Cita.Verificador(check, ranura));
             if (!recibo.Ok)
             {
                 salida.Fallo = FalloDelNumero(recibo.Error);
@@ -276,7 +276,7 @@ namespace Golem
             if (String.IsNullOrWhiteSpace(linea))
             {
                 salida.Fallo = Fallo.De("numero_no_abre",
-                    "The portal gave the appointment for slot " + sitio + " but it did not decrypt: the last eight digits are not the right ones.",
+                    "The portal gave the appointment for slot " + ranura + " but it did not decrypt: the last eight digits are not the right ones.",
                     "Ask the person at the other machine to read you the number again. That appointment "
                     + "is already spent, so they have to press the button again and give you the NEW number.");
                 return salida;
@@ -575,8 +575,8 @@ namespace Golem
         // barra final) o "slot:<ranura>". Las demas formas no tienen espera.
         private static string PuertaDeLaUrl(string pegado)
         {
-            string sitio;
-            string quedo;
+            string ranura;
+            string pin;
             string bruto = (pegado ?? "").Trim();
             // The "golem_connect " prefix is stripped here too, so a pasted whole line still maps
             // to its door.
@@ -588,9 +588,9 @@ namespace Golem
             {
                 return bruto.TrimEnd('/').ToLowerInvariant();
             }
-            if (TecnicoDelGuardian.PartirRanura(bruto, out sitio, out quedo))
+            if (TecnicoDelGuardian.PartirRanura(bruto, out ranura, out pin))
             {
-                return "slot:" + sitio;
+                return "slot:" + ranura;
             }
             return null;
         }
@@ -701,26 +701,26 @@ namespace Golem
             {
                 // The slot knock only gets what is left of this call's budget, at least 1 s.
                 int segundos = SegundosQueQuedan(SegundosPorLlamada, reloj.ElapsedMilliseconds);
-                ToqueDelTecnico dentro = await ToqueDeLaRanuraAsync(ranura, pin, sesionDelClaude, espera, ct, segundos);
+                ToqueDelTecnico enRanura = await ToqueDeLaRanuraAsync(ranura, pin, sesionDelClaude, espera, ct, segundos);
                 // A null result means the knock is still on its way; the task stays in _enCurso
                 // and this call answers pending.
-                if (dentro == null)
+                if (enRanura == null)
                 {
                     informe.EnCurso = true;
                     return EnCurso(ranura, (int)(reloj.ElapsedMilliseconds / 1000L));
                 }
-                if (dentro.Fallo != null)
+                if (enRanura.Fallo != null)
                 {
-                    _puente.GuardarEspera(puerta, dentro.Espera);
-                    informe.Ocupado = dentro.Espera != null;
-                    AnotarBuzon(puerta, dentro.Fallo, dentro.Espera != null, informe);
-                    return dentro.Fallo;
+                    _puente.GuardarEspera(puerta, enRanura.Espera);
+                    informe.Ocupado = enRanura.Espera != null;
+                    AnotarBuzon(puerta, enRanura.Fallo, enRanura.Espera != null, informe);
+                    return enRanura.Fallo;
                 }
-                pegado = dentro.Linea;
-                guardian = dentro.Guardian;
-                identidad = dentro.Identidad;
-                nota = dentro.Nota;
-                relevo = dentro.Relevo;
+                pegado = enRanura.Linea;
+                guardian = enRanura.Guardian;
+                identidad = enRanura.Identidad;
+                nota = enRanura.Nota;
+                relevo = enRanura.Relevo;
             }
 
             // El numero de Golem se cambia en el portal por la linea, que llega

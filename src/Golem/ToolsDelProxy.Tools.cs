@@ -758,10 +758,10 @@ namespace Golem
                     CarpetaDelTecnico ?? TecnicoDelGuardian.Carpeta(), punto,
                     _puente.EscuchaDe(clave));
             }
-            catch (Exception fall)
+            catch (Exception e)
             {
                 return Fallo.De("listen_file",
-                    "Could not write the listen file: " + fall.Message,
+                    "Could not write the listen file: " + e.Message,
                     "Check that %APPDATA%\\Golem can be written by this account.");
             }
             _puente.GuardarEscucha(clave, fichero);
@@ -918,8 +918,8 @@ namespace Golem
                     return respuesta;
                 }
                 interior["wait"] = JsonValue.Create("guardian_too_old");
-                string acabe = interior["recovery"] == null ? "" : interior["recovery"].GetValue<string>() + " ";
-                interior["recovery"] = JsonValue.Create(acabe
+                string previa = interior["recovery"] == null ? "" : interior["recovery"].GetValue<string>() + " ";
+                interior["recovery"] = JsonValue.Create(previa
                     + "Waiting in line (wait=true) needs a guardian 1.6 or later,"
                     + " and this one is older: there is no line, no notes and no events."
                     + " Knock again later, or ask the other technician another way.");
