@@ -91,7 +91,7 @@ namespace Golem
         /// <summary>
         /// Timeout in seconds handed to the credential renewal call.
         /// </summary>
-        public int SegundosDeRenovacion { get; set; } = 15;
+        public int SegundosDeRenovacion { get; set; } = TecnicoDelGuardian.SEGUNDOS_DE_RENOVACION;
 
         /// <summary>
         /// Clock for credential renewal and listen expiry; settable so tests can move time. Wait
@@ -103,12 +103,12 @@ namespace Golem
         /// How long the portal knock may keep claiming an answer; at the default 120 s it outlasts
         /// one call (45 s), which is why slot knocks are kept in _enCurso.
         /// </summary>
-        public int SegundosDeReclamo { get; set; } = 120;
+        public int SegundosDeReclamo { get; set; } = TecnicoDelGuardian.SEGUNDOS_DE_RECLAMO;
 
         /// <summary>
         /// Pause between claims on the portal while waiting for the guardian's answer.
         /// </summary>
-        public int MsEntreReclamos { get; set; } = 2000;
+        public int MsEntreReclamos { get; set; } = TecnicoDelGuardian.MS_ENTRE_RECLAMOS;
 
         /// <summary>
         /// Upper bound in seconds for waiting until the tunnel host name resolves after a
@@ -125,7 +125,7 @@ namespace Golem
         /// The call budget for a slot knock: whatever it leaves after the time already spent is how
         /// long ToqueDeLaRanuraAsync waits before answering pending.
         /// </summary>
-        public int SegundosPorLlamada { get; set; } = 45;
+        public int SegundosPorLlamada { get; set; } = SEGUNDOS_POR_LLAMADA;
 
         /// <summary>
         /// Program put into the golem_listen command; when null, ListenAsync falls back to
