@@ -45,7 +45,7 @@ public class Movido
 
     public Movido()
     {
-        this.Fallidos = new System.Text.Json.Nodes.JsonArray();
+        this.Fallidos = new JsonArray();
         this.Terminado = true;
         this.Continuar = null;
     }
@@ -81,7 +81,7 @@ public static class Transferencia
     {
         try
         {
-            var crudo = System.Environment.GetEnvironmentVariable(VARIABLE);
+            var crudo = Environment.GetEnvironmentVariable(VARIABLE);
             int s;
             if (!string.IsNullOrWhiteSpace(crudo) && int.TryParse(crudo.Trim(), out s) && s >= 1 && s <= SEGUNDOS_MAXIMOS)
             {
@@ -91,7 +91,7 @@ public static class Transferencia
                 return s;
             }
         }
-        catch (System.Exception)
+        catch (Exception)
         {
         }
         return porDefecto;
@@ -187,7 +187,7 @@ public static class Transferencia
         {
             return string.Equals(texto, patron, StringComparison.OrdinalIgnoreCase);
         }
-        var rex = new System.Text.StringBuilder();
+        var rex = new StringBuilder();
         rex.Append('^');
         var pat = patron;
         for (var i = 0; i < pat.Length; i++)
@@ -205,11 +205,11 @@ public static class Transferencia
             }
             // Every other character is escaped so dots, brackets and the like in a pattern are
             // taken literally; only * and ? are wildcards.
-            rex.Append(System.Text.RegularExpressions.Regex.Escape(c.ToString()));
+            rex.Append(Regex.Escape(c.ToString()));
         }
         // Anchored at both ends: "*.log" matches "a.log" but not "a.log.bak".
         rex.Append('$');
-        return System.Text.RegularExpressions.Regex.IsMatch(texto, rex.ToString(), System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        return Regex.IsMatch(texto, rex.ToString(), RegexOptions.IgnoreCase);
     }
 
     public static List<FicheroAMover> Listar(string carpeta, List<string> patrones)
@@ -365,7 +365,7 @@ public static class Transferencia
         var direccion = continuar.Trim();
         // The last separator is used, so a path that itself contains "|" still splits at the
         // offset.
-        var sep = direccion.LastIndexOf(Transferencia.SEPARADOR_DE_TROZO);
+        var sep = direccion.LastIndexOf(SEPARADOR_DE_TROZO);
         if (sep < 0)
         {
             return false;
@@ -490,7 +490,7 @@ public class CableDeTrozos
     public CableDeTrozos(string pin)
     {
         _sockets = new List<Socket>();
-        var manillas = new System.Net.Http.SocketsHttpHandler();
+        var manillas = new SocketsHttpHandler();
         // Every connection goes through ConectarAsync so its socket is recorded and Cortar can
         // close it.
         manillas.ConnectCallback = (c, t) => new ValueTask<Stream>(ConectarAsync(c, t));
@@ -501,9 +501,9 @@ public class CableDeTrozos
             // exactly, in place of the normal chain check; without one the default validation
             // stays.
             manillas.SslOptions.RemoteCertificateValidationCallback = (_, cert, _, _) =>
-                cert != null && string.Equals(Talvivio.Mcp.Http.Fingerprint(new System.Security.Cryptography.X509Certificates.X509Certificate2(cert)), huella, StringComparison.Ordinal);
+                cert != null && string.Equals(Talvivio.Mcp.Http.Fingerprint(new X509Certificate2(cert)), huella, StringComparison.Ordinal);
         }
-        Cliente = new System.Net.Http.HttpClient(manillas);
+        Cliente = new HttpClient(manillas);
         // No HttpClient timeout: calls are cut by TijeraDeTrozo instead.
         Cliente.Timeout = Timeout.InfiniteTimeSpan;
     }
@@ -534,15 +534,15 @@ public class CableDeTrozos
         }
     }
 
-    private async Task<Stream> ConectarAsync(System.Net.Http.SocketsHttpConnectionContext c, CancellationToken ct)
+    private async Task<Stream> ConectarAsync(SocketsHttpConnectionContext c, CancellationToken ct)
     {
-        var nuevo = new Socket(System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp);
+        var nuevo = new Socket(SocketType.Stream, ProtocolType.Tcp);
         try
         {
             nuevo.NoDelay = true;
             // Linger of zero means closing sends a reset, so a cut connection is dropped
             // immediately.
-            nuevo.LingerState = new System.Net.Sockets.LingerOption(true, 0);
+            nuevo.LingerState = new LingerOption(true, 0);
             await nuevo.ConnectAsync(c.DnsEndPoint, ct);
         }
         catch
@@ -559,7 +559,7 @@ public class CableDeTrozos
             Conexiones++;
         }
         // The stream owns the socket, so disposing the stream closes it.
-        return new System.Net.Sockets.NetworkStream(nuevo, true);
+        return new NetworkStream(nuevo, true);
     }
 }
 
