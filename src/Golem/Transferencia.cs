@@ -384,7 +384,7 @@ public static class Transferencia
 
     public static bool EsParcial(string relativa)
     {
-        return relativa != null && relativa.EndsWith(".golem-partial", StringComparison.OrdinalIgnoreCase);
+        return relativa != null && relativa.EndsWith(RutasDeFicheros.SUFIJO_PARCIAL, StringComparison.OrdinalIgnoreCase);
     }
 
     public static string Unir(string raiz, string relativa)
@@ -587,7 +587,7 @@ public class TijeraDeTrozo : IDisposable
         this._corte = CancellationTokenSource.CreateLinkedTokenSource(ct);
         // One-shot timer: when ms elapses, Disparar cuts every open connection of the cable and
         // cancels the token.
-        this._reloj = new Timer(delegate (object? o) { this.Disparar(); }, null, ms, -1);
+        this._reloj = new Timer(delegate (object? o) { this.Disparar(); }, null, ms, Timeout.Infinite);
     }
 
     private void Disparar()
