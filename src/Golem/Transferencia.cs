@@ -214,15 +214,15 @@ public static class Transferencia
 
     public static List<FicheroAMover> Listar(string carpeta, List<string> patrones)
     {
-        int quitados_aqui;
-        return Listar(carpeta, patrones, null, out quitados_aqui);
+        int fueraPorIncluir;
+        return Listar(carpeta, patrones, null, out fueraPorIncluir);
     }
 
     // Las dos cuentas son indispensables: si somos nosotros quien no deja llegar un fichero, hay que decirlo y que se decida.
     public static List<FicheroAMover> Listar(string carpeta, List<string> patrones, List<string> incluir, out int fueraPorIncluir)
     {
-        int a;
-        return Listar(carpeta, patrones, incluir, out fueraPorIncluir, out a);
+        int fueraPorExcluir;
+        return Listar(carpeta, patrones, incluir, out fueraPorIncluir, out fueraPorExcluir);
     }
 
     public static List<FicheroAMover> Listar(string carpeta, List<string> patrones, List<string> incluir, out int fueraPorIncluir, out int fueraPorExcluir)
@@ -266,8 +266,8 @@ public static class Transferencia
 
     public static List<FicheroAMover> DeJson(JsonNode arbol, List<string> patrones)
     {
-        int a;
-        return DeJson(arbol, patrones, null, out a);
+        int fueraPorIncluir;
+        return DeJson(arbol, patrones, null, out fueraPorIncluir);
     }
 
     public static List<FicheroAMover> DeJson(JsonNode arbol, List<string> patrones, List<string> incluir, out int fueraPorIncluir)
@@ -490,20 +490,20 @@ public class CableDeTrozos
     public CableDeTrozos(string pin)
     {
         _sockets = new List<Socket>();
-        var manillas = new SocketsHttpHandler();
+        var manejador = new SocketsHttpHandler();
         // Every connection goes through ConectarAsync so its socket is recorded and Cortar can
         // close it.
-        manillas.ConnectCallback = (c, t) => new ValueTask<Stream>(ConectarAsync(c, t));
+        manejador.ConnectCallback = (c, t) => new ValueTask<Stream>(ConectarAsync(c, t));
         var huella = Talvivio.Mcp.Http.NormalizeFingerprint(pin);
         if (huella.Length > 0)
         {
             // With a pin, the certificate is accepted only when its fingerprint equals the pin
             // exactly, in place of the normal chain check; without one the default validation
             // stays.
-            manillas.SslOptions.RemoteCertificateValidationCallback = (_, cert, _, _) =>
+            manejador.SslOptions.RemoteCertificateValidationCallback = (_, cert, _, _) =>
                 cert != null && string.Equals(Talvivio.Mcp.Http.Fingerprint(new X509Certificate2(cert)), huella, StringComparison.Ordinal);
         }
-        Cliente = new HttpClient(manillas);
+        Cliente = new HttpClient(manejador);
         // No HttpClient timeout: calls are cut by TijeraDeTrozo instead.
         Cliente.Timeout = Timeout.InfiniteTimeSpan;
     }
