@@ -189,10 +189,9 @@ public static class Transferencia
         }
         var rex = new StringBuilder();
         rex.Append('^');
-        var pat = patron;
-        for (var i = 0; i < pat.Length; i++)
+        for (var i = 0; i < patron.Length; i++)
         {
-            var c = pat[i];
+            var c = patron[i];
             if (c == '*')
             {
                 rex.Append(".*");
