@@ -102,13 +102,13 @@ namespace Golem
         }
 
         // -- Lo que pasa cuando ya había un alias con ese nombre -----------
-        private async System.Threading.Tasks.Task<JsonNode> ResolverAliasAsync(
+        private async Task<JsonNode> ResolverAliasAsync(
             Conexion vieja, LineaDeConexion linea, string alias,
-            System.Threading.CancellationToken ct)
+            CancellationToken ct)
         {
             // Probes with a 5000 ms timeout; a slow agent that misses it is treated as dead and
             // replaced.
-            Sondeo sondeo = await _puente.SondearAsync(vieja, 5000);
+            Sondeo sondeo = await _puente.SondearAsync(vieja, Puente.PLAZO_DE_SONDEO_MS);
             if (sondeo.Viva)
             {
                 // Viva: si es el MISMO agente se reusa; si es otro, se deja
@@ -135,10 +135,10 @@ namespace Golem
 
         // Ya hay una conexion por ese guardian: si esta viva no se toca otra
         // vez; si ha muerto, se suelta y se deja pasar.
-        private async System.Threading.Tasks.Task<JsonNode> YaHaySesionAsync(
+        private async Task<JsonNode> YaHaySesionAsync(
             Conexion dentro, string alias)
         {
-            Sondeo sondeo = await _puente.SondearAsync(dentro, 5000);
+            Sondeo sondeo = await _puente.SondearAsync(dentro, Puente.PLAZO_DE_SONDEO_MS);
             if (!(sondeo.Viva))
             {
                 // The replacement reason is kept only when the dead connection had this same
@@ -169,7 +169,7 @@ namespace Golem
         }
 
         // Una conexion reusada: sus datos, y el host preguntado otra vez.
-        private async System.Threading.Tasks.Task<JsonNode> ReusadaAsync(Conexion vieja, string mensaje)
+        private async Task<JsonNode> ReusadaAsync(Conexion vieja, string mensaje)
         {
             JsonObject o = RespuestaDeConexion(vieja, new JsonArray());
             o["reused"] = JsonValue.Create(true);
@@ -179,13 +179,13 @@ namespace Golem
         }
 
         // -- Abrir ---------------------------------------------------------
-        private async System.Threading.Tasks.Task<JsonNode> AbrirAsync(
-            LineaDeConexion linea, string alias, System.Threading.CancellationToken ct)
+        private async Task<JsonNode> AbrirAsync(
+            LineaDeConexion linea, string alias, CancellationToken ct)
         {
             // Header names are compared ignoring case, so the licence headers cannot add a second
             // Authorization.
             Dictionary<string, string> cabeceras =
-                new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
+                new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             cabeceras["Authorization"] = "Bearer " + linea.Token;
             PonerLicencia(cabeceras, _licencia);
             HttpTransport transporte = new HttpTransport(linea.Endpoint(), cabeceras, 250);
@@ -212,7 +212,7 @@ namespace Golem
             sesion.StartReader();
             // Initialize and List block, so they run on the thread pool, each with a 30,000 ms
             // timeout.
-            RpcResponse saludo = await System.Threading.Tasks.Task.Run(
+            RpcResponse saludo = await Task.Run(
                 () => sesion.Initialize("golem-proxy", Arranque.Version(), 30000));
             if (saludo == null || saludo.IsError || !sesion.Initialized)
             {
@@ -224,7 +224,7 @@ namespace Golem
                 return porQue;
             }
 
-            McpToolList lista = await System.Threading.Tasks.Task.Run(
+            McpToolList lista = await Task.Run(
                 () => McpTools.List(sesion, 30000));
             if (!lista.Ok)
             {
@@ -424,11 +424,11 @@ namespace Golem
 
         // Lo que contesta la máquina sobre SÍ misma. No es fatal si falla:
         // devuelve null y la conexion sigue.
-        private async System.Threading.Tasks.Task<JsonNode> HostRemotoAsync(Conexion conexion)
+        private async Task<JsonNode> HostRemotoAsync(Conexion conexion)
         {
             try
             {
-                McpToolCall resultado = await System.Threading.Tasks.Task.Run(
+                McpToolCall resultado = await Task.Run(
                     () => McpTools.Call(conexion.Sesion, "host_info", "{}", 30000));
                 if (resultado.Ok && !resultado.IsError)
                 {
@@ -452,8 +452,8 @@ namespace Golem
         // Fuera una conexión --todas sus tools a la vez-- o todas, soltando
         // tambien la sesion del guardian si la habia.
 
-        private async System.Threading.Tasks.Task<JsonNode> DisconnectAsync(
-            JsonNode args, System.Threading.CancellationToken ct)
+        private async Task<JsonNode> DisconnectAsync(
+            JsonNode args, CancellationToken ct)
         {
             string alias = McpArgs.Str(args, "alias", null);
             JsonArray cerradas = new JsonArray();
@@ -542,7 +542,7 @@ namespace Golem
         // Cuántas conexiones hay, desde cuándo, cuántas tools tiene cada una
         // y si el agente sigue vivo ahora mismo.
 
-        private async System.Threading.Tasks.Task<JsonNode> StatusConSondeoAsync(JsonNode args)
+        private async Task<JsonNode> StatusConSondeoAsync(JsonNode args)
         {
             JsonArray arr = new JsonArray();
             foreach (Conexion conexion in _puente.Conexiones())
@@ -560,7 +560,7 @@ namespace Golem
                 {
                     o["guardian"] = conexion.Guardian.DeepClone();
                 }
-                Sondeo sondeo = await _puente.SondearAsync(conexion, 5000);
+                Sondeo sondeo = await _puente.SondearAsync(conexion, Puente.PLAZO_DE_SONDEO_MS);
                 o["alive"] = JsonValue.Create(sondeo.Viva);
                 o["alive_checked_at"] = JsonValue.Create(Fecha(DateTimeOffset.Now));
                 if (!(sondeo.Viva))
@@ -619,14 +619,14 @@ namespace Golem
             return o;
         }
 
-        private System.Threading.Tasks.Task<JsonNode> StatusAsync(JsonNode args, System.Threading.CancellationToken ct)
+        private Task<JsonNode> StatusAsync(JsonNode args, CancellationToken ct)
         {
             return StatusConSondeoAsync(args);
         }
 
         // -- golem_tools ---------------------------------------------------
-        private async System.Threading.Tasks.Task<JsonNode> ToolsAsync(
-            JsonNode args, System.Threading.CancellationToken ct)
+        private async Task<JsonNode> ToolsAsync(
+            JsonNode args, CancellationToken ct)
         {
             JsonNode mal;
             Conexion conexion = _puente.Elegir(args, out mal);
@@ -635,7 +635,7 @@ namespace Golem
                 return mal;
             }
 
-            McpToolList lista = await System.Threading.Tasks.Task.Run(
+            McpToolList lista = await Task.Run(
                 () => McpTools.List(conexion.Sesion, 30000));
             if (!lista.Ok)
             {
@@ -659,8 +659,8 @@ namespace Golem
         // Una llamada nunca bloquea mas que el tope del puente: pasado eso
         // contesta pending con un call_id, y 'resume' sigue esperando por la
         // misma llamada (o por la espera de un connect).
-        private async System.Threading.Tasks.Task<JsonNode> CallAsync(
-            JsonNode args, System.Threading.CancellationToken ct)
+        private async Task<JsonNode> CallAsync(
+            JsonNode args, CancellationToken ct)
         {
             string resume = McpArgs.Str(args, "resume", null);
             if (!String.IsNullOrWhiteSpace(resume))
@@ -697,8 +697,8 @@ namespace Golem
 
         // -- El buzon del guardian -----------------------------------------
 
-        private async System.Threading.Tasks.Task<JsonNode> NotifyAsync(
-            JsonNode args, System.Threading.CancellationToken ct)
+        private async Task<JsonNode> NotifyAsync(
+            JsonNode args, CancellationToken ct)
         {
             JsonNode mal;
             string clave;
@@ -725,14 +725,14 @@ namespace Golem
             salida["id"] = r.Cuerpo == null || r.Cuerpo["id"] == null ? null : r.Cuerpo["id"].DeepClone();
             salida["as"] = JsonValue.Create(punto.Rol);
             // As holder, with no 'to', the note goes to the first one waiting.
-            salida["to"] = JsonValue.Create(punto.Rol == "holder"
+            salida["to"] = JsonValue.Create(punto.Rol == PuntoDelBuzon.ROL_TITULAR
                 ? (String.IsNullOrWhiteSpace(para) ? "first waiting" : para.Trim())
                 : "holder");
             return McpToolResult.Json(salida);
         }
 
-        private async System.Threading.Tasks.Task<JsonNode> ListenAsync(
-            JsonNode args, System.Threading.CancellationToken ct)
+        private async Task<JsonNode> ListenAsync(
+            JsonNode args, CancellationToken ct)
         {
             JsonNode mal;
             string clave;
@@ -758,10 +758,10 @@ namespace Golem
                     CarpetaDelTecnico ?? TecnicoDelGuardian.Carpeta(), punto,
                     _puente.EscuchaDe(clave));
             }
-            catch (Exception fall)
+            catch (Exception e)
             {
                 return Fallo.De("listen_file",
-                    "Could not write the listen file: " + fall.Message,
+                    "Could not write the listen file: " + e.Message,
                     "Check that %APPDATA%\\Golem can be written by this account.");
             }
             _puente.GuardarEscucha(clave, fichero);
@@ -772,12 +772,12 @@ namespace Golem
             salida["command_powershell"] = JsonValue.Create(EscuchaDelTecnico.ComandoPowerShell(programa, fichero));
             salida["events_url"] = JsonValue.Create(punto.UrlDeEventos());
             salida["as"] = JsonValue.Create(punto.Rol);
-            if (punto.Rol == "waiting")
+            if (punto.Rol == PuntoDelBuzon.ROL_ESPERA)
             {
                 // A waiting key has the form "door:<door>"; the prefix is taken off to find the
                 // saved wait.
                 EsperaDelGuardian espera = _puente.EsperaDe(
-                    clave.Substring("door:".Length));
+                    clave.Substring(Puente.ESCUCHA_PUERTA.Length));
                 // 600 s from when the wait was saved, never below 0; with no saved wait the answer
                 // is 0.
                 int queda = espera == null ? 0
@@ -794,8 +794,8 @@ namespace Golem
             salida["message"] = JsonValue.Create(
                 "Run 'command' with your Monitor tool (in PowerShell, 'command_powershell')."
                 + " It prints one JSON line per event and ends with a 'listen_ended' line when the "
-                + (punto.Rol == "holder" ? "connection" : "wait") + " closes. "
-                + (punto.Rol == "waiting"
+                + (punto.Rol == PuntoDelBuzon.ROL_TITULAR ? "connection" : "wait") + " closes. "
+                + (punto.Rol == PuntoDelBuzon.ROL_ESPERA
                     ? "On 'session_released' or 'session_yielded', knock again with golem_connect: nothing enters by itself."
                       + " Each knock while it is busy renews the wait token for another 10 minutes."
                     : "On 'note', answer with golem_notify (to = its 'from_id'); 'waiting' lists who is in line."));
@@ -831,7 +831,7 @@ namespace Golem
                         + " (eight digits or guardian:https://...).");
                     return null;
                 }
-                clave = "alias:" + dentro.Alias;
+                clave = Puente.ESCUCHA_ALIAS + dentro.Alias;
                 return PuntoDelBuzon.DeConexion(dentro);
             }
             if (!String.IsNullOrWhiteSpace(slot))
@@ -864,7 +864,7 @@ namespace Golem
                     fallo = GuardianViejo();
                     return null;
                 }
-                clave = "door:" + puerta;
+                clave = Puente.ESCUCHA_PUERTA + puerta;
                 return punto;
             }
             fallo = Fallo.De("argumento_obligatorio",
@@ -918,8 +918,8 @@ namespace Golem
                     return respuesta;
                 }
                 interior["wait"] = JsonValue.Create("guardian_too_old");
-                string acabe = interior["recovery"] == null ? "" : interior["recovery"].GetValue<string>() + " ";
-                interior["recovery"] = JsonValue.Create(acabe
+                string previa = interior["recovery"] == null ? "" : interior["recovery"].GetValue<string>() + " ";
+                interior["recovery"] = JsonValue.Create(previa
                     + "Waiting in line (wait=true) needs a guardian 1.6 or later,"
                     + " and this one is older: there is no line, no notes and no events."
                     + " Knock again later, or ask the other technician another way.");
@@ -944,7 +944,7 @@ namespace Golem
         {
             // 0 means no HTTP answer; 401 is checked before the route test; then come the specific
             // statuses.
-            bool delTenedor = punto.Rol == "holder";
+            bool delTenedor = punto.Rol == PuntoDelBuzon.ROL_TITULAR;
             if (r.Estado == 0)
             {
                 return Fallo.De("guardian_unreachable",
@@ -977,11 +977,11 @@ namespace Golem
                                    : "Knock again with golem_connect: if the session is taken, the busy answer puts you back in line.");
                 case 413:
                     return Fallo.De("note_too_large",
-                        "The note is longer than " + 2048 + " bytes.",
+                        "The note is longer than " + BuzonDelGuardian.TOPE_TEXTO + " bytes.",
                         "Make it shorter: notes are for coordinating, not for files.");
                 case 429:
                     return Fallo.De("too_many_notes",
-                        "You already have " + 20 + " notes the other technician has not received.",
+                        "You already have " + BuzonDelGuardian.TOPE_PENDIENTES + " notes the other technician has not received.",
                         "Wait until they read them before sending more.");
                 case 400:
                     return Fallo.De("note_invalid",
