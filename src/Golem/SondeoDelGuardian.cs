@@ -193,7 +193,7 @@ public class SondeoDelGuardian
         _candado = new object();
         _ultimoMovimiento = DateTimeOffset.UtcNow;
         FabricaDeCloudflared = () => new Cloudflared();
-        Doh = "https://1.1.1.1/dns-query";
+        Doh = DnsSinCache.DOH;
         Resuelve = h => DnsSinCache.ResuelveFuera(h, Doh, AnotarDnsLocal);
         SegundosDeDns = SEGUNDOS_DE_DNS;
         PasoDeDnsMs = PASO_DE_DNS_MS;
