@@ -169,7 +169,7 @@ public class SondeoDelGuardian
     /// <summary>Seconds without movement before going to rest.</summary>
     public int SegundosParaReposo { get; set; } = SEGUNDOS_PARA_REPOSO;
     /// <summary>Random number between 0 and 1 for the noise in the wait.</summary>
-    public Func<double> Azar { get; set; } = () => System.Random.Shared.NextDouble();
+    public Func<double> Azar { get; set; } = () => Random.Shared.NextDouble();
     /// <summary>Mockable clock.</summary>
     public Func<DateTimeOffset> Ahora { get; set; } = () => DateTimeOffset.UtcNow;
     /// <param name="cerradura">What the portal says: port, slot and rate.</param>
@@ -457,7 +457,7 @@ public class SondeoDelGuardian
             // The nonce is read before the ticket goes to the listener, so a reply can still be
             // published under it when opening fails; a body that is not JSON, or a nonce that is
             // not a string, leaves it null.
-            if (System.Text.Json.Nodes.JsonNode.Parse(cuerpo) is System.Text.Json.Nodes.JsonObject nodo && nodo["nonce"] != null)
+            if (JsonNode.Parse(cuerpo) is JsonObject nodo && nodo["nonce"] != null)
                 nonce = nodo["nonce"]!.GetValue<string>();
         }
         catch (Exception)
@@ -521,7 +521,7 @@ public class SondeoDelGuardian
         {
             // On success the listener's own JSON is published as it stands, with the nonce and
             // signature added on top.
-            publicado = (System.Text.Json.Nodes.JsonNode.Parse(r.Cuerpo) as JsonObject)!;
+            publicado = (JsonNode.Parse(r.Cuerpo) as JsonObject)!;
         }
         else
         {
@@ -585,9 +585,9 @@ public class SondeoDelGuardian
         // The public key goes in before the signature is made, but the signed text covers only
         // nonce, epk, iv, blob and error, so adding fields in another order does not change the
         // signature.
-        publicado.Add("guardian", System.Convert.ToBase64String(ec.ExportSubjectPublicKeyInfo()));
+        publicado.Add("guardian", Convert.ToBase64String(ec.ExportSubjectPublicKeyInfo()));
         var firma = ec.SignData(System.Text.Encoding.UTF8.GetBytes(TextoFirmado(publicado)), System.Security.Cryptography.HashAlgorithmName.SHA256);
-        publicado.Add("gsig", System.Convert.ToBase64String(firma));
+        publicado.Add("gsig", Convert.ToBase64String(firma));
     }
 
     /// <summary>
@@ -707,7 +707,7 @@ public class SondeoDelGuardian
             var ruta = RutaDeLaPausa();
             if (!File.Exists(ruta))
                 return;
-            var nodo = System.Text.Json.Nodes.JsonNode.Parse(File.ReadAllText(ruta)) as JsonObject;
+            var nodo = JsonNode.Parse(File.ReadAllText(ruta)) as JsonObject;
             // Any missing field or wrong type throws and goes to the catch, which deletes the
             // file.
             var hasta = DateTimeOffset.Parse(nodo!["until"]!.GetValue<string>(),
