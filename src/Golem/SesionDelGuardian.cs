@@ -94,12 +94,12 @@ namespace Golem
         {
             // The field is copied once so that the three checks all see the same cesión even if
             // another thread replaces it.
-            CesionDelGuardian conteo = UltimaCesion;
-            if (conteo != null
-                && string.Equals(conteo.HuellaDeA, huella, StringComparison.Ordinal)
-                && (ahora - conteo.Cuando).TotalMinutes < MINUTOS_DEL_RELEVO)
+            CesionDelGuardian cesion = UltimaCesion;
+            if (cesion != null
+                && string.Equals(cesion.HuellaDeA, huella, StringComparison.Ordinal)
+                && (ahora - cesion.Cuando).TotalMinutes < MINUTOS_DEL_RELEVO)
             {
-                return conteo;
+                return cesion;
             }
             return null;
         }
@@ -109,14 +109,14 @@ namespace Golem
         {
             lock (_candado)
             {
-                CesionDelGuardian conteo = RelevoPara(huella, ahora);
-                if (conteo != null)
+                CesionDelGuardian cesion = RelevoPara(huella, ahora);
+                if (cesion != null)
                 {
                     // Cleared under the lock so two concurrent takeovers by the same fingerprint
                     // cannot both succeed.
                     UltimaCesion = null;
                 }
-                return conteo;
+                return cesion;
             }
         }
 
@@ -233,16 +233,16 @@ namespace Golem
         /// <summary>Lo mismo, diciendo si espera turno; si entra alguien nuevo en la cola, el titular recibe el aviso <c>waiting</c>.</summary>
         public EsperanteDelGuardian Apuntar(string huella, string titular, string sessionRef, DateTimeOffset ahora, bool espera)
         {
-            bool viejo;
+            bool entra;
             // Read before Cola.Apuntar changes the queue, so the log below can tell a waiter who
             // drops out from one who was never queued.
             bool yaHabiaEsperado = Cola.Posicion(huella, ahora) > 0;
-            EsperanteDelGuardian esperante = Cola.Apuntar(huella, titular, sessionRef, ahora, espera, out viejo);
+            EsperanteDelGuardian esperante = Cola.Apuntar(huella, titular, sessionRef, ahora, espera, out entra);
             Buzon.Registrar(esperante);
             VigenciaDelGuardian vigente = _vigente;
             // Only a newcomer to the queue makes the holder hear a "waiting" notice; a repeat
             // knock from someone already queued stays silent.
-            if (viejo && vigente != null)
+            if (entra && vigente != null)
             {
                 JsonObject aviso = new JsonObject();
                 aviso.Add("type", JsonValue.Create("waiting"));
@@ -251,7 +251,7 @@ namespace Golem
             }
             if (_log != null)
             {
-                if (viejo)
+                if (entra)
                 {
                     _log.Nota("queue: " + titular + " is waiting for the session (#" + Cola.Posicion(huella, ahora) + " of " + Cola.Cuantos(ahora) + ")");
                 }
@@ -441,11 +441,11 @@ namespace Golem
                 v.Id = Convert.ToHexString(RandomNumberGenerator.GetBytes(4));
                 v.Abierta = DateTimeOffset.UtcNow;
                 v.SessionRef = sessionRef;
-                Apagado hablador = new Apagado(null);
+                Apagado apagado = new Apagado(null);
                 // The idle timeout closes only this vigencia; if a newer one has taken its place,
                 // the callback is ignored.
-                hablador.AlApagar(delegate { CerrarSi(v, MOTIVO_INACTIVIDAD); });
-                v.Reloj = new Reloj(_minutos, hablador);
+                apagado.AlApagar(delegate { CerrarSi(v, MOTIVO_INACTIVIDAD); });
+                v.Reloj = new Reloj(_minutos, apagado);
                 v.Reloj.Pendientes = this.Pendientes;
                 v.Reloj.Log = _log;
                 if (SegundosDePlazo > 0)
@@ -656,15 +656,15 @@ namespace Golem
             catch (Exception)
             {
             }
-            CesionDelGuardian conteo = new CesionDelGuardian();
-            conteo.De = v.Titular;
-            conteo.A = primero.Titular;
-            conteo.HuellaDeA = primero.Huella;
-            conteo.Cuando = ahora;
-            conteo.JobsMatados = jobsMatados;
+            CesionDelGuardian cesion = new CesionDelGuardian();
+            cesion.De = v.Titular;
+            cesion.A = primero.Titular;
+            cesion.HuellaDeA = primero.Huella;
+            cesion.Cuando = ahora;
+            cesion.JobsMatados = jobsMatados;
             // Recorded before the close, so that the receiver's next knock finds its takeover
             // right already in place.
-            UltimaCesion = conteo;
+            UltimaCesion = cesion;
             if (_log != null)
             {
                 int quieto = 0;
