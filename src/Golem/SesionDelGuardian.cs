@@ -305,15 +305,15 @@ namespace Golem
             if (string.IsNullOrWhiteSpace(texto))
             {
                 resultado.Estado = 400;
-                resultado.Error = "text_required";
+                resultado.Error = BuzonDelGuardian.ERROR_SIN_TEXTO;
                 return resultado;
             }
             // The limit counts UTF-8 bytes, not characters: 2048 bytes can be as few as 512
             // four-byte characters.
-            if (Encoding.UTF8.GetByteCount(texto) > 2048)
+            if (Encoding.UTF8.GetByteCount(texto) > BuzonDelGuardian.TOPE_TEXTO)
             {
                 resultado.Estado = 413;
-                resultado.Error = "note_too_large";
+                resultado.Error = BuzonDelGuardian.ERROR_GRANDE;
                 return resultado;
             }
             string clave = null;
@@ -347,21 +347,21 @@ namespace Golem
                     }
                 }
             }
-            else if (vigente != null && (string.IsNullOrWhiteSpace(para) || para.Trim() == "holder") && Cola.PorId(lector.Id, ahora) != null)
+            else if (vigente != null && (string.IsNullOrWhiteSpace(para) || para.Trim() == BuzonDelGuardian.PARA_TITULAR) && Cola.PorId(lector.Id, ahora) != null)
             {
                 clave = BuzonDelGuardian.ClaveDelTitular(vigente.Id);
             }
             if (clave == null)
             {
                 resultado.Estado = 404;
-                resultado.Error = "unknown_recipient";
+                resultado.Error = BuzonDelGuardian.ERROR_DESTINATARIO;
                 return resultado;
             }
             // The cap counts the sender's own undelivered notes, 20 at most, whoever they went to.
-            if (Buzon.PendientesDe(lector.Clave) >= 20)
+            if (Buzon.PendientesDe(lector.Clave) >= BuzonDelGuardian.TOPE_PENDIENTES)
             {
                 resultado.Estado = 429;
-                resultado.Error = "too_many_notes";
+                resultado.Error = BuzonDelGuardian.ERROR_DEMASIADAS;
                 return resultado;
             }
             NotaDelGuardian nota = new NotaDelGuardian();
