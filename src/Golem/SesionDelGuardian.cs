@@ -85,7 +85,7 @@ namespace Golem
         {
             if (_log != null)
             {
-                _log.Nota("queue: " + e.Titular + " left the queue: " + MINUTOS_DEL_RELEVO + " min without a knock");
+                _log.Nota("queue: " + e.Titular + " left the queue: " + ColaDeEspera.MINUTOS + " min without a knock");
             }
         }
 
