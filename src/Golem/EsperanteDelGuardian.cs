@@ -44,7 +44,7 @@ namespace Golem
         public bool Vivo(DateTimeOffset ahora)
         {
             // Without an explicit window, a waiter is alive for 150 seconds after the last sign.
-            return Vivo(ahora, 150);
+            return Vivo(ahora, ColaDeEspera.SEGUNDOS_VIVO);
         }
 
         public bool Vivo(DateTimeOffset ahora, int ventanaSegundos)
