@@ -37,8 +37,8 @@ namespace Golem
         {
             // Whichever is later, a knock or a mailbox read, counts as the last sign of life; time
             // running backwards gives 0.
-            DateTimeOffset mas = Visto > Ultimo ? Visto : Ultimo;
-            return (int)Math.Max(0, Math.Floor((ahora - mas).TotalSeconds));
+            DateTimeOffset reciente = Visto > Ultimo ? Visto : Ultimo;
+            return (int)Math.Max(0, Math.Floor((ahora - reciente).TotalSeconds));
         }
 
         public bool Vivo(DateTimeOffset ahora)
@@ -49,9 +49,9 @@ namespace Golem
 
         public bool Vivo(DateTimeOffset ahora, int ventanaSegundos)
         {
-            DateTimeOffset mas = Visto > Ultimo ? Visto : Ultimo;
+            DateTimeOffset reciente = Visto > Ultimo ? Visto : Ultimo;
             // The comparison is strict: at exactly the window size the waiter is no longer alive.
-            return (ahora - mas).TotalSeconds < ventanaSegundos;
+            return (ahora - reciente).TotalSeconds < ventanaSegundos;
         }
     }
 }
