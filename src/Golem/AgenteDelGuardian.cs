@@ -151,14 +151,14 @@ namespace Golem {
 
       // These routes skip the transport's Authorize check. Each handler validates the
       // Authorization token itself or, for toque, hands the body to the door.
-      ht.AddRoute("POST", "/guardian/toque", ctx => AtenderAsync(ctx),
+      ht.AddRoute("POST", PuertaDelGuardian.RUTA, ctx => AtenderAsync(ctx),
                   new McpRouteOptions { Anonima = true, MaxCuerpoBytes = TOPE_CUERPO_NOTA });
-      ht.AddRoute("POST", "/guardian/close", ctx => CerrarAsync(ctx), new McpRouteOptions { Anonima = true, MaxCuerpoBytes = 1024 });
-      ht.AddRoute("GET", "/guardian/close", ctx => PorQueSeCerroAsync(ctx), new McpRouteOptions { Anonima = true, MaxCuerpoBytes = 1024 });
-      ht.AddRoute("GET", "/guardian/session", ctx => SesionVivaAsync(ctx), new McpRouteOptions { Anonima = true, MaxCuerpoBytes = 1024 });
-      ht.AddRoute("POST", "/guardian/notes", ctx => DejarNotaAsync(ctx), new McpRouteOptions { Anonima = true, MaxCuerpoBytes = TOPE_CUERPO_NOTA });
-      ht.AddRoute("GET", "/guardian/notes", ctx => LeerNotasAsync(ctx), new McpRouteOptions { Anonima = true, MaxCuerpoBytes = 1024 });
-      ht.AddRoute("GET", "/guardian/events", ctx => EventosAsync(ctx), new McpRouteOptions { Anonima = true, MaxCuerpoBytes = 1024 });
+      ht.AddRoute("POST", PuertaDelGuardian.RUTA_CERRAR, ctx => CerrarAsync(ctx), new McpRouteOptions { Anonima = true, MaxCuerpoBytes = 1024 });
+      ht.AddRoute("GET", PuertaDelGuardian.RUTA_CERRAR, ctx => PorQueSeCerroAsync(ctx), new McpRouteOptions { Anonima = true, MaxCuerpoBytes = 1024 });
+      ht.AddRoute("GET", PuertaDelGuardian.RUTA_SESION, ctx => SesionVivaAsync(ctx), new McpRouteOptions { Anonima = true, MaxCuerpoBytes = 1024 });
+      ht.AddRoute("POST", PuertaDelGuardian.RUTA_NOTAS, ctx => DejarNotaAsync(ctx), new McpRouteOptions { Anonima = true, MaxCuerpoBytes = TOPE_CUERPO_NOTA });
+      ht.AddRoute("GET", PuertaDelGuardian.RUTA_NOTAS, ctx => LeerNotasAsync(ctx), new McpRouteOptions { Anonima = true, MaxCuerpoBytes = 1024 });
+      ht.AddRoute("GET", PuertaDelGuardian.RUTA_EVENTOS, ctx => EventosAsync(ctx), new McpRouteOptions { Anonima = true, MaxCuerpoBytes = 1024 });
       _cts = new CancellationTokenSource();
       _enMarcha = ht.RunAsync(_cts.Token);
       // If the port never starts listening, everything set up so far is torn down through Parar
