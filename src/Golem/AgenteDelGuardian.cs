@@ -242,7 +242,7 @@ namespace Golem {
       // body. The token is checked before the body is read, so an unknown token gets 401 without
       // reading it.
       try { using (StreamReader l = new StreamReader(ctx.Request.Body, Encoding.UTF8)) cuerpo = await l.ReadToEndAsync(); }
-      catch (Exception) { await ContestarAsync(ctx, 413, ResultadoDeNota.Fallo(413, "note_too_large").Cuerpo()); return; }
+      catch (Exception) { await ContestarAsync(ctx, 413, ResultadoDeNota.Fallo(413, BuzonDelGuardian.ERROR_GRANDE).Cuerpo()); return; }
       // Una nota vacia o mal formada: 400.
       string para = null; string texto = null;
       try {
@@ -253,7 +253,7 @@ namespace Golem {
         if (o == null) throw new FormatException();
         if (o["to"] != null) para = o["to"].GetValue<string>();
         if (o["text"] != null) texto = o["text"].GetValue<string>();
-      } catch (Exception) { await ContestarAsync(ctx, 400, ResultadoDeNota.Fallo(400, "bad_request").Cuerpo()); return; }
+      } catch (Exception) { await ContestarAsync(ctx, 400, ResultadoDeNota.Fallo(400, BuzonDelGuardian.ERROR_FORMA).Cuerpo()); return; }
       ResultadoDeNota r = Sesion.DejarNota(lector, para, texto, ahora);
       await ContestarAsync(ctx, r.Estado, r.Cuerpo());
     }
