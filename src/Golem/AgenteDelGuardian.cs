@@ -89,12 +89,12 @@ namespace Golem {
       _tools.RelojDeSesion = () => { return Sesion.RelojVivo(); };
       _tools.Registrar(s, _log);
 
-      Manifiesto man = Manifiesto.LeerAsync(System.IO.Path.Combine(_carpeta, "scripts"),
+      Manifiesto man = Manifiesto.LeerAsync(Path.Combine(_carpeta, "scripts"),
         new Powershell(8192, aj.Pwsh), CancellationToken.None, _log).GetAwaiter().GetResult();
       // LanzadorDePrueba is static. Once set, it replaces the in-session launcher for every agent
       // started afterwards in the process.
       ILanzadorDelAyudante lanz = LanzadorDePrueba
-        ?? new LanzadorEnSesion(System.Environment.ProcessPath);
+        ?? new LanzadorEnSesion(Environment.ProcessPath);
       _via = new ViaDelAyudante(lanz, _log);
       _tools.Via = _via;
       ToolsDeEscritorio.Publicar(s, _log, p, _tools, man, _via);
