@@ -128,12 +128,12 @@ namespace Golem {
       Puerta = new PuertaDelGuardian(_cerradura, Sesion, _log, _textos);
       Puerta.Firmante = () => { return Identidad; };
       Puerta.Linea = (host, token) => { return Banner.LineaDeConexion("https://" + host, token, HuellaDelCertificado); };
+      HttpTransportOptions o = new HttpTransportOptions(_host, _puerto);
       // Si escucha solo en loopback, el firewall no se toca.
-      if (!new HttpTransportOptions(_host, _puerto).SoloLoopback()) {
+      if (!o.SoloLoopback()) {
         _cortafuegos = new Cortafuegos(new Netsh(), _log, new EscuchasDeWindows());
         _tools.Cortafuegos = _cortafuegos.Asegurar(_host, _puerto, Maquina.Elevado());
       }
-      HttpTransportOptions o = new HttpTransportOptions(_host, _puerto);
       Sesiones ses = new Sesiones(_log);
       // When the last HTTP session goes away, the helper is released. This is the same release
       // that closing the guardian session performs.
