@@ -679,9 +679,9 @@ namespace Golem
                 byte[] iv = RandomNumberGenerator.GetBytes(12);
                 byte[] abierto = Encoding.UTF8.GetBytes(texto);
                 byte[] cifrado = new byte[abierto.Length];
-                // The 16-byte tag size reuses the nonce-size constant because both are 16.
-                byte[] tag = new byte[BYTES_DE_NONCE];
-                using (AesGcm aes = new AesGcm(clave, BYTES_DE_NONCE))
+                // The tag is 16 bytes, the largest AES-GCM allows.
+                byte[] tag = new byte[AesGcm.TagByteSizes.MaxSize];
+                using (AesGcm aes = new AesGcm(clave, AesGcm.TagByteSizes.MaxSize))
                 {
                     aes.Encrypt(iv, abierto, cifrado, tag);
                     // blob is the ciphertext followed by the tag. For example, 10 bytes of UTF-8
