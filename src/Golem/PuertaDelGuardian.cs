@@ -376,10 +376,10 @@ namespace Golem
         {
             try
             {
-                bool texto;
+                bool espera;
                 JsonValue v = o["wait"] as JsonValue;
-                if (v != null && v.TryGetValue<bool>(out texto))
-                    return texto;
+                if (v != null && v.TryGetValue<bool>(out espera))
+                    return espera;
             }
             catch (Exception)
             {
