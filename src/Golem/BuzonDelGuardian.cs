@@ -103,7 +103,7 @@ public class PuntoDelBuzon
 
     public string UrlDeEventos()
     {
-        return Base + "/guardian/events";
+        return Base + PuertaDelGuardian.RUTA_EVENTOS;
     }
 
     // Lo que va antes de la ruta. Un punto de espera trae una URL larga hasta
