@@ -113,7 +113,7 @@ public class PuntoDelBuzon
         try
         {
             Uri u = new Uri((url ?? "").Trim());
-            return u.GetLeftPart(System.UriPartial.Authority);
+            return u.GetLeftPart(UriPartial.Authority);
         }
         catch (Exception)
         {
@@ -226,7 +226,7 @@ public class PuntoDelBuzon
             }
             // Any read, parse or type error comes back as null, just like a missing file. Callers
             // cannot tell a corrupt file from an absent one.
-            JsonObject o = JsonNode.Parse(File.ReadAllText(ruta, System.Text.Encoding.UTF8)) as JsonObject;
+            JsonObject o = JsonNode.Parse(File.ReadAllText(ruta, Encoding.UTF8)) as JsonObject;
             if (o == null || o["events_url"] == null || o["token"] == null)
             {
                 return null;
