@@ -30,15 +30,15 @@ public static class CertificadoDelGuardian
                 // file never stops startup.
                 var pfx = Dpapi.Desproteger(Convert.FromBase64String(json["pfx_dpapi"].GetValue<string>()));
                 // Una RSA de antes de la F4b se corrige creando otro: solo se admite P-256.
-                var arreglado = new X509Certificate2(pfx);
-                var ec = arreglado.GetECDsaPublicKey();
+                var cargado = new X509Certificate2(pfx);
+                var ec = cargado.GetECDsaPublicKey();
                 // The public key object is disposed in every path, while the certificate itself is
                 // disposed only when it is rejected, because the caller receives and owns it
                 // otherwise.
                 try
                 {
-                    if (ec != null) { return arreglado; }
-                    arreglado.Dispose();
+                    if (ec != null) { return cargado; }
+                    cargado.Dispose();
                     log?.Nota("el certificado del guardian era RSA (de antes de la F4b); se crea otro P-256");
                 }
                 finally { ec?.Dispose(); }
