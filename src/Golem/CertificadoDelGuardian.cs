@@ -29,7 +29,7 @@ public static class CertificadoDelGuardian
                 // corrupt PFX, lands in the catch below and ends in a new certificate, so a broken
                 // file never stops startup.
                 var pfx = Dpapi.Desproteger(Convert.FromBase64String(json["pfx_dpapi"].GetValue<string>()));
-                // Una RSA de antes de la F4b se corrige creando otro: solo se admite P-256.
+                // Una RSA de una versión anterior se corrige creando otro: solo se admite P-256.
                 var cargado = new X509Certificate2(pfx);
                 var ec = cargado.GetECDsaPublicKey();
                 // The public key object is disposed in every path, while the certificate itself is
