@@ -153,7 +153,7 @@ public class VigenciaDelGuardian
     public Reloj Reloj { get; set; }
     public string Huella { get; set; }
     public string Titular { get; set; }
-    public System.Threading.CancellationTokenSource Cancelar { get; set; }
+    public CancellationTokenSource Cancelar { get; set; }
     public string Id { get; set; }              // el id de la apertura
     public DateTimeOffset Abierta { get; set; }
     public string SessionRef { get; set; }
