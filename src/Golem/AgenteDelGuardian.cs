@@ -89,8 +89,8 @@ namespace Golem {
       _tools.RelojDeSesion = () => { return Sesion.RelojVivo(); };
       _tools.Registrar(s, _log);
 
-      Manifiesto man = Manifiesto.LeerAsync(Path.Combine(_carpeta, "scripts"),
-        new Powershell(8192, aj.Pwsh), CancellationToken.None, _log).GetAwaiter().GetResult();
+      Manifiesto man = Manifiesto.LeerAsync(Path.Combine(_carpeta, Manifiesto.CARPETA),
+        new Powershell(Manifiesto.SALIDA_KB, aj.Pwsh), CancellationToken.None, _log).GetAwaiter().GetResult();
       // LanzadorDePrueba is static. Once set, it replaces the in-session launcher for every agent
       // started afterwards in the process.
       ILanzadorDelAyudante lanz = LanzadorDePrueba
