@@ -89,12 +89,12 @@ namespace Golem {
       _tools.RelojDeSesion = () => { return Sesion.RelojVivo(); };
       _tools.Registrar(s, _log);
 
-      Manifiesto man = Manifiesto.LeerAsync(System.IO.Path.Combine(_carpeta, "scripts"),
-        new Powershell(8192, aj.Pwsh), CancellationToken.None, _log).GetAwaiter().GetResult();
+      Manifiesto man = Manifiesto.LeerAsync(Path.Combine(_carpeta, Manifiesto.CARPETA),
+        new Powershell(Manifiesto.SALIDA_KB, aj.Pwsh), CancellationToken.None, _log).GetAwaiter().GetResult();
       // LanzadorDePrueba is static. Once set, it replaces the in-session launcher for every agent
       // started afterwards in the process.
       ILanzadorDelAyudante lanz = LanzadorDePrueba
-        ?? new LanzadorEnSesion(System.Environment.ProcessPath);
+        ?? new LanzadorEnSesion(Environment.ProcessPath);
       _via = new ViaDelAyudante(lanz, _log);
       _tools.Via = _via;
       ToolsDeEscritorio.Publicar(s, _log, p, _tools, man, _via);
@@ -128,12 +128,12 @@ namespace Golem {
       Puerta = new PuertaDelGuardian(_cerradura, Sesion, _log, _textos);
       Puerta.Firmante = () => { return Identidad; };
       Puerta.Linea = (host, token) => { return Banner.LineaDeConexion("https://" + host, token, HuellaDelCertificado); };
+      HttpTransportOptions o = new HttpTransportOptions(_host, _puerto);
       // Si escucha solo en loopback, el firewall no se toca.
-      if (!new HttpTransportOptions(_host, _puerto).SoloLoopback()) {
+      if (!o.SoloLoopback()) {
         _cortafuegos = new Cortafuegos(new Netsh(), _log, new EscuchasDeWindows());
         _tools.Cortafuegos = _cortafuegos.Asegurar(_host, _puerto, Maquina.Elevado());
       }
-      HttpTransportOptions o = new HttpTransportOptions(_host, _puerto);
       Sesiones ses = new Sesiones(_log);
       // When the last HTTP session goes away, the helper is released. This is the same release
       // that closing the guardian session performs.
@@ -151,14 +151,14 @@ namespace Golem {
 
       // These routes skip the transport's Authorize check. Each handler validates the
       // Authorization token itself or, for toque, hands the body to the door.
-      ht.AddRoute("POST", "/guardian/toque", ctx => AtenderAsync(ctx),
+      ht.AddRoute("POST", PuertaDelGuardian.RUTA, ctx => AtenderAsync(ctx),
                   new McpRouteOptions { Anonima = true, MaxCuerpoBytes = TOPE_CUERPO_NOTA });
-      ht.AddRoute("POST", "/guardian/close", ctx => CerrarAsync(ctx), new McpRouteOptions { Anonima = true, MaxCuerpoBytes = 1024 });
-      ht.AddRoute("GET", "/guardian/close", ctx => PorQueSeCerroAsync(ctx), new McpRouteOptions { Anonima = true, MaxCuerpoBytes = 1024 });
-      ht.AddRoute("GET", "/guardian/session", ctx => SesionVivaAsync(ctx), new McpRouteOptions { Anonima = true, MaxCuerpoBytes = 1024 });
-      ht.AddRoute("POST", "/guardian/notes", ctx => DejarNotaAsync(ctx), new McpRouteOptions { Anonima = true, MaxCuerpoBytes = TOPE_CUERPO_NOTA });
-      ht.AddRoute("GET", "/guardian/notes", ctx => LeerNotasAsync(ctx), new McpRouteOptions { Anonima = true, MaxCuerpoBytes = 1024 });
-      ht.AddRoute("GET", "/guardian/events", ctx => EventosAsync(ctx), new McpRouteOptions { Anonima = true, MaxCuerpoBytes = 1024 });
+      ht.AddRoute("POST", PuertaDelGuardian.RUTA_CERRAR, ctx => CerrarAsync(ctx), new McpRouteOptions { Anonima = true, MaxCuerpoBytes = 1024 });
+      ht.AddRoute("GET", PuertaDelGuardian.RUTA_CERRAR, ctx => PorQueSeCerroAsync(ctx), new McpRouteOptions { Anonima = true, MaxCuerpoBytes = 1024 });
+      ht.AddRoute("GET", PuertaDelGuardian.RUTA_SESION, ctx => SesionVivaAsync(ctx), new McpRouteOptions { Anonima = true, MaxCuerpoBytes = 1024 });
+      ht.AddRoute("POST", PuertaDelGuardian.RUTA_NOTAS, ctx => DejarNotaAsync(ctx), new McpRouteOptions { Anonima = true, MaxCuerpoBytes = TOPE_CUERPO_NOTA });
+      ht.AddRoute("GET", PuertaDelGuardian.RUTA_NOTAS, ctx => LeerNotasAsync(ctx), new McpRouteOptions { Anonima = true, MaxCuerpoBytes = 1024 });
+      ht.AddRoute("GET", PuertaDelGuardian.RUTA_EVENTOS, ctx => EventosAsync(ctx), new McpRouteOptions { Anonima = true, MaxCuerpoBytes = 1024 });
       _cts = new CancellationTokenSource();
       _enMarcha = ht.RunAsync(_cts.Token);
       // If the port never starts listening, everything set up so far is torn down through Parar
@@ -242,7 +242,7 @@ namespace Golem {
       // body. The token is checked before the body is read, so an unknown token gets 401 without
       // reading it.
       try { using (StreamReader l = new StreamReader(ctx.Request.Body, Encoding.UTF8)) cuerpo = await l.ReadToEndAsync(); }
-      catch (Exception) { await ContestarAsync(ctx, 413, ResultadoDeNota.Fallo(413, "note_too_large").Cuerpo()); return; }
+      catch (Exception) { await ContestarAsync(ctx, 413, ResultadoDeNota.Fallo(413, BuzonDelGuardian.ERROR_GRANDE).Cuerpo()); return; }
       // Una nota vacia o mal formada: 400.
       string para = null; string texto = null;
       try {
@@ -253,7 +253,7 @@ namespace Golem {
         if (o == null) throw new FormatException();
         if (o["to"] != null) para = o["to"].GetValue<string>();
         if (o["text"] != null) texto = o["text"].GetValue<string>();
-      } catch (Exception) { await ContestarAsync(ctx, 400, ResultadoDeNota.Fallo(400, "bad_request").Cuerpo()); return; }
+      } catch (Exception) { await ContestarAsync(ctx, 400, ResultadoDeNota.Fallo(400, BuzonDelGuardian.ERROR_FORMA).Cuerpo()); return; }
       ResultadoDeNota r = Sesion.DejarNota(lector, para, texto, ahora);
       await ContestarAsync(ctx, r.Estado, r.Cuerpo());
     }

@@ -29,16 +29,16 @@ public static class CertificadoDelGuardian
                 // corrupt PFX, lands in the catch below and ends in a new certificate, so a broken
                 // file never stops startup.
                 var pfx = Dpapi.Desproteger(Convert.FromBase64String(json["pfx_dpapi"].GetValue<string>()));
-                // Una RSA de antes de la F4b se corrige creando otro: solo se admite P-256.
-                var arreglado = new X509Certificate2(pfx);
-                var ec = arreglado.GetECDsaPublicKey();
+                // Una RSA de una versión anterior se corrige creando otro: solo se admite P-256.
+                var cargado = new X509Certificate2(pfx);
+                var ec = cargado.GetECDsaPublicKey();
                 // The public key object is disposed in every path, while the certificate itself is
                 // disposed only when it is rejected, because the caller receives and owns it
                 // otherwise.
                 try
                 {
-                    if (ec != null) { return arreglado; }
-                    arreglado.Dispose();
+                    if (ec != null) { return cargado; }
+                    cargado.Dispose();
                     log?.Nota("el certificado del guardian era RSA (de antes de la F4b); se crea otro P-256");
                 }
                 finally { ec?.Dispose(); }
@@ -153,7 +153,7 @@ public class VigenciaDelGuardian
     public Reloj Reloj { get; set; }
     public string Huella { get; set; }
     public string Titular { get; set; }
-    public System.Threading.CancellationTokenSource Cancelar { get; set; }
+    public CancellationTokenSource Cancelar { get; set; }
     public string Id { get; set; }              // el id de la apertura
     public DateTimeOffset Abierta { get; set; }
     public string SessionRef { get; set; }
