@@ -44,7 +44,7 @@ namespace Golem
         private HijosMcp _hijos;
         private Permiso _permiso;
         // dos mcp_reload al mismo tiempo se aplastarían lo que el otro acababa de montar
-        private System.Threading.SemaphoreSlim _recarga;
+        private SemaphoreSlim _recarga;
 
         public int PlazoMs { get; set; }
 
@@ -52,13 +52,13 @@ namespace Golem
         {
             _hijos = hijos;
             _permiso = permiso;
-            _recarga = new System.Threading.SemaphoreSlim(1, 1);
+            _recarga = new SemaphoreSlim(1, 1);
             PlazoMs = 240000;
         }
 
         // Publica mcp_reload: relee golem.mcp.json y relanza los hijos sin reiniciar
         // el agente (RecargarAsync)
-        public void RegistrarRecarga(Talvivio.Mcp.Server.McpServer servidor, Auditoria log, string carpeta)
+        public void RegistrarRecarga(McpServer servidor, Auditoria log, string carpeta)
         {
             if (_hijos == null || servidor == null) return;
             var yo = this;
@@ -76,7 +76,7 @@ namespace Golem
 
         // Relee golem.mcp.json y relanza los hijos que lista, sin reiniciar el agente.
         // Un fichero mal escrito no toca NADA: lo que corría sigue.
-        public async Task<JsonNode> RecargarAsync(Talvivio.Mcp.Server.McpServer servidor, Auditoria log, string carpeta)
+        public async Task<JsonNode> RecargarAsync(McpServer servidor, Auditoria log, string carpeta)
         {
             // Taken before reading the file so a second mcp_reload reads it only after the first
             // has finished retiring, relaunching and publishing.
@@ -190,7 +190,7 @@ namespace Golem
 
         // Publica en golem las tools que recuerda cada hijo vivo.
         // CUÁNTAS quedaron publicadas: a mcp_status le interesa contarlas por hijo
-        public int Registrar(Talvivio.Mcp.Server.McpServer servidor, Auditoria log)
+        public int Registrar(McpServer servidor, Auditoria log)
         {
             int n = 0;
             if (_hijos == null) return 0;
@@ -208,7 +208,7 @@ namespace Golem
 
         // Publica UNA tool remota y la suma a las publicadas del hijo. El descuento va
         // aparte (Retirar).
-        private bool Publicar(HijoMcp hijo, Talvivio.Mcp.Server.McpServer servidor, Auditoria log, JsonNode remota)
+        private bool Publicar(HijoMcp hijo, McpServer servidor, Auditoria log, JsonNode remota)
         {
             var nombre = Puente.Texto(remota, "name");
             string motivo;
@@ -259,7 +259,7 @@ namespace Golem
         // Vuelve a pedir el catálogo al hijo y, si ha cambiado, retira lo que ya no trae o
         // trae distinto, publica lo nuevo y avisa a los clientes (tools/list_changed).
         // Nunca dos a la vez por hijo.
-        public async Task<bool> ResincronizarAsync(HijoMcp hijo, Talvivio.Mcp.Server.McpServer servidor, Auditoria log)
+        public async Task<bool> ResincronizarAsync(HijoMcp hijo, McpServer servidor, Auditoria log)
         {
             if (hijo == null || servidor == null) return false;
             // If a resynchronization is already running for this helper, this one gives up at once
@@ -349,9 +349,9 @@ namespace Golem
 
         // Las tools que este alias tiene publicadas en ESTE servidor, por su nombre remoto.
         // Sale del catálogo vivo del servidor.
-        private static Dictionary<string, Talvivio.Mcp.Server.McpTool> PublicadasDe(HijoMcp hijo, Talvivio.Mcp.Server.McpServer servidor)
+        private static Dictionary<string, McpTool> PublicadasDe(HijoMcp hijo, McpServer servidor)
         {
-            var resultado = new Dictionary<string, Talvivio.Mcp.Server.McpTool>(StringComparer.Ordinal);
+            var resultado = new Dictionary<string, McpTool>(StringComparer.Ordinal);
             if (hijo == null || servidor == null) return resultado;
             // The double underscore after the alias is the separator used when names are composed;
             // matching on it keeps one alias from picking up tools of another whose alias merely
@@ -370,13 +370,13 @@ namespace Golem
         }
 
         // si la publicada coincide con la remota
-        private static bool IgualQueLaPublicada(Talvivio.Mcp.Server.McpTool publicada, JsonNode remota)
+        private static bool IgualQueLaPublicada(McpTool publicada, JsonNode remota)
         {
             return Puente.IgualQueLaPublicada(publicada, remota);
         }
 
         // Retira una tool publicada y la descuenta; si no estaba publicada no descuenta nada
-        private static bool Retirar(HijoMcp hijo, Talvivio.Mcp.Server.McpServer servidor, string nombreRemoto)
+        private static bool Retirar(HijoMcp hijo, McpServer servidor, string nombreRemoto)
         {
             // busco por el nombre completo, el único con el que se publicó
             string busquemosProbado;
@@ -423,7 +423,7 @@ namespace Golem
             catch (Exception) { return new JsonArray(); }
         }
 
-        private static string Motivo(Talvivio.Mcp.McpToolList catalogo)
+        private static string Motivo(McpToolList catalogo)
         {
             if (catalogo == null) return "sin respuesta";
             return string.IsNullOrWhiteSpace(catalogo.Reason) ? "sin motivo" : catalogo.Reason;
@@ -455,7 +455,7 @@ namespace Golem
 
         // Atiende una llamada a una tool del hijo: vivo, se le pasa; caído, o si la
         // llamada lo da por caído, sigue TrasLaCaidaAsync.
-        public async Task<JsonNode> ReenviarAsync(HijoMcp hijo, string tool, JsonNode args, CancellationToken ct, Talvivio.Mcp.Server.McpServer servidor, Auditoria log)
+        public async Task<JsonNode> ReenviarAsync(HijoMcp hijo, string tool, JsonNode args, CancellationToken ct, McpServer servidor, Auditoria log)
         {
             // Without arguments the call is sent with an empty object.
             var cuerpo = "{}";
@@ -489,7 +489,7 @@ namespace Golem
         // Con el hijo caído: se relanza UNA vez bajo su turno (salvo que otro ya lo
         // relanzara mientras se esperaba, o que sea demasiado pronto) y la llamada se
         // repite UNA vez.
-        private async Task<JsonNode> TrasLaCaidaAsync(HijoMcp hijo, string tool, string cuerpo, McpToolCall llamada, Talvivio.Mcp.Server.McpServer servidor, Auditoria log)
+        private async Task<JsonNode> TrasLaCaidaAsync(HijoMcp hijo, string tool, string cuerpo, McpToolCall llamada, McpServer servidor, Auditoria log)
         {
             // Checked again because mcp_reload may have retired the helper while the first call
             // was running.
