@@ -147,12 +147,12 @@ namespace Golem
             r["found"] = hijos.Habia;
             r["mcp_servers"] = ParaHostInfo(hijos);
             var rechazados = new JsonArray();
-            foreach (var R in hijos.Rechazados)
+            foreach (var rechazado in hijos.Rechazados)
             {
                 var j = new JsonObject();
-                j["alias"] = R.Alias;
-                j["code"] = R.Codigo;
-                j["reason"] = R.Motivo;
+                j["alias"] = rechazado.Alias;
+                j["code"] = rechazado.Codigo;
+                j["reason"] = rechazado.Motivo;
                 rechazados.Add(j);
             }
             r["rejected"] = rechazados;
@@ -214,8 +214,8 @@ namespace Golem
             string motivo;
             // 46 is the length limit for the composed name; an empty result means it could not be
             // composed, with the reason in motivo.
-            string ourName = NombreDeTool.Componer(hijo.Alias, nombre, 46, out motivo);
-            if (ourName.Length == 0)
+            string publicado = NombreDeTool.Componer(hijo.Alias, nombre, 46, out motivo);
+            if (publicado.Length == 0)
             {
                 // nombre que no se puede componer: se anota como rechazada
                 hijo.Rechazadas.Add(new ServidorRechazado(nombre, motivo, PorQue(motivo, hijo.Alias, nombre)));
@@ -223,9 +223,9 @@ namespace Golem
             }
 
             // el nombre ya lo usa otra tool
-            if (servidor.FindTool(ourName) != null)
+            if (servidor.FindTool(publicado) != null)
             {
-                hijo.Rechazadas.Add(new ServidorRechazado(nombre, YA_REGISTRADO, Textos.Activa().T("toolsdehijos.ya_registrado", ourName)));
+                hijo.Rechazadas.Add(new ServidorRechazado(nombre, YA_REGISTRADO, Textos.Activa().T("toolsdehijos.ya_registrado", publicado)));
                 return false;
             }
 
@@ -238,14 +238,14 @@ namespace Golem
             var elLog = log;
             // las pistas de la remota se copian a la publicada
             ToolAuditada.Registrar(
-                servidor, log, ourName,
+                servidor, log, publicado,
                 Puente.Texto(remota, "description"), Puente.Esquema(remota),
                 (args, ct) => yo.ReenviarAsync(hijoTool, suNombre, args, ct, elServidor, elLog),
                 _permiso, false, Puente.Pistas(remota));
 
             // Registrar falla en silencio: si tras el intento el nombre no está, no se
             // cuenta como publicada.
-            if (servidor.FindTool(ourName) == null)
+            if (servidor.FindTool(publicado) == null)
             {
                 // se cuenta como oculta
                 hijo.Ocultadas.Add(nombre);
@@ -312,10 +312,10 @@ namespace Golem
                 foreach (var kv in nuevasPorNombre)
                 {
                     if (hijo.Ocultadas.Contains(kv.Key)) continue;
-                    string busquemosMotivo;
-                    string probadoMiNombre = NombreDeTool.Componer(hijo.Alias, kv.Key, 46, out busquemosMotivo);
+                    string motivo;
+                    string publicado = NombreDeTool.Componer(hijo.Alias, kv.Key, 46, out motivo);
                     // las que siguen publicadas sin cambios no se vuelven a publicar
-                    if (probadoMiNombre.Length > 0 && servidor.FindTool(probadoMiNombre) != null) continue;
+                    if (publicado.Length > 0 && servidor.FindTool(publicado) != null) continue;
 
                     // sólo cuenta como añadida la que no estaba publicada antes
                     if (Publicar(hijo, servidor, log, kv.Value) && !publicadas.ContainsKey(kv.Key)) anadidas++;
@@ -379,12 +379,12 @@ namespace Golem
         private static bool Retirar(HijoMcp hijo, McpServer servidor, string nombreRemoto)
         {
             // busco por el nombre completo, el único con el que se publicó
-            string busquemosProbado;
-            string nombreOurProbado = NombreDeTool.Componer(hijo.Alias, nombreRemoto, 46, out busquemosProbado);
+            string motivo;
+            string publicado = NombreDeTool.Componer(hijo.Alias, nombreRemoto, 46, out motivo);
             // A name that cannot be composed, or is not published, subtracts nothing, so the count
             // cannot drop for tools that were never counted.
-            if (nombreOurProbado.Length == 0 || servidor.FindTool(nombreOurProbado) == null) return false;
-            servidor.RemoveTool(nombreOurProbado);
+            if (publicado.Length == 0 || servidor.FindTool(publicado) == null) return false;
+            servidor.RemoveTool(publicado);
             // Kept at 0 or more even if the count and the catalogue have drifted apart.
             hijo.Publicadas = Math.Max(hijo.Publicadas - 1, 0);
             return true;
