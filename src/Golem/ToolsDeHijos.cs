@@ -61,16 +61,12 @@ namespace Golem
         public void RegistrarRecarga(McpServer servidor, Auditoria log, string carpeta)
         {
             if (_hijos == null || servidor == null) return;
-            var yo = this;
-            var elServidor = servidor;
-            var elLog = log;
-            var laCarpeta = carpeta;
 
             ToolAuditada.Registrar(
                 servidor, log, TOOL_RECARGA,
                 "Reads golem.mcp.json again and restarts the MCP servers it lists, without restarting the agent: use it after writing or changing that file (host_info says where it is, in 'mcp_config'). EVERY server is restarted, also the ones that did not change, so anything they were holding is gone. If the file is not valid NOTHING changes and the answer says why. Afterwards the new tools are published with the alias as prefix ('foxstack__...'); a client that does not refresh its catalog sees them through golem_tools.",
                 "{\"type\":\"object\",\"properties\":{},\"required\":[]}",
-                (args, ct) => yo.RecargarAsync(elServidor, elLog, laCarpeta),
+                (args, ct) => RecargarAsync(servidor, log, carpeta),
                 _permiso);
         }
 
@@ -229,18 +225,11 @@ namespace Golem
                 return false;
             }
 
-            // Copied into locals so that each published tool's handler keeps its own helper and
-            // remote name.
-            var hijoTool = hijo;
-            var suNombre = nombre;
-            var yo = this;
-            var elServidor = servidor;
-            var elLog = log;
             // las pistas de la remota se copian a la publicada
             ToolAuditada.Registrar(
                 servidor, log, publicado,
                 Puente.Texto(remota, "description"), Puente.Esquema(remota),
-                (args, ct) => yo.ReenviarAsync(hijoTool, suNombre, args, ct, elServidor, elLog),
+                (args, ct) => ReenviarAsync(hijo, nombre, args, ct, servidor, log),
                 _permiso, false, Puente.Pistas(remota));
 
             // Registrar falla en silencio: si tras el intento el nombre no está, no se
@@ -621,8 +610,7 @@ namespace Golem
         {
             // Runs on a dedicated thread so that a call lasting up to PlazoMs does not hold a pool
             // thread.
-            var llamada = await EnHiloPropio(() => McpTools.Call(hijo.Sesion, tool, cuerpo, plazoMs));
-            return llamada;
+            return await EnHiloPropio(() => McpTools.Call(hijo.Sesion, tool, cuerpo, plazoMs));
         }
 
         // hilo propio LongRunning: una llamada que tarda no se queda aparcada en el pool
@@ -715,8 +703,7 @@ namespace Golem
 
                 // relaunch_on_next_call = si la siguiente llamada que lo encuentre caído
                 // lo relanzará ya
-                bool ahora = !h.Vivo && h.SegundosParaPoderRelanzar() == 0;
-                o["relaunch_on_next_call"] = ahora;
+                o["relaunch_on_next_call"] = !h.Vivo && h.SegundosParaPoderRelanzar() == 0;
                 o["relaunch_wait_s"] = h.Vivo ? 0 : h.SegundosParaPoderRelanzar();
 
                 arr.Add(o);
