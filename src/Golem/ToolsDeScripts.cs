@@ -95,19 +95,17 @@ public class ToolsDeScripts {
         if (mal != null) return mal;
 
         try {
-            // The 240-second limit appears three times in this method: here, in the timeout
-            // message, and in RespuestaDeEncargo. Change all three together.
-            Encargo encargo = await Trabajos.CorrerYEsperarAsync(guion, _cwd, 240, ct);
+            Encargo encargo = await Trabajos.CorrerYEsperarAsync(guion, _cwd, Trabajos.TOPE_ESPERA, ct);
             // On a timeout, whatever stdout and stderr were captured so far are attached to the
             // error body, so the caller can see how far the script got.
             if (encargo.Motivo == "plazo") {
                 Ejecucion parcial = encargo.Job.AEjecucion();
-                JsonObject cuerpoPlazo = Fallo.Cuerpo("timeout", $"'{pieza.Fichero}' did not finish within {240} s, and its process tree was killed.",
+                JsonObject cuerpoPlazo = Fallo.Cuerpo("timeout", $"'{pieza.Fichero}' did not finish within {Trabajos.TOPE_ESPERA} s, and its process tree was killed.",
                     "Look at what it managed to print. If the script takes longer by design, it should start the work and return rather than sit there waiting.");
                 cuerpoPlazo["stdout"] = parcial.Stdout; cuerpoPlazo["stderr"] = parcial.Stderr; cuerpoPlazo["duration_ms"] = parcial.DuracionMs;
                 return McpToolResult.ErrorJson(cuerpoPlazo);
             }
-            return ToolsDelAgente.RespuestaDeEncargo(encargo, 240, pieza.Ruta);
+            return ToolsDelAgente.RespuestaDeEncargo(encargo, Trabajos.TOPE_ESPERA, pieza.Ruta);
         } catch (ArranqueFallido no) {
             return Fallo.De("powershell_no_arranca",
                 $"PowerShell could not be started: {no.Message}",
