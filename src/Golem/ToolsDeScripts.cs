@@ -127,10 +127,10 @@ public class ToolsDeScripts {
         guion = null;
         string valor;
         // Lo que el script no declara no se le pasa: se devuelve como fallo.
-        JsonNode de_mas = Desconocido(pieza, args);
+        JsonNode desconocido = Desconocido(pieza, args);
         // Unknown names are checked before anything is built, so a call with an extra argument
         // never runs the script even if all required arguments are present.
-        if (de_mas != null) return de_mas;
+        if (desconocido != null) return desconocido;
 
         StringBuilder sb = new();
         // The script path is quoted like any other value, so spaces in the path cannot split the
@@ -153,12 +153,12 @@ public class ToolsDeScripts {
             if (EsSwitch(p)) {
                 // En PowerShell un switch se pone o no se pone, no se le pasa
                 // valor. $false es no ponerlo.
-                string switch_;
+                string logico;
                 // Only the out value decides whether the switch is added. The return value is used
                 // only to detect that the argument was not a boolean.
-                string switchp = Logico(nodo, p, out switch_);
-                if (switchp == null) return MalTipo(pieza, p, nodo);
-                if (switch_ == "$true") sb.Append(" -").Append(p.Nombre);
+                string leido = Logico(nodo, p, out logico);
+                if (leido == null) return MalTipo(pieza, p, nodo);
+                if (logico == "$true") sb.Append(" -").Append(p.Nombre);
                 continue;
             }
 
