@@ -205,7 +205,7 @@ public class ToolsDeScripts {
         // This list is placed inside English messages, yet the labels "ninguno" and
         // "(obligatorio)" are Spanish.
         if (pieza.Parametros.Count == 0) return "ninguno";
-        System.Collections.Generic.List<string> partes = new();
+        List<string> partes = new();
         foreach (ParametroDeScript p in pieza.Parametros)
             partes.Add(p.Nombre + (p.Obligatorio ? " (obligatorio)" : ""));
         return string.Join(", ", partes);
@@ -220,7 +220,7 @@ public class ToolsDeScripts {
     /// </summary>
     public static JsonNode Dado(JsonNode args, string nombre) {
         if (!(args is JsonObject raiz)) return null;
-        foreach (System.Collections.Generic.KeyValuePair<string, JsonNode> par in raiz)
+        foreach (KeyValuePair<string, JsonNode> par in raiz)
             if (string.Equals(par.Key, nombre, StringComparison.OrdinalIgnoreCase)) return par.Value;
         return null;
     }
