@@ -46,11 +46,9 @@ public class ToolsDeScripts {
         // In read-only mode no script tools are registered at all, and the method reports zero.
         if (_permiso != null && _permiso.SoloLectura) return 0;
         foreach (ScriptPublicado pieza in _manifiesto.Scripts) {
-            // Copies the loop variable into a local so that each lambda holds its own script.
-            ScriptPublicado suyo = pieza;
-            ToolAuditada.Registrar(servidor, log, suyo.Nombre,
-                Descripcion(suyo), Esquema(suyo),
-                (args, ct) => EjecutarAsync(suyo, args, ct), _permiso);
+            ToolAuditada.Registrar(servidor, log, pieza.Nombre,
+                Descripcion(pieza), Esquema(pieza),
+                (args, ct) => EjecutarAsync(pieza, args, ct), _permiso);
         }
         // Returns the manifest count, which assumes every registration above succeeded.
         return _manifiesto.Scripts.Count;
@@ -162,8 +160,7 @@ public class ToolsDeScripts {
                 continue;
             }
 
-            bool ok = Valor(nodo, p, out valor);
-            if (!ok) return MalTipo(pieza, p, nodo);
+            if (!Valor(nodo, p, out valor)) return MalTipo(pieza, p, nodo);
             sb.Append(" -").Append(p.Nombre);
             sb.Append(" ").Append(valor);
         }
