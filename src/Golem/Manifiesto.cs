@@ -51,7 +51,7 @@ public class Manifiesto
             var attrs = File.GetAttributes(ruta);
             return (attrs & FileAttributes.ReparsePoint) == FileAttributes.ReparsePoint;
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             return true;
         }
@@ -73,7 +73,7 @@ public class Manifiesto
         {
             raiz = Path.GetFullPath(carpeta);
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             return listado;
         }
@@ -87,7 +87,7 @@ public class Manifiesto
                 }
             }
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             // An enumeration error returns whatever was collected so far, unsorted.
             return listado;                                                   
@@ -125,7 +125,7 @@ public class Manifiesto
                 return false;
             }
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             return false;
         }
@@ -353,7 +353,7 @@ public class Manifiesto
             fruto = await ps.EjecutarAsync(Guion(rutas),
                 carpeta, Manifiesto.SEGUNDOS, ct);
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {                                      
             foreach (var ruta in rutas)
             {
@@ -390,7 +390,7 @@ public class Manifiesto
                     porFichero[nombre] = o;
                 }
             }
-            catch (System.Exception)
+            catch (Exception)
             {
             }
         }
@@ -463,7 +463,7 @@ public class Manifiesto
             log.Nota("manifiesto: stdout crudo >>" + Recortar(fruto.Stdout) + "<<");
             log.Nota("manifiesto: stderr crudo >>" + Recortar(fruto.Stderr) + "<<");
         }
-        catch (System.Exception)
+        catch (Exception)
         {
         }
     }
@@ -532,7 +532,7 @@ public class Manifiesto
         {
             return v.GetValue<string>();
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             return null;
         }
@@ -556,7 +556,7 @@ public class Manifiesto
         {
             return v.GetValue<bool>();
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             return false;
         }
