@@ -322,14 +322,12 @@ public class Manifiesto
 
     public static async Task<Manifiesto> LeerAsync(string carpeta, Powershell ps, CancellationToken ct)
     {
-        var m = await LeerAsync(carpeta, ps, ct, null);
-        return m;
+        return await LeerAsync(carpeta, ps, ct, null);
     }
 
     public static async Task<Manifiesto> LeerAsync(string carpeta, Powershell ps, CancellationToken ct, Auditoria log)
     {
-        var fuera = await LeerAsync(carpeta, ps, ct, log, Textos.Activa());
-        return fuera;
+        return await LeerAsync(carpeta, ps, ct, log, Textos.Activa());
     }
 
     /// <summary>
@@ -442,8 +440,7 @@ public class Manifiesto
         {
             materia = fruto.Stdout;
         }
-        var partes = materia.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
-        return partes;
+        return materia.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
     }
 
     /// <summary>
