@@ -119,8 +119,8 @@ public class Manifiesto
             var dir = Path.GetDirectoryName(Path.GetFullPath(ruta));
             // The trailing separator is trimmed so "C:\x\" and the directory name "C:\x" compare
             // equal.
-            var de = Path.GetFullPath(raiz).TrimEnd(Path.DirectorySeparatorChar);
-            if (!string.Equals(dir, de, StringComparison.OrdinalIgnoreCase))
+            var raizCompleta = Path.GetFullPath(raiz).TrimEnd(Path.DirectorySeparatorChar);
+            if (!string.Equals(dir, raizCompleta, StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
@@ -209,11 +209,11 @@ public class Manifiesto
             Rechazados.Add(new ScriptRechazado(fichero, nota));       
             return;
         }
-        foreach (var yo in Scripts)
+        foreach (var existente in Scripts)
         {                                                   
-            if (string.Equals(yo.Nombre, nombre, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(existente.Nombre, nombre, StringComparison.OrdinalIgnoreCase))
             {
-                Rechazados.Add(new ScriptRechazado(fichero, Tabla.T("manifiesto.nombre_ocupado", nombre, yo.Fichero)));
+                Rechazados.Add(new ScriptRechazado(fichero, Tabla.T("manifiesto.nombre_ocupado", nombre, existente.Fichero)));
                 return;
             }
         }
@@ -281,17 +281,17 @@ public class Manifiesto
         }
         var set = new HashSet<string>(nativas, StringComparer.OrdinalIgnoreCase);
         var resto = new List<ScriptPublicado>();
-        foreach (var yo in Scripts)
+        foreach (var pieza in Scripts)
         {
-            if (set.Contains(yo.Nombre))
+            if (set.Contains(pieza.Nombre))
             {                                            
-                Rechazados.Add(new ScriptRechazado(yo.Fichero,
+                Rechazados.Add(new ScriptRechazado(pieza.Fichero,
                     Tabla.T("manifiesto.saltado_por_nativa")));
                 saltados++;
             }
             else
             {
-                resto.Add(yo);
+                resto.Add(pieza);
             }
         }
         Scripts = resto;
