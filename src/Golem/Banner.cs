@@ -239,7 +239,7 @@ public static class Banner
             Linea(textos.T("banner.tunel_sin_huella"));
 
             // El tope del túnel.
-            Linea(textos.T("banner.tunel_tope", Plazos.Techo(), 240));
+            Linea(textos.T("banner.tunel_tope", Plazos.Techo(), Plazos.TECHO));
             Linea(textos.T("banner.tunel_tope_2"));
             Linea(textos.T("banner.tunel_tope_3"));
         }
@@ -491,10 +491,10 @@ public static class Banner
         Linea(textos.T("ayuda.host"));
         Linea(textos.T("ayuda.host_2"));
         Linea(textos.T("ayuda.host_3"));
-        Linea(textos.T("ayuda.port", 8797));
-        Linea(textos.T("ayuda.idle_cap_hours", 4));
-        Linea(textos.T("ayuda.idle_minutes", 30));
-        Linea(textos.T("ayuda.max_output_kb", 64));
+        Linea(textos.T("ayuda.port", Ajustes.PUERTO));
+        Linea(textos.T("ayuda.idle_cap_hours", Ajustes.TOPE_DE_HORAS));
+        Linea(textos.T("ayuda.idle_minutes", Ajustes.MINUTOS_DE_INACTIVIDAD));
+        Linea(textos.T("ayuda.max_output_kb", Ajustes.MAX_SALIDA_KB));
         Linea(textos.T("ayuda.tls"));
         Linea(textos.T("ayuda.tls_2"));
         Linea(textos.T("ayuda.tls_3"));
