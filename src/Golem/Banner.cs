@@ -442,9 +442,9 @@ public static class Banner
         foreach (HijoMcp hijo in hijos.Vivos)
         {
             lineas.Add("    " + hijo.LineaDeBanner(textos));
-            foreach (ServidorRechazado derecho in hijo.Rechazadas)
+            foreach (ServidorRechazado rechazada in hijo.Rechazadas)
             {
-                lineas.Add(textos.T("banner.mcp_no_publicada", derecho.Alias, derecho.Codigo, derecho.Motivo));
+                lineas.Add(textos.T("banner.mcp_no_publicada", rechazada.Alias, rechazada.Codigo, rechazada.Motivo));
             }
         }
         foreach (ServidorRechazado r in hijos.Rechazados)
