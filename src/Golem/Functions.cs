@@ -16,14 +16,14 @@ public static partial class Functions {
         Ajustes ajustes = Ajustes.Leer(args, Arranque.NombreDelExe());
         Textos.Fijar(ajustes.Lengua.Codigo);
         if (ajustes.Fallo()) {
-            System.Console.Error.WriteLine("[GOLEM] " + ajustes.Error);
-            System.Console.Error.WriteLine("[GOLEM] " + Textos.Activa().T("arranque.ayuda_los_lista"));
+            Console.Error.WriteLine("[GOLEM] " + ajustes.Error);
+            Console.Error.WriteLine("[GOLEM] " + Textos.Activa().T("arranque.ayuda_los_lista"));
             // Exit code 2 means the arguments could not be read; nothing has started yet.
             return 2;
         }
         switch (ajustes.Modo) {
         case Modo.Version:
-            System.Console.Out.WriteLine("golem " + Arranque.Version());
+            Console.Out.WriteLine("golem " + Arranque.Version());
             return 0;
 
         case Modo.Ayuda:
@@ -31,7 +31,7 @@ public static partial class Functions {
             return 0;
 
         case Modo.MaquinaId:
-            System.Console.Out.WriteLine(Maquina.ConGuiones(Maquina.IdDeEstaMaquina()));
+            Console.Out.WriteLine(Maquina.ConGuiones(Maquina.IdDeEstaMaquina()));
             return 0;
 
         case Modo.Proxy:
@@ -44,20 +44,20 @@ public static partial class Functions {
             return Guardian.Ejecutar(args);
 
         case Modo.ClaveDelTecnico:
-            return TecnicoDelGuardian.ComandoClave(TecnicoDelGuardian.Carpeta(), System.Console.Out, System.Console.Error, Textos.Activa());
+            return TecnicoDelGuardian.ComandoClave(TecnicoDelGuardian.Carpeta(), Console.Out, Console.Error, Textos.Activa());
 
         case Modo.CredencialDelTecnico:
-            return TecnicoDelGuardian.ComandoCredencial(TecnicoDelGuardian.Carpeta(), args.Length > 1 ? args[1] : null, System.Console.Out, System.Console.Error, Textos.Activa());
+            return TecnicoDelGuardian.ComandoCredencial(TecnicoDelGuardian.Carpeta(), args.Length > 1 ? args[1] : null, Console.Out, Console.Error, Textos.Activa());
 
         case Modo.RenovarDelTecnico:
-            return TecnicoDelGuardian.ComandoRenovar(TecnicoDelGuardian.Carpeta(), TecnicoDelGuardian.PortalDeCredenciales(), System.Console.Out, System.Console.Error, Textos.Activa());
+            return TecnicoDelGuardian.ComandoRenovar(TecnicoDelGuardian.Carpeta(), TecnicoDelGuardian.PortalDeCredenciales(), Console.Out, Console.Error, Textos.Activa());
 
         case Modo.EscuchaDelTecnico:
             // The second argument is optional and passes as null when it is absent.
             return EscuchaDelTecnico.Ejecutar(args.Length > 1 ? args[1] : null);
 
         case Modo.Ayudante:
-            return AyudanteDeEscritorio.Servir(System.Console.In);
+            return AyudanteDeEscritorio.Servir(Console.In);
 
         case Modo.RegistroMcp:
             return RegistroMcp.Ejecutar(args);
@@ -83,7 +83,7 @@ public static partial class Functions {
         // the proxy exits with 8 without publishing anything.
         Licencia licencia = Licencia.Comprobar(Arranque.CarpetaDelExe(), Maquina.IdDeEstaMaquina(), "2026-12-01");
         foreach (string linea in Banner.LineasDeLicencia(licencia)) {
-            System.Console.Error.WriteLine("[GOLEM] " + linea);
+            Console.Error.WriteLine("[GOLEM] " + linea);
         }
         if (!string.IsNullOrEmpty(licencia.Detalle)) {
             log.Nota("licencia, detalle de la libreria: " + licencia.Detalle);
@@ -113,7 +113,7 @@ public static partial class Functions {
         CancellationTokenSource cts = new CancellationTokenSource();
         apagado.AlApagar(() => Parar(cts));
 
-        System.Console.Error.WriteLine("[GOLEM] " + Textos.Activa().T("proxy.por_stdio", Arranque.Version(), rutaLog));
+        Console.Error.WriteLine("[GOLEM] " + Textos.Activa().T("proxy.por_stdio", Arranque.Version(), rutaLog));
 
         codigo = 0;
         try {
@@ -125,7 +125,7 @@ public static partial class Functions {
             // el apagado normal
         }
         catch (Exception e) {
-            System.Console.Error.WriteLine("[GOLEM] " + Textos.Activa().T("proxy.detenido", e.Message));
+            Console.Error.WriteLine("[GOLEM] " + Textos.Activa().T("proxy.detenido", e.Message));
             log.Nota("el proxy se detuvo: " + e.Message);
             // Exit code 4 means the transport stopped with an error rather than on request.
             codigo = 4;
@@ -222,17 +222,17 @@ public static partial class Functions {
         ConfiguracionMcp configHijos = ConfiguracionMcp.Leer(carpetaDelJson);
         string errorDelJson = "";
         if (configHijos.Fallo) {
-            System.Console.Error.WriteLine("[GOLEM] golem.mcp.json: " + configHijos.ErrorMotivo);
+            Console.Error.WriteLine("[GOLEM] golem.mcp.json: " + configHijos.ErrorMotivo);
             // With events on, a broken golem.mcp.json does not stop the agent. Without events, the
             // agent exits with 9.
             if (!ajustes.ConEventos) {
-                System.Console.Error.WriteLine("[GOLEM] " + Textos.Activa().T("arranque.corrige_el_fichero"));
+                Console.Error.WriteLine("[GOLEM] " + Textos.Activa().T("arranque.corrige_el_fichero"));
                 log.Nota("arranque abortado por golem.mcp.json: " + configHijos.ErrorMotivo);
                 apagado.Apagar(Textos.Activa().T("apagado.fichero_ilegible", "golem.mcp.json"));
                 return 9;
             }
 
-            System.Console.Error.WriteLine("[GOLEM] " + Textos.Activa().T("arranque.sigue_sin_hijos"));
+            Console.Error.WriteLine("[GOLEM] " + Textos.Activa().T("arranque.sigue_sin_hijos"));
             log.Nota("arranque sin hijos: golem.mcp.json: " + configHijos.ErrorMotivo);
             // The reason is kept and placed on hijosMcp below, so it can still be reported after
             // startup continues with an empty configuration.
@@ -264,8 +264,8 @@ public static partial class Functions {
         // code 7.
         string sinCasar = permiso.ErrorDeArranque();
         if (sinCasar != null) {
-            System.Console.Error.WriteLine("[GOLEM] " + sinCasar);
-            System.Console.Error.WriteLine("[GOLEM] " + Textos.Activa().T("arranque.corrige_allow"));
+            Console.Error.WriteLine("[GOLEM] " + sinCasar);
+            Console.Error.WriteLine("[GOLEM] " + Textos.Activa().T("arranque.corrige_allow"));
             log.Nota("arranque abortado: " + sinCasar);
             apagado.Apagar(Textos.Activa().T("apagado.allow_sin_casar"));
             return 7;
@@ -277,8 +277,8 @@ public static partial class Functions {
         // Failure gives exit code 8, the same code the proxy uses for the licence.
         ResultadoDePuerto reserva = new Puertos(new EscuchasDeWindows()).Elegir(ajustes.Puerto, ajustes.PuertoAMano);
         if (!reserva.Ok()) {
-            System.Console.Error.WriteLine("[GOLEM] " + reserva.Error);
-            System.Console.Error.WriteLine("[GOLEM] " + reserva.Recuperacion);
+            Console.Error.WriteLine("[GOLEM] " + reserva.Error);
+            Console.Error.WriteLine("[GOLEM] " + reserva.Recuperacion);
             log.Nota("arranque abortado: " + reserva.Error);
             apagado.Apagar(Textos.Activa().T("apagado.puerto_ocupado"));
             return 8;
@@ -297,8 +297,8 @@ public static partial class Functions {
             Tunel tunel = new Tunel(new Cloudflared(), log);
             ResultadoDeTunel resultado = tunel.Abrir(ajustes.Puerto, 60);
             if (!resultado.Ok()) {
-                System.Console.Error.WriteLine("[GOLEM] " + resultado.Error);
-                System.Console.Error.WriteLine("[GOLEM] " + resultado.Recuperacion);
+                Console.Error.WriteLine("[GOLEM] " + resultado.Error);
+                Console.Error.WriteLine("[GOLEM] " + resultado.Recuperacion);
                 log.Nota("no se pudo abrir el tunel: " + resultado.Error);
                 apagado.Apagar(Textos.Activa().T("apagado.sin_tunel"));
                 // Exit code 6 means the tunnel could not be opened.
@@ -376,9 +376,9 @@ public static partial class Functions {
         // No se anuncia nada hasta que algo contesta de verdad en el puerto: Kestrel sujeta el
         // socket un poco despues.
         if (!EsperarAEscuchar(ajustes.Puerto, mcpEnMarcha, ajustes.Host)) {
-            System.Console.Error.WriteLine("[GOLEM] " + Textos.Activa().T("arranque.no_llego_a_escuchar", ajustes.Puerto));
+            Console.Error.WriteLine("[GOLEM] " + Textos.Activa().T("arranque.no_llego_a_escuchar", ajustes.Puerto));
             if (mcpEnMarcha.IsFaulted && mcpEnMarcha.Exception != null) {
-                System.Console.Error.WriteLine("[GOLEM] " + mcpEnMarcha.Exception.GetBaseException().Message);
+                Console.Error.WriteLine("[GOLEM] " + mcpEnMarcha.Exception.GetBaseException().Message);
             }
             log.Nota("no pudo escuchar en el puerto " + ajustes.Puerto);
             apagado.Apagar(Textos.Activa().T("apagado.no_pudo_escuchar"));
@@ -415,7 +415,7 @@ public static partial class Functions {
             // el apagado normal: pidieron parar
         }
         catch (Exception e) {
-            System.Console.Error.WriteLine("[GOLEM] " + Textos.Activa().T("arranque.agente_detenido", e.Message));
+            Console.Error.WriteLine("[GOLEM] " + Textos.Activa().T("arranque.agente_detenido", e.Message));
             log.Nota("se detuvo con error: " + e.Message);
             codigo = 4;
         }
@@ -428,12 +428,12 @@ public static partial class Functions {
         // el proceso no muere hasta que todo lo contado ha soltado, con techo, por si uno no
         // soltara nunca
         if (!apagado.EsperarASoltar(8000)) {
-            System.Console.Error.WriteLine("[GOLEM] " + Textos.Activa().T("apagado.no_dio_tiempo"));
+            Console.Error.WriteLine("[GOLEM] " + Textos.Activa().T("apagado.no_dio_tiempo"));
             log.Nota("el apagado no termino en 8 s: puede quedar algo sin soltar");
         }
 
         log.Nota("apagado (" + apagado.Motivo + ")");
-        System.Console.Error.WriteLine("[GOLEM] " + Textos.Activa().T("arranque.apagado", apagado.Motivo ?? Textos.Activa().T("arranque.fin")));
+        Console.Error.WriteLine("[GOLEM] " + Textos.Activa().T("arranque.apagado", apagado.Motivo ?? Textos.Activa().T("arranque.fin")));
         return codigo;
     }
 
@@ -492,9 +492,9 @@ public static partial class Functions {
     public static void EscucharALaPantalla(Apagado apagado, bool conPantalla) {
         try {
             for (
-                string line = System.Console.In.ReadLine();
+                string line = Console.In.ReadLine();
                 line != null;
-                line = System.Console.In.ReadLine()
+                line = Console.In.ReadLine()
             ) {
                 // Only "parar" has an effect. Any other non-blank line gets a "not understood"
                 // reply and the loop keeps reading.
@@ -506,7 +506,7 @@ public static partial class Functions {
                 default:
                     // en blanco no se dice nada
                     if (!string.IsNullOrWhiteSpace(line)) {
-                        System.Console.Error.WriteLine("[GOLEM] "
+                        Console.Error.WriteLine("[GOLEM] "
                                 + Textos.Activa().T("ordenes.no_la_entiendo", Orden(line)));
                     }
                     break;
@@ -528,7 +528,7 @@ public static partial class Functions {
 
     public static void PonerTituloDeConsola(string texto) {
         try {
-            System.Console.Title = texto;
+            Console.Title = texto;
         }
         catch (Exception) {
             // sin consola (por ejemplo bajo un canal) no hay titulo que poner y no pasa nada
