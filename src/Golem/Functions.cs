@@ -207,7 +207,7 @@ public static partial class Functions {
         string carpetaDelExe = Arranque.CarpetaDelExe();
         // This blocks startup until the scripts folder has been read. Rejected scripts are only
         // counted and logged here.
-        Manifiesto manifiesto = Manifiesto.LeerAsync(Path.Combine(carpetaDelExe, "scripts"), new Powershell(8192, ajustes.Pwsh), System.Threading.CancellationToken.None, log).GetAwaiter().GetResult();
+        Manifiesto manifiesto = Manifiesto.LeerAsync(Path.Combine(carpetaDelExe, "scripts"), new Powershell(Manifiesto.SALIDA_KB, ajustes.Pwsh), CancellationToken.None, log).GetAwaiter().GetResult();
         if (manifiesto.Scripts.Count > 0 || manifiesto.Rechazados.Count > 0) {
             log.Nota("manifiesto de scripts: " + manifiesto.Scripts.Count + " publicables, " + manifiesto.Rechazados.Count + " rechazados");
         }
@@ -343,7 +343,7 @@ public static partial class Functions {
         if (ajustes.Tls) {
             // With TLS the certificate covers the machine name and the local addresses, so clients
             // can connect by either.
-            options.Certificate = EphemeralCertificate.Generate(Environment.MachineName, 90, Red.Direcciones().ToArray());
+            options.Certificate = EphemeralCertificate.Generate(Environment.MachineName, EphemeralCertificate.DIAS_POR_DEFECTO, Red.Direcciones().ToArray());
         }
 
         HttpTransport transport = new HttpTransport(mcp, options);
