@@ -207,7 +207,7 @@ public static partial class Functions {
         string carpetaDelExe = Arranque.CarpetaDelExe();
         // This blocks startup until the scripts folder has been read. Rejected scripts are only
         // counted and logged here.
-        Manifiesto manifiesto = Manifiesto.LeerAsync(Path.Combine(carpetaDelExe, "scripts"), new Powershell(Manifiesto.SALIDA_KB, ajustes.Pwsh), CancellationToken.None, log).GetAwaiter().GetResult();
+        Manifiesto manifiesto = Manifiesto.LeerAsync(Path.Combine(carpetaDelExe, Manifiesto.CARPETA), new Powershell(Manifiesto.SALIDA_KB, ajustes.Pwsh), CancellationToken.None, log).GetAwaiter().GetResult();
         if (manifiesto.Scripts.Count > 0 || manifiesto.Rechazados.Count > 0) {
             log.Nota("manifiesto de scripts: " + manifiesto.Scripts.Count + " publicables, " + manifiesto.Rechazados.Count + " rechazados");
         }
