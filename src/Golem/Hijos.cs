@@ -31,7 +31,7 @@ namespace Golem
         /// The pending ReadLineAsync outlives a timeout, so the next ReadLine waits on the same
         /// read instead of starting a second reader on the stream.
         /// </summary>
-        private System.Threading.Tasks.Task<string> _lecturaPendiente;
+        private Task<string> _lecturaPendiente;
 
         private bool _timedOut;
 
@@ -40,7 +40,7 @@ namespace Golem
         private int _anotados;
         private bool _silenciado;
 
-        private System.Text.StringBuilder _ultimoError;
+        private StringBuilder _ultimoError;
 
         /// <summary>
         /// _candado guards the stderr buffer and counters, which the error-data event updates from
@@ -60,7 +60,7 @@ namespace Golem
             _anotados = 0;
             _silenciado = false;
 
-            _ultimoError = new System.Text.StringBuilder();
+            _ultimoError = new StringBuilder();
 
             _candado = new object();
             _escritura = new object();
