@@ -396,14 +396,14 @@ namespace Golem
                 return new HijoLevantado(NO_SALUDA, motivo);
             }
 
-            McpToolList cabecera = await Task.Run(
+            McpToolList catalogo = await Task.Run(
                 () => McpTools.List(sesion, 30000));
-            if (null == cabecera || !cabecera.Ok)
+            if (null == catalogo || !catalogo.Ok)
             {
                 string motivo = textos.T("hijos.sin_catalogo");
-                if (null != cabecera && !string.IsNullOrWhiteSpace(cabecera.Reason))
+                if (null != catalogo && !string.IsNullOrWhiteSpace(catalogo.Reason))
                 {
-                    motivo = textos.T("hijos.sin_catalogo_porque", motivo, cabecera.Reason);
+                    motivo = textos.T("hijos.sin_catalogo_porque", motivo, catalogo.Reason);
                 }
                 Cerrar(sesion, transporte);
                 return new HijoLevantado(NO_SALUDA, motivo);
@@ -411,8 +411,8 @@ namespace Golem
 
             HijoMcp hijo = new HijoMcp(servidor, transporte, sesion);
             // Clamped to zero so that a negative count from the child cannot lower TotalDeTools.
-            hijo.Tools = Math.Max(cabecera.Count, 0);
-            hijo.Catalogo = cabecera.ToolsJson ?? "";
+            hijo.Tools = Math.Max(catalogo.Count, 0);
+            hijo.Catalogo = catalogo.ToolsJson ?? "";
             if (null != log)
             {
                 try
