@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Talvivio.Mcp;
 using Talvivio.Mcp.Server;
+using Talvivio.Mcp.Server.Core;
 
 namespace Golem
 {
@@ -537,7 +538,7 @@ namespace Golem
         {
             // All three conditions are needed: a -32001 that the helper did answer is an ordinary
             // error reply, not a time limit.
-            return llamada != null && llamada.Reason == ERROR_DEL_HIJO && llamada.RpcCode == -32001 && !llamada.Answered;
+            return llamada != null && llamada.Reason == ERROR_DEL_HIJO && llamada.RpcCode == JsonRpc.TIMEOUT && !llamada.Answered;
         }
 
         public static string Desenlace(McpToolCall llamada, int plazoMs)
@@ -567,7 +568,7 @@ namespace Golem
                 if (llamada.Answered) return false; // el hijo contestó: rechazo (`-32602` de tools/call, p. ej.), aunque `Ok` sea false
                 // Without an answer only -32000 is a fall; -32001 without an answer is the time
                 // limit, handled by SinCaida and never repeated.
-                return llamada.RpcCode == -32000;
+                return llamada.RpcCode == JsonRpc.CONNECTION_LOST;
             }
             // Any other failure reason is taken as a fall, except an invalid tool name, which
             // repeating after a relaunch would not change.
