@@ -51,7 +51,7 @@ public class Manifiesto
             var attrs = File.GetAttributes(ruta);
             return (attrs & FileAttributes.ReparsePoint) == FileAttributes.ReparsePoint;
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             return true;
         }
@@ -73,7 +73,7 @@ public class Manifiesto
         {
             raiz = Path.GetFullPath(carpeta);
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             return listado;
         }
@@ -87,7 +87,7 @@ public class Manifiesto
                 }
             }
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             // An enumeration error returns whatever was collected so far, unsorted.
             return listado;                                                   
@@ -119,13 +119,13 @@ public class Manifiesto
             var dir = Path.GetDirectoryName(Path.GetFullPath(ruta));
             // The trailing separator is trimmed so "C:\x\" and the directory name "C:\x" compare
             // equal.
-            var de = Path.GetFullPath(raiz).TrimEnd(Path.DirectorySeparatorChar);
-            if (!string.Equals(dir, de, StringComparison.OrdinalIgnoreCase))
+            var raizCompleta = Path.GetFullPath(raiz).TrimEnd(Path.DirectorySeparatorChar);
+            if (!string.Equals(dir, raizCompleta, StringComparison.OrdinalIgnoreCase))
             {
                 return false;
             }
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             return false;
         }
@@ -209,11 +209,11 @@ public class Manifiesto
             Rechazados.Add(new ScriptRechazado(fichero, nota));       
             return;
         }
-        foreach (var yo in Scripts)
+        foreach (var existente in Scripts)
         {                                                   
-            if (string.Equals(yo.Nombre, nombre, StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(existente.Nombre, nombre, StringComparison.OrdinalIgnoreCase))
             {
-                Rechazados.Add(new ScriptRechazado(fichero, Tabla.T("manifiesto.nombre_ocupado", nombre, yo.Fichero)));
+                Rechazados.Add(new ScriptRechazado(fichero, Tabla.T("manifiesto.nombre_ocupado", nombre, existente.Fichero)));
                 return;
             }
         }
@@ -281,17 +281,17 @@ public class Manifiesto
         }
         var set = new HashSet<string>(nativas, StringComparer.OrdinalIgnoreCase);
         var resto = new List<ScriptPublicado>();
-        foreach (var yo in Scripts)
+        foreach (var pieza in Scripts)
         {
-            if (set.Contains(yo.Nombre))
+            if (set.Contains(pieza.Nombre))
             {                                            
-                Rechazados.Add(new ScriptRechazado(yo.Fichero,
+                Rechazados.Add(new ScriptRechazado(pieza.Fichero,
                     Tabla.T("manifiesto.saltado_por_nativa")));
                 saltados++;
             }
             else
             {
-                resto.Add(yo);
+                resto.Add(pieza);
             }
         }
         Scripts = resto;
@@ -322,14 +322,12 @@ public class Manifiesto
 
     public static async Task<Manifiesto> LeerAsync(string carpeta, Powershell ps, CancellationToken ct)
     {
-        var m = await LeerAsync(carpeta, ps, ct, null);
-        return m;
+        return await LeerAsync(carpeta, ps, ct, null);
     }
 
     public static async Task<Manifiesto> LeerAsync(string carpeta, Powershell ps, CancellationToken ct, Auditoria log)
     {
-        var fuera = await LeerAsync(carpeta, ps, ct, log, Textos.Activa());
-        return fuera;
+        return await LeerAsync(carpeta, ps, ct, log, Textos.Activa());
     }
 
     /// <summary>
@@ -353,7 +351,7 @@ public class Manifiesto
             fruto = await ps.EjecutarAsync(Guion(rutas),
                 carpeta, Manifiesto.SEGUNDOS, ct);
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {                                      
             foreach (var ruta in rutas)
             {
@@ -390,7 +388,7 @@ public class Manifiesto
                     porFichero[nombre] = o;
                 }
             }
-            catch (System.Exception)
+            catch (Exception)
             {
             }
         }
@@ -442,8 +440,7 @@ public class Manifiesto
         {
             materia = fruto.Stdout;
         }
-        var partes = materia.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
-        return partes;
+        return materia.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
     }
 
     /// <summary>
@@ -463,7 +460,7 @@ public class Manifiesto
             log.Nota("manifiesto: stdout crudo >>" + Recortar(fruto.Stdout) + "<<");
             log.Nota("manifiesto: stderr crudo >>" + Recortar(fruto.Stderr) + "<<");
         }
-        catch (System.Exception)
+        catch (Exception)
         {
         }
     }
@@ -532,7 +529,7 @@ public class Manifiesto
         {
             return v.GetValue<string>();
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             return null;
         }
@@ -556,7 +553,7 @@ public class Manifiesto
         {
             return v.GetValue<bool>();
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             return false;
         }

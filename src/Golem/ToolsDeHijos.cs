@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Talvivio.Mcp;
 using Talvivio.Mcp.Server;
+using Talvivio.Mcp.Server.Core;
 
 namespace Golem
 {
@@ -44,7 +45,7 @@ namespace Golem
         private HijosMcp _hijos;
         private Permiso _permiso;
         // dos mcp_reload al mismo tiempo se aplastarían lo que el otro acababa de montar
-        private System.Threading.SemaphoreSlim _recarga;
+        private SemaphoreSlim _recarga;
 
         public int PlazoMs { get; set; }
 
@@ -52,31 +53,27 @@ namespace Golem
         {
             _hijos = hijos;
             _permiso = permiso;
-            _recarga = new System.Threading.SemaphoreSlim(1, 1);
+            _recarga = new SemaphoreSlim(1, 1);
             PlazoMs = 240000;
         }
 
         // Publica mcp_reload: relee golem.mcp.json y relanza los hijos sin reiniciar
         // el agente (RecargarAsync)
-        public void RegistrarRecarga(Talvivio.Mcp.Server.McpServer servidor, Auditoria log, string carpeta)
+        public void RegistrarRecarga(McpServer servidor, Auditoria log, string carpeta)
         {
             if (_hijos == null || servidor == null) return;
-            var yo = this;
-            var elServidor = servidor;
-            var elLog = log;
-            var laCarpeta = carpeta;
 
             ToolAuditada.Registrar(
                 servidor, log, TOOL_RECARGA,
                 "Reads golem.mcp.json again and restarts the MCP servers it lists, without restarting the agent: use it after writing or changing that file (host_info says where it is, in 'mcp_config'). EVERY server is restarted, also the ones that did not change, so anything they were holding is gone. If the file is not valid NOTHING changes and the answer says why. Afterwards the new tools are published with the alias as prefix ('foxstack__...'); a client that does not refresh its catalog sees them through golem_tools.",
                 "{\"type\":\"object\",\"properties\":{},\"required\":[]}",
-                (args, ct) => yo.RecargarAsync(elServidor, elLog, laCarpeta),
+                (args, ct) => RecargarAsync(servidor, log, carpeta),
                 _permiso);
         }
 
         // Relee golem.mcp.json y relanza los hijos que lista, sin reiniciar el agente.
         // Un fichero mal escrito no toca NADA: lo que corría sigue.
-        public async Task<JsonNode> RecargarAsync(Talvivio.Mcp.Server.McpServer servidor, Auditoria log, string carpeta)
+        public async Task<JsonNode> RecargarAsync(McpServer servidor, Auditoria log, string carpeta)
         {
             // Taken before reading the file so a second mcp_reload reads it only after the first
             // has finished retiring, relaunching and publishing.
@@ -147,12 +144,12 @@ namespace Golem
             r["found"] = hijos.Habia;
             r["mcp_servers"] = ParaHostInfo(hijos);
             var rechazados = new JsonArray();
-            foreach (var R in hijos.Rechazados)
+            foreach (var rechazado in hijos.Rechazados)
             {
                 var j = new JsonObject();
-                j["alias"] = R.Alias;
-                j["code"] = R.Codigo;
-                j["reason"] = R.Motivo;
+                j["alias"] = rechazado.Alias;
+                j["code"] = rechazado.Codigo;
+                j["reason"] = rechazado.Motivo;
                 rechazados.Add(j);
             }
             r["rejected"] = rechazados;
@@ -190,7 +187,7 @@ namespace Golem
 
         // Publica en golem las tools que recuerda cada hijo vivo.
         // CUÁNTAS quedaron publicadas: a mcp_status le interesa contarlas por hijo
-        public int Registrar(Talvivio.Mcp.Server.McpServer servidor, Auditoria log)
+        public int Registrar(McpServer servidor, Auditoria log)
         {
             int n = 0;
             if (_hijos == null) return 0;
@@ -208,14 +205,14 @@ namespace Golem
 
         // Publica UNA tool remota y la suma a las publicadas del hijo. El descuento va
         // aparte (Retirar).
-        private bool Publicar(HijoMcp hijo, Talvivio.Mcp.Server.McpServer servidor, Auditoria log, JsonNode remota)
+        private bool Publicar(HijoMcp hijo, McpServer servidor, Auditoria log, JsonNode remota)
         {
             var nombre = Puente.Texto(remota, "name");
             string motivo;
             // 46 is the length limit for the composed name; an empty result means it could not be
             // composed, with the reason in motivo.
-            string ourName = NombreDeTool.Componer(hijo.Alias, nombre, 46, out motivo);
-            if (ourName.Length == 0)
+            string publicado = NombreDeTool.Componer(hijo.Alias, nombre, 46, out motivo);
+            if (publicado.Length == 0)
             {
                 // nombre que no se puede componer: se anota como rechazada
                 hijo.Rechazadas.Add(new ServidorRechazado(nombre, motivo, PorQue(motivo, hijo.Alias, nombre)));
@@ -223,29 +220,22 @@ namespace Golem
             }
 
             // el nombre ya lo usa otra tool
-            if (servidor.FindTool(ourName) != null)
+            if (servidor.FindTool(publicado) != null)
             {
-                hijo.Rechazadas.Add(new ServidorRechazado(nombre, YA_REGISTRADO, Textos.Activa().T("toolsdehijos.ya_registrado", ourName)));
+                hijo.Rechazadas.Add(new ServidorRechazado(nombre, YA_REGISTRADO, Textos.Activa().T("toolsdehijos.ya_registrado", publicado)));
                 return false;
             }
 
-            // Copied into locals so that each published tool's handler keeps its own helper and
-            // remote name.
-            var hijoTool = hijo;
-            var suNombre = nombre;
-            var yo = this;
-            var elServidor = servidor;
-            var elLog = log;
             // las pistas de la remota se copian a la publicada
             ToolAuditada.Registrar(
-                servidor, log, ourName,
+                servidor, log, publicado,
                 Puente.Texto(remota, "description"), Puente.Esquema(remota),
-                (args, ct) => yo.ReenviarAsync(hijoTool, suNombre, args, ct, elServidor, elLog),
+                (args, ct) => ReenviarAsync(hijo, nombre, args, ct, servidor, log),
                 _permiso, false, Puente.Pistas(remota));
 
             // Registrar falla en silencio: si tras el intento el nombre no está, no se
             // cuenta como publicada.
-            if (servidor.FindTool(ourName) == null)
+            if (servidor.FindTool(publicado) == null)
             {
                 // se cuenta como oculta
                 hijo.Ocultadas.Add(nombre);
@@ -259,7 +249,7 @@ namespace Golem
         // Vuelve a pedir el catálogo al hijo y, si ha cambiado, retira lo que ya no trae o
         // trae distinto, publica lo nuevo y avisa a los clientes (tools/list_changed).
         // Nunca dos a la vez por hijo.
-        public async Task<bool> ResincronizarAsync(HijoMcp hijo, Talvivio.Mcp.Server.McpServer servidor, Auditoria log)
+        public async Task<bool> ResincronizarAsync(HijoMcp hijo, McpServer servidor, Auditoria log)
         {
             if (hijo == null || servidor == null) return false;
             // If a resynchronization is already running for this helper, this one gives up at once
@@ -312,10 +302,10 @@ namespace Golem
                 foreach (var kv in nuevasPorNombre)
                 {
                     if (hijo.Ocultadas.Contains(kv.Key)) continue;
-                    string busquemosMotivo;
-                    string probadoMiNombre = NombreDeTool.Componer(hijo.Alias, kv.Key, 46, out busquemosMotivo);
+                    string motivo;
+                    string publicado = NombreDeTool.Componer(hijo.Alias, kv.Key, 46, out motivo);
                     // las que siguen publicadas sin cambios no se vuelven a publicar
-                    if (probadoMiNombre.Length > 0 && servidor.FindTool(probadoMiNombre) != null) continue;
+                    if (publicado.Length > 0 && servidor.FindTool(publicado) != null) continue;
 
                     // sólo cuenta como añadida la que no estaba publicada antes
                     if (Publicar(hijo, servidor, log, kv.Value) && !publicadas.ContainsKey(kv.Key)) anadidas++;
@@ -349,9 +339,9 @@ namespace Golem
 
         // Las tools que este alias tiene publicadas en ESTE servidor, por su nombre remoto.
         // Sale del catálogo vivo del servidor.
-        private static Dictionary<string, Talvivio.Mcp.Server.McpTool> PublicadasDe(HijoMcp hijo, Talvivio.Mcp.Server.McpServer servidor)
+        private static Dictionary<string, McpTool> PublicadasDe(HijoMcp hijo, McpServer servidor)
         {
-            var resultado = new Dictionary<string, Talvivio.Mcp.Server.McpTool>(StringComparer.Ordinal);
+            var resultado = new Dictionary<string, McpTool>(StringComparer.Ordinal);
             if (hijo == null || servidor == null) return resultado;
             // The double underscore after the alias is the separator used when names are composed;
             // matching on it keeps one alias from picking up tools of another whose alias merely
@@ -370,21 +360,21 @@ namespace Golem
         }
 
         // si la publicada coincide con la remota
-        private static bool IgualQueLaPublicada(Talvivio.Mcp.Server.McpTool publicada, JsonNode remota)
+        private static bool IgualQueLaPublicada(McpTool publicada, JsonNode remota)
         {
             return Puente.IgualQueLaPublicada(publicada, remota);
         }
 
         // Retira una tool publicada y la descuenta; si no estaba publicada no descuenta nada
-        private static bool Retirar(HijoMcp hijo, Talvivio.Mcp.Server.McpServer servidor, string nombreRemoto)
+        private static bool Retirar(HijoMcp hijo, McpServer servidor, string nombreRemoto)
         {
             // busco por el nombre completo, el único con el que se publicó
-            string busquemosProbado;
-            string nombreOurProbado = NombreDeTool.Componer(hijo.Alias, nombreRemoto, 46, out busquemosProbado);
+            string motivo;
+            string publicado = NombreDeTool.Componer(hijo.Alias, nombreRemoto, 46, out motivo);
             // A name that cannot be composed, or is not published, subtracts nothing, so the count
             // cannot drop for tools that were never counted.
-            if (nombreOurProbado.Length == 0 || servidor.FindTool(nombreOurProbado) == null) return false;
-            servidor.RemoveTool(nombreOurProbado);
+            if (publicado.Length == 0 || servidor.FindTool(publicado) == null) return false;
+            servidor.RemoveTool(publicado);
             // Kept at 0 or more even if the count and the catalogue have drifted apart.
             hijo.Publicadas = Math.Max(hijo.Publicadas - 1, 0);
             return true;
@@ -423,7 +413,7 @@ namespace Golem
             catch (Exception) { return new JsonArray(); }
         }
 
-        private static string Motivo(Talvivio.Mcp.McpToolList catalogo)
+        private static string Motivo(McpToolList catalogo)
         {
             if (catalogo == null) return "sin respuesta";
             return string.IsNullOrWhiteSpace(catalogo.Reason) ? "sin motivo" : catalogo.Reason;
@@ -455,7 +445,7 @@ namespace Golem
 
         // Atiende una llamada a una tool del hijo: vivo, se le pasa; caído, o si la
         // llamada lo da por caído, sigue TrasLaCaidaAsync.
-        public async Task<JsonNode> ReenviarAsync(HijoMcp hijo, string tool, JsonNode args, CancellationToken ct, Talvivio.Mcp.Server.McpServer servidor, Auditoria log)
+        public async Task<JsonNode> ReenviarAsync(HijoMcp hijo, string tool, JsonNode args, CancellationToken ct, McpServer servidor, Auditoria log)
         {
             // Without arguments the call is sent with an empty object.
             var cuerpo = "{}";
@@ -489,7 +479,7 @@ namespace Golem
         // Con el hijo caído: se relanza UNA vez bajo su turno (salvo que otro ya lo
         // relanzara mientras se esperaba, o que sea demasiado pronto) y la llamada se
         // repite UNA vez.
-        private async Task<JsonNode> TrasLaCaidaAsync(HijoMcp hijo, string tool, string cuerpo, McpToolCall llamada, Talvivio.Mcp.Server.McpServer servidor, Auditoria log)
+        private async Task<JsonNode> TrasLaCaidaAsync(HijoMcp hijo, string tool, string cuerpo, McpToolCall llamada, McpServer servidor, Auditoria log)
         {
             // Checked again because mcp_reload may have retired the helper while the first call
             // was running.
@@ -548,7 +538,7 @@ namespace Golem
         {
             // All three conditions are needed: a -32001 that the helper did answer is an ordinary
             // error reply, not a time limit.
-            return llamada != null && llamada.Reason == ERROR_DEL_HIJO && llamada.RpcCode == -32001 && !llamada.Answered;
+            return llamada != null && llamada.Reason == ERROR_DEL_HIJO && llamada.RpcCode == JsonRpc.TIMEOUT && !llamada.Answered;
         }
 
         public static string Desenlace(McpToolCall llamada, int plazoMs)
@@ -578,7 +568,7 @@ namespace Golem
                 if (llamada.Answered) return false; // el hijo contestó: rechazo (`-32602` de tools/call, p. ej.), aunque `Ok` sea false
                 // Without an answer only -32000 is a fall; -32001 without an answer is the time
                 // limit, handled by SinCaida and never repeated.
-                return llamada.RpcCode == -32000;
+                return llamada.RpcCode == JsonRpc.CONNECTION_LOST;
             }
             // Any other failure reason is taken as a fall, except an invalid tool name, which
             // repeating after a relaunch would not change.
@@ -621,8 +611,7 @@ namespace Golem
         {
             // Runs on a dedicated thread so that a call lasting up to PlazoMs does not hold a pool
             // thread.
-            var llamada = await EnHiloPropio(() => McpTools.Call(hijo.Sesion, tool, cuerpo, plazoMs));
-            return llamada;
+            return await EnHiloPropio(() => McpTools.Call(hijo.Sesion, tool, cuerpo, plazoMs));
         }
 
         // hilo propio LongRunning: una llamada que tarda no se queda aparcada en el pool
@@ -715,8 +704,7 @@ namespace Golem
 
                 // relaunch_on_next_call = si la siguiente llamada que lo encuentre caído
                 // lo relanzará ya
-                bool ahora = !h.Vivo && h.SegundosParaPoderRelanzar() == 0;
-                o["relaunch_on_next_call"] = ahora;
+                o["relaunch_on_next_call"] = !h.Vivo && h.SegundosParaPoderRelanzar() == 0;
                 o["relaunch_wait_s"] = h.Vivo ? 0 : h.SegundosParaPoderRelanzar();
 
                 arr.Add(o);

@@ -46,11 +46,9 @@ public class ToolsDeScripts {
         // In read-only mode no script tools are registered at all, and the method reports zero.
         if (_permiso != null && _permiso.SoloLectura) return 0;
         foreach (ScriptPublicado pieza in _manifiesto.Scripts) {
-            // Copies the loop variable into a local so that each lambda holds its own script.
-            ScriptPublicado suyo = pieza;
-            ToolAuditada.Registrar(servidor, log, suyo.Nombre,
-                Descripcion(suyo), Esquema(suyo),
-                (args, ct) => EjecutarAsync(suyo, args, ct), _permiso);
+            ToolAuditada.Registrar(servidor, log, pieza.Nombre,
+                Descripcion(pieza), Esquema(pieza),
+                (args, ct) => EjecutarAsync(pieza, args, ct), _permiso);
         }
         // Returns the manifest count, which assumes every registration above succeeded.
         return _manifiesto.Scripts.Count;
@@ -95,19 +93,17 @@ public class ToolsDeScripts {
         if (mal != null) return mal;
 
         try {
-            // The 240-second limit appears three times in this method: here, in the timeout
-            // message, and in RespuestaDeEncargo. Change all three together.
-            Encargo encargo = await Trabajos.CorrerYEsperarAsync(guion, _cwd, 240, ct);
+            Encargo encargo = await Trabajos.CorrerYEsperarAsync(guion, _cwd, Trabajos.TOPE_ESPERA, ct);
             // On a timeout, whatever stdout and stderr were captured so far are attached to the
             // error body, so the caller can see how far the script got.
             if (encargo.Motivo == "plazo") {
                 Ejecucion parcial = encargo.Job.AEjecucion();
-                JsonObject cuerpoPlazo = Fallo.Cuerpo("timeout", $"'{pieza.Fichero}' did not finish within {240} s, and its process tree was killed.",
+                JsonObject cuerpoPlazo = Fallo.Cuerpo("timeout", $"'{pieza.Fichero}' did not finish within {Trabajos.TOPE_ESPERA} s, and its process tree was killed.",
                     "Look at what it managed to print. If the script takes longer by design, it should start the work and return rather than sit there waiting.");
                 cuerpoPlazo["stdout"] = parcial.Stdout; cuerpoPlazo["stderr"] = parcial.Stderr; cuerpoPlazo["duration_ms"] = parcial.DuracionMs;
                 return McpToolResult.ErrorJson(cuerpoPlazo);
             }
-            return ToolsDelAgente.RespuestaDeEncargo(encargo, 240, pieza.Ruta);
+            return ToolsDelAgente.RespuestaDeEncargo(encargo, Trabajos.TOPE_ESPERA, pieza.Ruta);
         } catch (ArranqueFallido no) {
             return Fallo.De("powershell_no_arranca",
                 $"PowerShell could not be started: {no.Message}",
@@ -129,10 +125,10 @@ public class ToolsDeScripts {
         guion = null;
         string valor;
         // Lo que el script no declara no se le pasa: se devuelve como fallo.
-        JsonNode de_mas = Desconocido(pieza, args);
+        JsonNode desconocido = Desconocido(pieza, args);
         // Unknown names are checked before anything is built, so a call with an extra argument
         // never runs the script even if all required arguments are present.
-        if (de_mas != null) return de_mas;
+        if (desconocido != null) return desconocido;
 
         StringBuilder sb = new();
         // The script path is quoted like any other value, so spaces in the path cannot split the
@@ -155,17 +151,16 @@ public class ToolsDeScripts {
             if (EsSwitch(p)) {
                 // En PowerShell un switch se pone o no se pone, no se le pasa
                 // valor. $false es no ponerlo.
-                string switch_;
+                string logico;
                 // Only the out value decides whether the switch is added. The return value is used
                 // only to detect that the argument was not a boolean.
-                string switchp = Logico(nodo, p, out switch_);
-                if (switchp == null) return MalTipo(pieza, p, nodo);
-                if (switch_ == "$true") sb.Append(" -").Append(p.Nombre);
+                string leido = Logico(nodo, p, out logico);
+                if (leido == null) return MalTipo(pieza, p, nodo);
+                if (logico == "$true") sb.Append(" -").Append(p.Nombre);
                 continue;
             }
 
-            bool ok = Valor(nodo, p, out valor);
-            if (!ok) return MalTipo(pieza, p, nodo);
+            if (!Valor(nodo, p, out valor)) return MalTipo(pieza, p, nodo);
             sb.Append(" -").Append(p.Nombre);
             sb.Append(" ").Append(valor);
         }
@@ -207,7 +202,7 @@ public class ToolsDeScripts {
         // This list is placed inside English messages, yet the labels "ninguno" and
         // "(obligatorio)" are Spanish.
         if (pieza.Parametros.Count == 0) return "ninguno";
-        System.Collections.Generic.List<string> partes = new();
+        List<string> partes = new();
         foreach (ParametroDeScript p in pieza.Parametros)
             partes.Add(p.Nombre + (p.Obligatorio ? " (obligatorio)" : ""));
         return string.Join(", ", partes);
@@ -222,7 +217,7 @@ public class ToolsDeScripts {
     /// </summary>
     public static JsonNode Dado(JsonNode args, string nombre) {
         if (!(args is JsonObject raiz)) return null;
-        foreach (System.Collections.Generic.KeyValuePair<string, JsonNode> par in raiz)
+        foreach (KeyValuePair<string, JsonNode> par in raiz)
             if (string.Equals(par.Key, nombre, StringComparison.OrdinalIgnoreCase)) return par.Value;
         return null;
     }
