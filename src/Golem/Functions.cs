@@ -140,7 +140,7 @@ public static partial class Functions {
     // codigo de salida propio del programa.
     public static int Servir(Ajustes ajustes) {
 
-        // Con --events el programa habla en eventos; si no, se queda mudo. Va lo primero de todo
+        // Con --eventos el programa habla en eventos; si no, se queda mudo. Va lo primero de todo
         // porque de aqui en adelante pueden salir lineas.
         if (ajustes.ConEventos) { Eventos.Encender(); Eventos.Emitir(
             "arranque",
